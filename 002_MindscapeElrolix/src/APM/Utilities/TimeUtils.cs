@@ -8,7 +8,7 @@ namespace Mindscape.Elrolix.APM.Utilities;
 /// <summary>
 /// Converts performance-counter ticks to and from microseconds and works out exclusive call times.
 /// </summary>
-public class TimeUtils
+public static class TimeUtils
 {
     public const long NumberOfMicrosecondsInSecond = 1000000;
     /// <summary>
@@ -133,7 +133,7 @@ public class TimeUtils
         return DifferenceInMicroseconds(timeOne, timeTwo, GetFrequency());
     }
 
-    public static long DifferenceInMicroseconds(long timeOne, long timeTwo, long frequency)
+    public static long DifferenceInMicroseconds(this long timeOne, long timeTwo, long frequency)
     {
         var time = timeOne - timeTwo;
         // Multiplies before dividing to keep precision; deltas above about 9.2e12 ticks overflow.
@@ -151,7 +151,7 @@ public class TimeUtils
     /// A zero frequency falls back to the queried one. Double math avoids overflow but rounds
     /// toward zero.
     /// </summary>
-    public static long ConvertToMicroseconds(long ticks, long frequency)
+    public static long ConvertToMicroseconds(this long ticks, long frequency)
     {
         if (ticks == 0) return 0;
 
@@ -174,7 +174,7 @@ public class TimeUtils
     /// <summary>
     /// The multiply comes first, so large microsecond values times frequency can overflow.
     /// </summary>
-    public static long ConvertToTicks(long microseconds, long frequency)
+    public static long ConvertToTicks(this long microseconds, long frequency)
     {
         var time = microseconds = microseconds * frequency;
         time /= NumberOfMicrosecondsInSecond;

@@ -5,8 +5,10 @@ using System.Runtime.CompilerServices;
 using Mindscape.Elrolix.Agent.Model.Conversion;
 using Mindscape.Elrolix.Agent.Model.WireProtocol;
 using Elrolix.Agent.Model.Exceptions;
+using Mindscape.Elrolix.APM.Messages;
+using static Mindscape.Elrolix.APM.Messages.Binary.VariableInfo;
 
-namespace Mindscape.Elrolix.APM.Messages.Binary
+namespace Mindscape.Elrolix.Agent.Model.WireProtocol
 {
     /// <summary>
     /// Used to capture variable information for use in a profiled traces <see cref="ProfiledMethodInfo" />
@@ -219,7 +221,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 // These types have no value bytes, so Values stays null.
                 case VariableType.VT_VOID:
                 case VariableType.VT_UNKNOWN:
-                case VariableType.VT_NULL:
+                case VariableType.VT_NULLSTRING:
                     break;
                 default:
                     result.SetParsedValues(DecodeValues(result, stream, depth));
@@ -253,7 +255,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
             {
                 case VariableType.VT_VOID:
                 case VariableType.VT_UNKNOWN:
-                case VariableType.VT_NULL:
+                case VariableType.VT_NULLSTRING:
                     break;
                 case VariableType.VT_STRUCT:
                 case VariableType.VT_OBJECT:

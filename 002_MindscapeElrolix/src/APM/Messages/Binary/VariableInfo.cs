@@ -1026,9 +1026,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                     break;
                 case VariableType.VT_LARGESTRING:
                     var totalLength = ByteUtils.ReadInt32(stream);
-                    // A large string is read only up to MAX_STRING_LENGTH and gets a note with the
-                    // bytes left over. The reported remainder is computed from the length prefix.
-                    list.Add(ByteUtils.ReadUnicodeString(stream, MAX_STRING_LENGTH) + " (+ " + (totalLength - MAX_STRING_LENGTH).ToString() + " more bytes)");
+                    // The length prefix is the byte count ToBytes wrote, so the whole string is read.
+                    list.Add(Encoding.Unicode.GetString(ByteUtils.Read(stream, totalLength)));
                     break;
                 case VariableType.VT_UNSIGNED_INT32:
                     list.Add(BitConverter.ToUInt32(ByteUtils.Read(stream, 4), 0));

@@ -225,7 +225,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                 call.Type == TraceCallType.KnownLibrary ||
                 call.Type == TraceCallType.WaitForUserInput ||
                 call.Type == TraceCallType.WaitForSyncronization ||
-                call.Type == TraceCallType.JITCompilation)
+                call.Type == TraceCallType.JITCompilation ||
+                call.Type == TraceCallType.GarbageCollection)
             {
                 // Matching is by class name and method name. SingleOrDefault would throw on two
                 // matches, so the checks before each Add keep the list unique.
@@ -418,8 +419,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         }
 
         /// <summary>
-        /// The root gets parent id 0, and seqNo starts at 1 for the ids handed out to thread
-        /// callbacks.
+        /// The root gets parent id 0.
         /// </summary>
         private static List<ProfiledCall> CollapseCallTree(TraceMetadataHolder metadata, TraceCallMessage message)
         {
@@ -507,11 +507,9 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                 case TraceCallType.Thread:
                     {
                         var threadMessage = message as TraceThreadCallMessage;
-                        // Thread callbacks are numbered from the shared seqNo instead of using the
-                        // message Id.
                         var threadCall = new ProfiledThreadCall()
                         {
-                            Id = seqNo++,
+                            Id = threadMessage.Id,
                             ThreadId = threadMessage.ThreadId,
                             SequenceNo = threadMessage.SequenceNo,
                         };

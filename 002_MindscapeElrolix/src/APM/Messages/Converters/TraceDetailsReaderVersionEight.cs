@@ -74,7 +74,8 @@ public class TraceDetailsReaderVersionEight : TraceDetailsReaderVersionSeven
                 var majorVersion = ReadInt16(ref payload, ref offset);
                 var minorVersion = ReadInt16(ref payload, ref offset);
                 var buildVersion = ReadInt16(ref payload, ref offset);
-                dotNetRuntimeDetails.RuntimeVersion = new Version(majorVersion, minorVersion, buildVersion);
+                // A version with no build part was written with a build of -1.
+                dotNetRuntimeDetails.RuntimeVersion = buildVersion < 0 ? new Version(majorVersion, minorVersion) : new Version(majorVersion, minorVersion, buildVersion);
 
                 trace.RuntimeDetails = dotNetRuntimeDetails;
                 break;

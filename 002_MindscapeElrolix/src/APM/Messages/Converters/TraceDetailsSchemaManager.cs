@@ -223,9 +223,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         /// </summary>
         public static int GetMinimumLength(short version)
         {
+            version = ValidateVersion(version);
             int baseLength = PayloadHeaderLength + (2 * (GetSchema(version).Length - 1));
-            // The switch uses the raw version, so an out-of-range value throws here even though
-            // GetSchema above would have accepted it.
             return version switch
             {
                 Version1 => baseLength + HeaderMinimumLengthV1,

@@ -81,7 +81,20 @@ namespace Mindscape.Elrolix.Agent.Model.Binary
     /// <summary>
     /// Always the same empty list, since Add and the Insert methods never put anything in it.
     /// </summary>
-    public List<ProfiledCall> Calls { get => _calls; }
+    public List<ProfiledCall> Calls { get => _calls; set { } }
+    /// <summary>
+    /// Nothing is kept, so the entry point is always null and each list or dictionary is empty;
+    /// writes are ignored.
+    /// </summary>
+    public ProfiledMethodCall? EntryPoint { get => null; set { } }
+    public List<ProfiledMethodInfo> Methods { get => new(0); set { } }
+    public List<ProfiledQueryInfo> Queries { get => new(0); set { } }
+    public List<ProfiledExternalCallInfo> ExternalCalls { get => new(0); set { } }
+    public List<ProfiledExceptionDetails> Exceptions { get => new(0); set { } }
+    public Dictionary<string, string> Metadata { get => new(0); set { } }
+
+    public bool SetEntryPoint(int entryPointId, bool force) => false;
+    public ProfiledCall? GetCallById(int id) => null;
 
     public ProfiledMethodInfo? FindMethodInfo(int functionId) => null;
     public void Add(ProfiledCall call)
