@@ -42,8 +42,7 @@ public class ProcessConfiguration : IProcessConfiguration
 
     public ISamplingSettingsProvider GetSamplingSettingsProvider()
     {
-        // Built once, from the values in effect at first call. Later SetSamplingSettings calls do
-        // not rebuild it.
+        // Built once from the current values; SetSamplingSettings drops it so it is rebuilt.
         return _samplingSettingsProvider ??= new JsonSamplingSettingsProvider(SamplingMethod, SamplingConfig);
     }
 
@@ -68,6 +67,7 @@ public class ProcessConfiguration : IProcessConfiguration
         SamplingMethod = samplingMethod;
         SamplingConfig = samplingConfig;
         SamplingOverrides = samplingOverrides;
+        _samplingSettingsProvider = null;
     }
 
     public void SetLiveBlacklists(IEnumerable<LiveBlacklistConfiguration> liveBlacklists)

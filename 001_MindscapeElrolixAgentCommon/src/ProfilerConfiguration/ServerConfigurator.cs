@@ -29,7 +29,7 @@ public class ServerConfigurator : IServerConfigurator
         if (isAzure)
         {
             logger.LogDebug("Registering AzureIISConfigurationProvider provider for IIS.");
-            _providers.Add(ProcessType.Iis, new AzureIISConfigurationProvider(logger, agentSettingsStore));
+            _providers.Add(ProcessType.IIS, new AzureIISConfigurationProvider(logger, agentSettingsStore));
 
             logger.LogDebug("Registering AzureIISConfigurationProvider provider for DotNetCore.");
             _providers.Add(ProcessType.DotNetCore, new AzureIISConfigurationProvider(logger, agentSettingsStore));
@@ -53,7 +53,7 @@ public class ServerConfigurator : IServerConfigurator
                     if (IISInstalledVersion.Major >= 10)
                     {
                         logger.LogDebug($"Registering IISTenConfigurationProvider provider for IIS {IISInstalledVersion}.");
-                        _providers.Add(ProcessType.Iis, new IISTenConfigurationProvider(logger, agentSettingsStore, agentConfiguration));
+                        _providers.Add(ProcessType.IIS, new IISTenConfigurationProvider(logger, agentSettingsStore, agentConfiguration));
                     }
                     else
                     {
@@ -66,7 +66,7 @@ public class ServerConfigurator : IServerConfigurator
             }
 
             logger.LogDebug("Registering WindowsServiceConfigurationProvider provider.");
-            _providers.Add(ProcessType.Windows, new WindowsServiceConfigurationProvider(agentSettingsStore, agentConfiguration));
+            _providers.Add(ProcessType.WindowsService, new WindowsServiceConfigurationProvider(agentSettingsStore, agentConfiguration));
 
             logger.LogDebug("Registering DotNetCoreConfigurationProvider provider.");
             _providers.Add(ProcessType.DotNetCore, new DotNetCoreConfigurationProvider(agentSettingsStore));

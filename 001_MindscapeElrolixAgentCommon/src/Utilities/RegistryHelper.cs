@@ -46,8 +46,7 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
         }
 
         /// <summary>
-        /// Keeps the first occurrence of a duplicate name. An entry holding more than one '=' is
-        /// dropped together with the others.
+        /// Keeps the first occurrence of a duplicate name. A value may itself hold '='.
         /// </summary>
         internal Dictionary<string, string> ConvertKeyValuePairsToDictionary(string[] keyValuePairs)
         {
@@ -56,7 +55,7 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
                 return result;
             }
             // Filter out the "%" line used by service control manager, and anything else that isn't a key value pair
-            var keyValues = keyValuePairs.Select(s => s.Split('='))
+            var keyValues = keyValuePairs.Select(s => s.Split('=', 2))
                 .Where(s => s.Length == 2).ToList();
             foreach (var keyValue in keyValues) {
                 if (!result.ContainsKey(keyValue[0])) {

@@ -2,7 +2,7 @@ using System;
 
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.Administration;
-using Elrolix.Agent.Common.ProfilerConfiguration;
+using Mindscape.Elrolix.Agent.Common.ProfilerConfiguration;
 using Mindscape.Elrolix.Agent.Common.Providers;
 
 namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Elrolix.Agent.Common.ProfilerConfiguration;
-using Elrolix.Agent.Common.Utilities;
+using Mindscape.Elrolix.Agent.Common.ProfilerConfiguration;
+using Mindscape.Elrolix.Agent.Common.Utilities;
 
 namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation;
 

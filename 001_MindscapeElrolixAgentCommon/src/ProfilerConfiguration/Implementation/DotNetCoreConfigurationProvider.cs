@@ -7,7 +7,6 @@ using Gapotchenko.FX.Diagnostics;
 using Mindscape.Elrolix.Agent.Common.Providers;
 using Mindscape.Elrolix.Agent.Common.Utilities;
 using Mindscape.Elrolix.APM.Messages.Binary;
-using Elrolix.Agent.Common.Utilities;
 
 namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation;
 

@@ -55,7 +55,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
 
             var isFirstTime = false;
 
-            var appConfig = AgentSettingsStore.GetConfiguration(ProcessType.Iis, applicationPoolConfiguration.Identifier);
+            var appConfig = AgentSettingsStore.GetConfiguration(ProcessType.IIS, applicationPoolConfiguration.Identifier);
 
             if (appConfig != null)
             {
@@ -69,7 +69,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
                 {
                     bool isEnabled = IsEnabled(applicationPoolConfiguration);
                     applicationPoolConfiguration.IsEnabled = isEnabled;
-                    AgentSettingsStore.SetEnabled(ProcessType.Iis, applicationPoolConfiguration.Identifier, isEnabled);
+                    AgentSettingsStore.SetEnabled(ProcessType.IIS, applicationPoolConfiguration.Identifier, isEnabled);
                 }
                 else
                 {
@@ -84,7 +84,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
                                                       ?? AgentSettingsStore.DefaultApiKey;
                 // ProcessType is set only for pools with nothing stored, so stored pools keep the
                 // default enum value.
-                applicationPoolConfiguration.ProcessType = ProcessType.Iis;
+                applicationPoolConfiguration.ProcessType = ProcessType.IIS;
             }
 
             applicationPoolConfiguration.SamplingSettings = SamplingSettingsFactory.GetInstance().GetSettings(appConfig);
@@ -94,7 +94,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
             if (isFirstTime && applicationPoolConfiguration.IsEnabled)
             {
                 // Persistence purposes only, no config actually applied
-                AgentSettingsStore.SetConfiguration(ProcessType.Iis, applicationPoolConfiguration);
+                AgentSettingsStore.SetConfiguration(ProcessType.IIS, applicationPoolConfiguration);
                 AgentSettingsStore.SaveChanges();
             }
 
@@ -155,14 +155,14 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
             return false;
         }
 
-        AgentSettingsStore.SetSuspendedStatus(ProcessType.Iis, configuration.Identifier, true);
+        AgentSettingsStore.SetSuspendedStatus(ProcessType.IIS, configuration.Identifier, true);
         return true;
     }
 
     public override bool Resume(IProfilerConfiguration configuration)
     {
         // Trusts the stored suspended flag rather than the configuration object's IsSuspended.
-        bool isSuspended = AgentSettingsStore.IsSuspended(ProcessType.Iis, configuration.Identifier);
+        bool isSuspended = AgentSettingsStore.IsSuspended(ProcessType.IIS, configuration.Identifier);
 
         if (!isSuspended)
         {
@@ -175,7 +175,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
             return false;
         }
 
-        AgentSettingsStore.SetSuspendedStatus(ProcessType.Iis, configuration.Identifier, false);
+        AgentSettingsStore.SetSuspendedStatus(ProcessType.IIS, configuration.Identifier, false);
         return true;
     }
 

@@ -228,8 +228,8 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         }
 
         /// <summary>
-        /// Returns null for configurations that can't be modified, and when registry access is
-        /// denied.
+        /// Returns null for configurations that can't be modified, when the service key is missing,
+        /// and when registry access is denied.
         /// </summary>
         private IRegistryKeyWrapper? GetServiceRegistryKey(IProfilerConfiguration configuration)
         {
@@ -243,7 +243,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
                 var serviceRegPath = @"SYSTEM\CurrentControlSet\Services\" + configuration.Identifier;
                 var serviceRegKey = _registryHelper.GetRegistryKey(serviceRegPath);
 
-                return new RegistryKeyWrapper(serviceRegKey);
+                return serviceRegKey == null ? null : new RegistryKeyWrapper(serviceRegKey);
             }
             catch (System.Security.SecurityException)
             {

@@ -1,0 +1,6 @@
+namespace Mindscape.Elrolix.Agent.Common.Model;
+
+public interface ISamplingOverride
+{
+    string OverrideData { get; }
+}
