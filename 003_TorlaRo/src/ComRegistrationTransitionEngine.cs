@@ -37,10 +37,10 @@ internal sealed class ComRegistrationTransitionEngine : IComRegistrationTransiti
             .ThenBy(identity => identity.Name, StringComparer.Ordinal)
             .Select(identity => store.Read(identity.View, identity.Key, identity.Name))
             .ToArray();
-        // Partial means at least one expected value already existed before install; Missing means
-        // none did. The count reports how many existed.
+        // Configured means at least one expected value already existed before install;
+        // NotApplicable means none did. The count reports how many existed.
         return new ExternalTransitionResult(
-            captured.Any(snapshot => snapshot.Existed) ? InstallerOverallState.Partial : InstallerOverallState.Missing,
+            captured.Any(snapshot => snapshot.Existed) ? InstallerOverallState.Configured : InstallerOverallState.NotApplicable,
             "ComRegistrationCaptured",
             false,
             "None",

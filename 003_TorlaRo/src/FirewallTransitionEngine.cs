@@ -68,13 +68,13 @@ internal sealed class FirewallTransitionEngine : IFirewallTransitionEngine
         == FirewallRuleOwnership.SameNameModified);
 
     // None modified and none found gives NotApplicable; none modified but some found gives
-    // Configured; any modified gives Remediated with a reboot-style flag and an inspect action.
+    // Configured; any modified gives NeedsAttention with a reboot-style flag and an inspect action.
     return new ExternalTransitionResult(
       changed == 0
         ? snapshots.Count == 0
           ? InstallerOverallState.NotApplicable
           : InstallerOverallState.Configured
-        : InstallerOverallState.Remediated,
+        : InstallerOverallState.NeedsAttention,
       changed == 0 ? "FirewallCaptured" : "FirewallOwnershipChanged",
       changed > 0,
       changed == 0 ? "None" : "InspectFirewallRules",
@@ -361,7 +361,7 @@ internal sealed class FirewallTransitionEngine : IFirewallTransitionEngine
   }
 
   /// <summary>
-  /// Any retained rule turns the result into Remediated with an inspect action instead of the
+  /// Any retained rule turns the result into NeedsAttention with an inspect action instead of the
   /// success reason.
   /// </summary>
   private static ExternalTransitionResult MutationResult(
@@ -373,7 +373,7 @@ internal sealed class FirewallTransitionEngine : IFirewallTransitionEngine
     return new ExternalTransitionResult(
       retained == 0
         ? InstallerOverallState.Configured
-        : InstallerOverallState.Remediated,
+        : InstallerOverallState.NeedsAttention,
       retained == 0 ? successReason : retainedReason,
       retained > 0,
       retained == 0 ? "None" : "InspectFirewallRules",

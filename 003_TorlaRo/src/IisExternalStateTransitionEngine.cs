@@ -125,7 +125,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
 
             int deferredCount = snapshots.Count(snapshot => snapshot.DeferredManualDrain);
             return new ExternalTransitionResult(
-                deferredCount == 0 ? InstallerOverallState.SapiReady : InstallerOverallState.NeedsAttention,
+                deferredCount == 0 ? InstallerOverallState.Unknown : InstallerOverallState.NeedsAttention,
                 deferredCount == 0 ? "Captured" : "IisTargetsDeferred",
                 deferredCount != 0,
                 deferredCount == 0 ? InstallerRecoveryAction.CompleteTransition : InstallerRecoveryAction.DrainAndRepair,
@@ -167,7 +167,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
         return Apply(snapshots, MutationMode.Target, "Resumed");
     }
 
-    public ExternalTransitionResult Rollback(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot selectorSnapshot)
+    public ExternalTransitionResult Rollback(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot? selectorSnapshot)
     {
         // Rollback always restores the captured source values and does not use the selector
         // snapshot. Any exception is left to the caller, because there is no earlier state to
@@ -176,7 +176,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
         return new ExternalTransitionResult(
             InstallerOverallState.Configured,
             "RolledBack",
-            RestartCount: snapshots.Count(snapshot => !snapshot.DeferredManualDrain));
+            false, "None", snapshots.Count(snapshot => !snapshot.DeferredManualDrain));
     }
 
     public ExternalTransitionResult RollbackWithoutRestart(
@@ -188,7 +188,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
         return new ExternalTransitionResult(
             InstallerOverallState.Configured,
             "RolledBackWithoutRecycle",
-            RestartCount: capturedState.Count(snapshot => !snapshot.DeferredManualDrain));
+            false, "None", capturedState.Count(snapshot => !snapshot.DeferredManualDrain));
     }
 
     internal static IReadOnlyList<IisPoolSnapshot> DeferRunningPoolsForNoRestart(
@@ -204,14 +204,14 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
             .ToArray();
     }
 
-    public ExternalTransitionResult SwitchSelector(SelectorSnapshot snapshot)
+    public ExternalTransitionResult SwitchSelector(SelectorSnapshot? snapshot)
     {
-        return new ExternalTransitionResult(InstallerOverallState.NotApplicable, "SelectorNotPresent");
+        return new ExternalTransitionResult(InstallerOverallState.NotApplicable, "SelectorNotPresent", false, "None", 0);
     }
 
-    public ExternalTransitionResult RemoveSelector(SelectorSnapshot snapshot)
+    public ExternalTransitionResult RemoveSelector(SelectorSnapshot? snapshot)
     {
-        return new ExternalTransitionResult(InstallerOverallState.NotApplicable, "SelectorNotPresent");
+        return new ExternalTransitionResult(InstallerOverallState.NotApplicable, "SelectorNotPresent", false, "None", 0);
     }
 
     private enum MutationMode
@@ -237,7 +237,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
             ApplyExact(snapshots, mode, includeDeferred: false, restartChangedPools);
             int deferred = snapshots.Count(snapshot => snapshot.DeferredManualDrain);
             return new ExternalTransitionResult(
-                deferred == 0 ? InstallerOverallState.NotInstalled : InstallerOverallState.NeedsAttention,
+                deferred == 0 ? InstallerOverallState.Configured : InstallerOverallState.NeedsAttention,
                 deferred == 0 ? successReason : "IisTargetsDeferred",
                 deferred != 0,
                 deferred == 0 ? InstallerRecoveryAction.None : InstallerRecoveryAction.DrainAndRepair,
@@ -252,7 +252,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
                     InstallerOverallState.NeedsAttention,
                     "IisFailedRestored",
                     true,
-                    "RepairIisAndRetry");
+                    "RepairIisAndRetry", 0);
             }
             catch
             {

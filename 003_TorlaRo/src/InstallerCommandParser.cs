@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 
 namespace TorlaRo;
@@ -26,7 +27,7 @@ internal static partial class InstallerCommandParser
 
     public static bool TryParse(
         IReadOnlyList<string> arguments,
-        out InstallerCommand? command)
+        [NotNullWhen(true)] out InstallerCommand? command)
     {
         // Command stays null whenever false is returned.
         command = null;

@@ -87,5 +87,5 @@ internal sealed record IisPoolSnapshot
 internal sealed record OwnedEnvironmentValue(
     string Name,
     bool Existed,
-    ProtectedInstallerValue ProtectedValue,
+    ProtectedInstallerValue? ProtectedValue,
     int OriginalIndex);

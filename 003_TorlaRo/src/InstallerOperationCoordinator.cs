@@ -834,7 +834,7 @@ internal sealed class InstallerOperationCoordinator
             : mutation;
     }
 
-    private static ExternalTransitionResult CaptureIisResult(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot selector)
+    private static ExternalTransitionResult CaptureIisResult(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot? selector)
     {
         // For example, 3 pools with 1 deferred give NeedsAttention, retryable, DrainAndRepair,
         // count 3. Zero pools give NotApplicable. Pools with no deferrals give Unknown, because

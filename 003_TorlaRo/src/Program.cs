@@ -10,11 +10,11 @@ if (IisWorkerProtocol.IsWorkerInvocation(args))
 if (!InstallerCommandParser.TryParse(args, out InstallerCommand? command))
 {
     Console.Error.WriteLine("The installer helper command is invalid.");
-    return (int)HelperExitCode.InvalidUsage;
+    return (int)InstallerExitCode.InvalidCommand;
 }
 
 // Journal and outcome failures map to their own exit codes; any other exception becomes
-// UnexpectedFailure with its type and message on stderr.
+// UnsafeState with its type and message on stderr.
 try
 {
     var roots = InstallerDataRoots.ForCurrentMachine();
@@ -24,16 +24,16 @@ try
 catch (InstallerJournalException)
 {
     Console.Error.WriteLine("The installer transaction journal is invalid.");
-    return (int)HelperExitCode.InvalidState;
+    return (int)InstallerExitCode.InvalidJournal;
 }
 catch (InstallerOutcomeException)
 {
     Console.Error.WriteLine("The installer outcome could not be persisted safely.");
-    return (int)HelperExitCode.OutcomeFailure;
+    return (int)InstallerExitCode.OutcomePersistenceFailure;
 }
 catch (Exception ex)
 {
     Console.Error.WriteLine(
         $"The installer helper could not prove a safe state: {ex.GetType().Name}: {ex.Message}");
-    return (int)HelperExitCode.UnexpectedFailure;
+    return (int)InstallerExitCode.UnsafeState;
 }

@@ -17,14 +17,6 @@ internal enum InstallerJournalPhase
     Committed
 }
 
-internal enum RuntimeResolutionStatus
-{
-    Success,
-    InvalidRequest,
-    InvalidHost,
-    ResolutionFailed
-}
-
 internal enum TargetArchitecture
 {
     X86,

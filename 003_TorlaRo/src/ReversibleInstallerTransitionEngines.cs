@@ -1,3 +1,5 @@
+using System.Diagnostics.CodeAnalysis;
+
 namespace TorlaRo;
 
 /// <summary>
@@ -13,7 +15,7 @@ internal interface IInstallerRegistryStore
 
 internal interface IFirewallRulePolicy
 {
-    FirewallRuleSnapshot TryGet(string name);
+    FirewallRuleSnapshot? TryGet(string name);
     void Add(FirewallRuleSnapshot rule);
     void Remove(string name);
 }
@@ -36,18 +38,6 @@ internal interface IComRegistrationTransitionEngine
 }
 
 /// <summary>
-/// Firewall steps act only on captured snapshots, so rollback can restore exactly what removal took
-/// away.
-/// </summary>
-internal interface IFirewallTransitionEngine
-{
-    ExternalTransitionResult Capture();
-    ExternalTransitionResult RemoveExactLegacyRules(IReadOnlyList<FirewallRuleSnapshot> snapshots);
-    ExternalTransitionResult ReconcileAfterRelatedProductRemoval(IReadOnlyList<FirewallRuleSnapshot> snapshots);
-    ExternalTransitionResult Rollback(IReadOnlyList<FirewallRuleSnapshot> snapshots);
-}
-
-/// <summary>
 /// Pool and profiler selector transitions; rollback takes the selector snapshot too so both are
 /// restored together.
 /// </summary>
@@ -62,10 +52,10 @@ internal interface IExternalStateTransitionEngine
     /// </summary>
     ExternalTransitionResult DeregisterWithoutRestart(IReadOnlyList<IisPoolSnapshot> snapshots);
     ExternalTransitionResult Resume(IReadOnlyList<IisPoolSnapshot> snapshots);
-    ExternalTransitionResult Rollback(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot selectorSnapshot);
-    ExternalTransitionResult RollbackWithoutRestart(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot selectorSnapshot);
-    ExternalTransitionResult SwitchSelector(SelectorSnapshot snapshot);
-    ExternalTransitionResult RemoveSelector(SelectorSnapshot snapshot);
+    ExternalTransitionResult Rollback(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot? selectorSnapshot);
+    ExternalTransitionResult RollbackWithoutRestart(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot? selectorSnapshot);
+    ExternalTransitionResult SwitchSelector(SelectorSnapshot? snapshot);
+    ExternalTransitionResult RemoveSelector(SelectorSnapshot? snapshot);
 }
 
 internal interface IWindowsServiceTransitionEngine
@@ -81,7 +71,7 @@ internal interface IWindowsServiceTransitionEngine
 
 internal interface IElrolixAgentServiceNativeApi
 {
-    bool TryQuery(out WindowsServiceConfiguration configuration, out WindowsServiceState state);
+    bool TryQuery([NotNullWhen(true)] out WindowsServiceConfiguration? configuration, [NotNullWhen(true)] out WindowsServiceState? state);
     void Stop(TimeSpan timeout);
     void Start(TimeSpan timeout);
 }

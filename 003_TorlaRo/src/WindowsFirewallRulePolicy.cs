@@ -201,43 +201,34 @@ internal sealed class WindowsFirewallRulePolicy : IFirewallRulePolicy
   private interface INetFwRule
   {
     [DispId(1)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string Name { get; set; }
+    string Name { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(2)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string Description { get; set; }
+    string Description { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(3)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string ApplicationName { get; set; }
+    string ApplicationName { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(4)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string ServiceName { get; set; }
+    string ServiceName { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(5)]
     int Protocol { get; set; }
 
     [DispId(6)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string LocalPorts { get; set; }
+    string LocalPorts { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(7)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string RemotePorts { get; set; }
+    string RemotePorts { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(8)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string LocalAddresses { get; set; }
+    string LocalAddresses { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(9)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string RemoteAddresses { get; set; }
+    string RemoteAddresses { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(10)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string IcmpTypesAndCodes { get; set; }
+    string IcmpTypesAndCodes { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(11)]
     int Direction { get; set; }
@@ -246,15 +237,13 @@ internal sealed class WindowsFirewallRulePolicy : IFirewallRulePolicy
     object? Interfaces { get; set; }
 
     [DispId(13)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string InterfaceTypes { get; set; }
+    string InterfaceTypes { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(14)]
     bool Enabled { get; set; }
 
     [DispId(15)]
-    [MarshalAs(UnmanagedType.BStr)]
-    string Grouping { get; set; }
+    string Grouping { [return: MarshalAs(UnmanagedType.BStr)] get; [param: MarshalAs(UnmanagedType.BStr)] set; }
 
     [DispId(16)]
     int Profiles { get; set; }

@@ -16,8 +16,8 @@ internal sealed record WindowsServiceSnapshot
     public string AccountName { get; init; } = string.Empty;
     public string BinaryPath { get; init; } = string.Empty;
     public string TargetPath { get; init; } = string.Empty;
-    public string RuntimeConfigPath { get; init; }
-    public string DotnetRoot { get; init; }
+    public string? RuntimeConfigPath { get; init; }
+    public string? DotnetRoot { get; init; }
     public TargetArchitecture Architecture { get; init; }
     public IisRuntimeFamily RuntimeFamily { get; init; }
     public bool Deferred { get; init; }

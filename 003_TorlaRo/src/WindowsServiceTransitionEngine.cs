@@ -76,12 +76,12 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
         }
         int deferred = services.Count(static snapshot => snapshot.Deferred);
         return new ExternalTransitionResult(
-            deferred == 0 ? InstallerOverallState.Configured : InstallerOverallState.PartiallyConfigured,
+            deferred == 0 ? InstallerOverallState.Unknown : InstallerOverallState.NeedsAttention,
             deferred == 0 ? "WindowsServicesCaptured" : "WindowsServiceTargetsDeferred",
             deferred != 0,
             deferred == 0 ? "CompleteTransition" : "ReviewServiceAndRepair",
             services.Count,
-            windowsServices: services);
+            WindowsServices: services);
     }
 
     public ExternalTransitionResult Suspend(IReadOnlyList<WindowsServiceSnapshot> snapshots) =>
@@ -341,11 +341,11 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
             throw;
         }
 
-        // Success reports Disabled only when nothing was deferred. The count covers only services
+        // Success reports Configured only when nothing was deferred. The count covers only services
         // actually processed.
         int deferred = snapshots.Count(static snapshot => snapshot.Deferred);
         return new ExternalTransitionResult(
-            deferred == 0 ? InstallerOverallState.Disabled : InstallerOverallState.PartiallyConfigured,
+            deferred == 0 ? InstallerOverallState.Configured : InstallerOverallState.NeedsAttention,
             deferred == 0 ? successReason : "WindowsServiceTargetsDeferred",
             deferred != 0,
             deferred == 0 ? "None" : "ReviewServiceAndRepair",
@@ -572,7 +572,7 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
             // unresolved, or the shared runtime version is unsupported. With no
             // Microsoft.NETCore.App framework, a coreclr.dll of matching architecture must sit
             // beside the target.
-            if (result.Status != RuntimeResolutionStatus.Success ||
+            if (result.Status != RuntimeResolutionStatus.Resolved ||
                 result.Frameworks.Any(static item => item.Unresolved) ||
                 framework != null && !IsSupportedRuntime(framework.ResolvedVersion) ||
                 framework == null && !HasMatchingSelfContainedRuntime(command))
@@ -994,7 +994,7 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
             false,
             "None",
             0,
-            windowsServices: snapshots);
+            WindowsServices: snapshots);
 
     internal sealed record AuthorizedService(string Name, string ApiKey);
 
