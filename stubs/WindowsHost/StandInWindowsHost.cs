@@ -1,0 +1,43 @@
+// Stand-in for the Windows host's machine layout, used only off Windows: the current folder stands
+// for the system drive (and the Windows folder), and the stand-in registry, service control manager,
+// firewall and event log keep their state in JSON files there. An absent file is an empty store.
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace TorlaRo;
+
+internal static class StandInWindowsHost
+{
+    public static string Root => Directory.GetCurrentDirectory();
+
+    public static string ProgramFiles => Path.Combine(Root, "Program Files");
+
+    public static string ProgramFilesX86 => Path.Combine(Root, "Program Files (x86)");
+
+    public static string RegistryPath => Path.Combine(Root, "registry.json");
+
+    public static string ServicesPath => Path.Combine(Root, "services.json");
+
+    public static string FirewallPath => Path.Combine(Root, "firewall.json");
+
+    public static string EventsPath => Path.Combine(Root, "events.jsonl");
+
+    /// <summary>
+    /// Enums are written by name and read by name or number, so the files can be written by hand.
+    /// </summary>
+    internal static readonly JsonSerializerOptions Json = new()
+    {
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    private static readonly JsonSerializerOptions IndentedJson = new(Json) { WriteIndented = true };
+
+    internal static T Load<T>(string path)
+        where T : new() =>
+        File.Exists(path)
+            ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json) ?? new T()
+            : new T();
+
+    internal static void Save<T>(string path, T value) =>
+        File.WriteAllText(path, JsonSerializer.Serialize(value, IndentedJson));
+}
