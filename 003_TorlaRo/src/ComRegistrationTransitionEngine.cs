@@ -236,10 +236,10 @@ internal sealed class ComRegistrationTransitionEngine : IComRegistrationTransiti
         }
     }
 
-    private static IReadOnlyList<ComRegistryValueSnapshot> ExpectedRegistration()
+    internal static IReadOnlyList<ComRegistryValueSnapshot> ExpectedRegistration(string? programFiles = null, string? programFilesX86 = null)
     {
-        string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        programFiles ??= Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        programFilesX86 ??= Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         // An empty folder path would produce relative registration paths, so construction fails
         // instead.
         if (string.IsNullOrWhiteSpace(programFiles) || string.IsNullOrWhiteSpace(programFilesX86))

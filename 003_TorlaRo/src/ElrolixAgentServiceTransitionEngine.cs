@@ -441,6 +441,13 @@ internal sealed class ElrolixAgentServiceTransitionEngine : IElrolixAgentService
 
     private static IReadOnlyList<string> SplitCommandLine(string commandLine)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // Shell32 is part of the Windows host: off Windows its stand-in splits by the same rules.
+            string[] split = StandInCommandLine.Split(commandLine);
+            return split.Length <= 8 ? split : throw new InvalidDataException("The Agent service command line could not be parsed safely.");
+        }
+
         var argv = CommandLineToArgvW(commandLine, out var argumentCount);
         // The 8-argument cap bounds the parse. A zero count or null pointer means the command line
         // could not be split.

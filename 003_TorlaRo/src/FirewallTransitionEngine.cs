@@ -478,10 +478,10 @@ internal sealed class FirewallTransitionEngine : IFirewallTransitionEngine
         .ToUpperInvariant();
   }
 
-  private static IReadOnlyDictionary<string, string> LegacyInventory()
+  internal static IReadOnlyDictionary<string, string> LegacyInventory(string? programFiles = null)
   {
     // The inventory resolves under the Program Files folder of the running process.
-    var programFiles = Environment.GetFolderPath(
+    programFiles ??= Environment.GetFolderPath(
       Environment.SpecialFolder.ProgramFiles);
 
     if (string.IsNullOrWhiteSpace(programFiles))

@@ -18,15 +18,18 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
     private readonly IInstallerSecretProtector secretProtector;
     private readonly InstallerIntegrityService integrityService;
     private readonly InstallerTargetLayout targetLayout;
+    private readonly IInstallerRegistryStore registryStore;
 
     public IisExternalStateTransitionEngine(
         IInstallerSecretProtector secretProtector,
         InstallerIntegrityService integrityService,
-        InstallerTargetLayout? targetLayout = null)
+        InstallerTargetLayout? targetLayout = null,
+        IInstallerRegistryStore? registryStore = null)
     {
         this.secretProtector = secretProtector;
         this.integrityService = integrityService;
         this.targetLayout = targetLayout ?? InstallerTargetLayout.ForCurrentMachine();
+        this.registryStore = registryStore ?? new WindowsInstallerRegistryStore();
     }
 
     public ExternalTransitionResult Capture()
@@ -37,7 +40,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
             return NotApplicable();
         }
 
-        IisVersionDisposition disposition = IisVersionPolicy.ReadCurrentMachine();
+        IisVersionDisposition disposition = IisVersionPolicy.ReadCurrentMachine(registryStore);
         if (disposition == IisVersionDisposition.Unsupported)
         {
             return NotApplicable("IisVersionUnsupported");
@@ -267,6 +270,11 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
         bool includeDeferred,
         bool restartChangedPools = true)
     {
+        // With no pool to change, IIS is not opened at all, so a machine without IIS still rolls back.
+        if (!snapshots.Any(snapshot => includeDeferred || !snapshot.DeferredManualDrain))
+        {
+            return;
+        }
         using ServerManager serverManager = new();
         ConfigurationElementCollection pools = GetApplicationPoolElements(serverManager);
         List<IisPoolSnapshot> changedPools = [];

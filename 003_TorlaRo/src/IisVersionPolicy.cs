@@ -12,9 +12,6 @@ internal static class IisVersionPolicy
     private const string InetStpKey = @"SOFTWARE\Microsoft\InetStp";
     private const int MinimumMajorVersion = 10;
 
-    public static IisVersionDisposition ReadCurrentMachine() =>
-        ReadCurrentMachine(new WindowsInstallerRegistryStore());
-
     public static IisVersionDisposition ReadCurrentMachine(IInstallerRegistryStore registry)
     {
         ComRegistryValueSnapshot majorVersion;

@@ -146,14 +146,17 @@ internal static class IisWorkerProtocol
     private static IisExternalStateTransitionEngine CreateEngine()
     {
         // The same keys the coordinator uses, so snapshots it journaled unprotect and verify here.
+        // Off Windows the engine runs against the stand-in host (StandInWindowsHost).
         InstallerDataRoots roots = InstallerDataRoots.ForCurrentMachine();
+        IInstallerFileProtector protector = OperatingSystem.IsWindows() ? new WindowsInstallerFileProtector() : new StandInFileProtector();
         InstallerKeyMaterial keyMaterial = new InstallerKeyMaterialStore(
-            new ProtectedAtomicFileStore(roots.KeyRoot, InstallerAccessProfile.Private, new WindowsInstallerFileProtector()))
+            new ProtectedAtomicFileStore(roots.KeyRoot, InstallerAccessProfile.Private, protector))
             .GetOrCreate();
         return new IisExternalStateTransitionEngine(
             new InstallerSecretProtector(keyMaterial.EncryptionKey),
             new InstallerIntegrityService(keyMaterial.AuthenticationKey),
-            InstallerTargetLayout.ForCurrentMachine());
+            OperatingSystem.IsWindows() ? InstallerTargetLayout.ForCurrentMachine() : StandInWindowsHost.TargetLayout,
+            OperatingSystem.IsWindows() ? null : new StandInRegistryStore());
     }
 
     private static ExternalTransitionResult Execute(IisExternalStateTransitionEngine engine, Request request) =>

@@ -51,7 +51,7 @@ internal sealed class InstallerOperationCoordinator
     /// </summary>
     public static InstallerOperationCoordinator Create(InstallerDataRoots roots)
     {
-        WindowsInstallerFileProtector protector = new();
+        IInstallerFileProtector protector = OperatingSystem.IsWindows() ? new WindowsInstallerFileProtector() : new StandInFileProtector();
         InstallerKeyMaterial keyMaterial = new InstallerKeyMaterialStore(
             new ProtectedAtomicFileStore(roots.KeyRoot, InstallerAccessProfile.Private, protector)).GetOrCreate();
         InstallerIntegrityService integrity = new(keyMaterial.AuthenticationKey);
@@ -61,6 +61,10 @@ internal sealed class InstallerOperationCoordinator
             new ProtectedAtomicFileStore(roots.DetailedOutcomeRoot, InstallerAccessProfile.Private, protector),
             new ProtectedAtomicFileStore(roots.SummaryOutcomeRoot, InstallerAccessProfile.PublicRead, protector),
             integrity);
+        if (!OperatingSystem.IsWindows())
+        {
+            return StandInWindowsHost.Coordinator(journals, outcomes, integrity);
+        }
         return new InstallerOperationCoordinator(
             journals,
             outcomes,

@@ -10,10 +10,10 @@ internal sealed record InstallerTargetLayout(
     string ProfilerX86Path,
     string StartupHookPath)
 {
-    public static InstallerTargetLayout ForCurrentMachine()
+    public static InstallerTargetLayout ForCurrentMachine(string? programFiles = null, string? programFilesX86 = null)
     {
-        string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-        string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+        programFiles ??= Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+        programFilesX86 ??= Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
         // An empty folder path would give relative profiler paths, so construction fails instead.
         if (string.IsNullOrWhiteSpace(programFiles) || string.IsNullOrWhiteSpace(programFilesX86))
         {

@@ -1,6 +1,9 @@
 // Stand-in for the Windows host's machine layout, used only off Windows: the current folder stands
 // for the system drive (and the Windows folder), and the stand-in registry, service control manager,
 // firewall and event log keep their state in JSON files there. An absent file is an empty store.
+// Coordinator joins the installer's coordinator, stores and engines over this host, as
+// InstallerOperationCoordinator.Create does on Windows; the Windows-services engine reads the
+// registry and the service control manager with no seam, so the coordinator's NoOp stands for it.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -21,6 +24,31 @@ internal static class StandInWindowsHost
     public static string FirewallPath => Path.Combine(Root, "firewall.json");
 
     public static string EventsPath => Path.Combine(Root, "events.jsonl");
+
+    public static InstallerTargetLayout TargetLayout => InstallerTargetLayout.ForCurrentMachine(ProgramFiles, ProgramFilesX86);
+
+    internal static InstallerOperationCoordinator Coordinator(
+        InstallerJournalStore journals,
+        InstallerOutcomeStore outcomes,
+        InstallerIntegrityService integrity) =>
+        new(
+            journals,
+            outcomes,
+            new SupervisedExternalStateTransitionEngine(new ProfilerSelectorTransitionEngine(
+                Path.Combine(ProgramFiles, "Elrolix", "ElrolixProfiler"),
+                Path.Combine(ProgramFilesX86, "Elrolix", "ElrolixProfiler"))),
+            new ElrolixAgentServiceTransitionEngine(
+                integrity,
+                new StandInServiceControlManager(),
+                Path.Combine(ProgramFiles, "Elrolix", "ElrolixAgent", "Agent3", "ElrolixAgent.exe"),
+                Path.Combine(ProgramFiles, "Elrolix", "ElrolixAgent", "ElrolixAgent.exe"),
+                Path.Combine(ProgramFilesX86, "Elrolix", "ElrolixAgent", "ElrolixAgent.exe")),
+            serviceTransitionEngine: null,
+            new FirewallTransitionEngine(new StandInFirewallRulePolicy(), FirewallTransitionEngine.LegacyInventory(ProgramFiles)),
+            new ComRegistrationTransitionEngine(
+                new StandInRegistryStore(),
+                ComRegistrationTransitionEngine.ExpectedRegistration(ProgramFiles, ProgramFilesX86)),
+            new StandInOutcomeEventSink());
 
     /// <summary>
     /// Enums are written by name and read by name or number, so the files can be written by hand.

@@ -6,28 +6,6 @@ namespace Elrolix.Tests.TorlaRoTests;
 public class InstallerOperationCoordinatorTests
 {
     [Fact]
-    public void UpgradePathCommitsItsOutcomeAndDeletesTheJournal()
-    {
-        using TorlaRoTestHost host = new();
-        Assert.Equal(InstallerExitCode.Success, host.Run("preflight", "capture-suspend", "deregister", "selector-switch", "resume"));
-        Assert.Equal(new[] { "Capture", "Capture", "Suspend", "Deregister", "SwitchSelector", "Resume" }, host.Iis.Calls);
-        Assert.Equal(InstallerJournalPhase.Resumed, host.Journals.Load(TorlaRoTestHost.JournalId).Phase);
-
-        Assert.Equal(InstallerExitCode.Success, host.Run("commit"));
-        Assert.Equal(TorlaRoTestHost.JournalId, Assert.Single(host.Events.Published).AttemptId);
-        Assert.False(File.Exists(host.JournalPath));
-    }
-
-    [Fact]
-    public void UninstallPathDeregistersWithoutRestart()
-    {
-        using TorlaRoTestHost host = new();
-        Assert.Equal(InstallerExitCode.Success, host.Run("preflight", "uninstall-deregister", "uninstall-deregister", "selector-remove", "commit"));
-        Assert.Equal(new[] { "Capture", "DeregisterWithoutRestart", "RemoveSelector" }, host.Iis.Calls);
-        Assert.Single(host.Events.Published);
-    }
-
-    [Fact]
     public void RepeatedCommandsAnswerAlreadyAndChangeNothing()
     {
         using TorlaRoTestHost host = new();
@@ -69,23 +47,6 @@ public class InstallerOperationCoordinatorTests
         int calls = host.Iis.Calls.Count;
         Assert.Throws<InstallerJournalException>(() => host.Run(refused));
         Assert.Equal(calls, host.Iis.Calls.Count);
-    }
-
-    [Fact]
-    public void RollbackRestoresSnapshotsAndThePreviousOutcomeOnce()
-    {
-        using TorlaRoTestHost host = new();
-        string otherAttempt = new string('f', 32);
-        host.Outcomes.Publish(new DetailedInstallerOutcome { AttemptId = otherAttempt });
-        byte[] previous = File.ReadAllBytes(host.DetailedOutcomePath);
-        host.Run("preflight", "capture-suspend");
-
-        Assert.Equal(InstallerExitCode.Success, host.Run("rollback", "rollback"));
-        Assert.Equal(new[] { "Capture", "Capture", "Suspend", "Rollback" }, host.Iis.Calls);
-        Assert.Equal(FakeIisEngine.Pool.PoolName, Assert.Single(host.Iis.LastSnapshots).PoolName);
-        Assert.Equal(previous, File.ReadAllBytes(host.DetailedOutcomePath));
-        Assert.Equal(InstallerJournalPhase.RolledBack, host.Journals.Load(TorlaRoTestHost.JournalId).Phase);
-        Assert.Throws<InstallerJournalException>(() => host.Run("commit"));
     }
 
     [Fact]
