@@ -34,7 +34,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
 
     public ExternalTransitionResult Capture()
     {
-        string iisRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "inetsrv", "config", "applicationHost.config");
+        string iisRoot = Path.Combine(StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "inetsrv", "config", "applicationHost.config");
         if (!File.Exists(iisRoot))
         {
             return NotApplicable();
@@ -592,7 +592,7 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
     {
         try
         {
-            string commonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            string commonData = StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             string directory = InstallerPathGuard.ValidateRoot(Path.Combine(commonData, "Elrolix", "Blacklist"), mustExist: true);
             string fullPath = Path.GetFullPath(path);
             string fileName = Path.GetFileName(fullPath);

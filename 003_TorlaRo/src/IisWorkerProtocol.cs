@@ -6,10 +6,10 @@ namespace TorlaRo;
 
 /// <summary>
 /// Runs IIS transitions in a worker process: the helper starts itself again with the single
-/// argument "--iis-worker", writes one JSON request (operation and pool snapshots) to the worker's
-/// standard input and reads one JSON response (the result, or the failure's type and message) from
-/// its standard output. The worker loads the installer keys itself, so no key material crosses the
-/// pipe; a hung or crashed worker is bounded by a timeout and detected by its exit code.
+/// argument "--iis-worker", writes one JSON request (operation, pool snapshots and the key root) to
+/// the worker's standard input and reads one JSON response (the result, or the failure's type and
+/// message) from its standard output. The worker loads the installer keys from that root itself, so
+/// no key material crosses the pipe; a hung or crashed worker is bounded by a timeout and detected by its exit code.
 /// </summary>
 internal static class IisWorkerProtocol
 {
@@ -27,7 +27,7 @@ internal static class IisWorkerProtocol
         RollbackWithoutRestart
     }
 
-    private sealed record Request(Operation Operation, IReadOnlyList<IisPoolSnapshot> Pools);
+    private sealed record Request(Operation Operation, IReadOnlyList<IisPoolSnapshot> Pools, string KeyRoot);
 
     private sealed record Response(ExternalTransitionResult? Result, string? FailureType, string? FailureMessage);
 
@@ -45,7 +45,7 @@ internal static class IisWorkerProtocol
         {
             Request request = JsonSerializer.Deserialize<Request>(Console.OpenStandardInput())
                 ?? throw new InvalidDataException("The IIS worker request is empty.");
-            response = new Response(Execute(CreateEngine(), request), null, null);
+            response = new Response(Execute(CreateEngine(request.KeyRoot), request), null, null);
             exitCode = InstallerExitCode.Success;
         }
         catch (Exception exception)
@@ -64,7 +64,7 @@ internal static class IisWorkerProtocol
     /// The supervisor side: runs one operation in a new worker and returns its result, or throws
     /// when the worker failed, timed out or answered with anything but a result.
     /// </summary>
-    public static ExternalTransitionResult Invoke(Operation operation, IReadOnlyList<IisPoolSnapshot> pools)
+    public static ExternalTransitionResult Invoke(Operation operation, IReadOnlyList<IisPoolSnapshot> pools, string keyRoot)
     {
         ProcessStartInfo start = WorkerStartInfo();
         // Standard error is inherited, so whatever the worker reports there reaches the helper's
@@ -80,7 +80,7 @@ internal static class IisWorkerProtocol
         // Output is drained while the request is written, so neither side can block on a full
         // pipe.
         Task<string> output = process.StandardOutput.ReadToEndAsync();
-        process.StandardInput.Write(JsonSerializer.Serialize(new Request(operation, pools)));
+        process.StandardInput.Write(JsonSerializer.Serialize(new Request(operation, pools, keyRoot)));
         process.StandardInput.Close();
         if (!process.WaitForExit(WorkerTimeout))
         {
@@ -143,14 +143,13 @@ internal static class IisWorkerProtocol
         return start;
     }
 
-    private static IisExternalStateTransitionEngine CreateEngine()
+    private static IisExternalStateTransitionEngine CreateEngine(string keyRoot)
     {
         // The same keys the coordinator uses, so snapshots it journaled unprotect and verify here.
         // Off Windows the engine runs against the stand-in host (StandInWindowsHost).
-        InstallerDataRoots roots = InstallerDataRoots.ForCurrentMachine();
         IInstallerFileProtector protector = OperatingSystem.IsWindows() ? new WindowsInstallerFileProtector() : new StandInFileProtector();
         InstallerKeyMaterial keyMaterial = new InstallerKeyMaterialStore(
-            new ProtectedAtomicFileStore(roots.KeyRoot, InstallerAccessProfile.Private, protector))
+            new ProtectedAtomicFileStore(keyRoot, InstallerAccessProfile.Private, protector))
             .GetOrCreate();
         return new IisExternalStateTransitionEngine(
             new InstallerSecretProtector(keyMaterial.EncryptionKey),

@@ -12,7 +12,7 @@ internal sealed record InstallerDataRoots(
 {
     public static InstallerDataRoots ForCurrentMachine()
     {
-        string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        string programData = StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         if (string.IsNullOrEmpty(programData))
         {
             throw new InvalidOperationException("The machine-wide installer data root is unavailable.");

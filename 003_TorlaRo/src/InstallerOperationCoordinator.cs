@@ -63,12 +63,12 @@ internal sealed class InstallerOperationCoordinator
             integrity);
         if (!OperatingSystem.IsWindows())
         {
-            return StandInWindowsHost.Coordinator(journals, outcomes, integrity);
+            return StandInWindowsHost.Coordinator(roots.KeyRoot, journals, outcomes, integrity, secretProtector);
         }
         return new InstallerOperationCoordinator(
             journals,
             outcomes,
-            new SupervisedExternalStateTransitionEngine(new ProfilerSelectorTransitionEngine()),
+            new SupervisedExternalStateTransitionEngine(new ProfilerSelectorTransitionEngine(), roots.KeyRoot),
             new ElrolixAgentServiceTransitionEngine(integrity),
             new WindowsServiceTransitionEngine(secretProtector, integrity),
             new FirewallTransitionEngine(),

@@ -8,29 +8,34 @@ namespace TorlaRo;
 internal sealed class SupervisedExternalStateTransitionEngine : IExternalStateTransitionEngine
 {
     private readonly ProfilerSelectorTransitionEngine selector;
+    private readonly string keyRoot;
 
-    public SupervisedExternalStateTransitionEngine(ProfilerSelectorTransitionEngine selector)
+    /// <summary>
+    /// The workers load their keys from keyRoot, the coordinator's own key root.
+    /// </summary>
+    public SupervisedExternalStateTransitionEngine(ProfilerSelectorTransitionEngine selector, string keyRoot)
     {
         this.selector = selector;
+        this.keyRoot = keyRoot;
     }
 
     public ExternalTransitionResult Capture()
     {
-        ExternalTransitionResult iis = IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Capture, []);
+        ExternalTransitionResult iis = IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Capture, [], keyRoot);
         return iis with { Selector = selector.Capture() };
     }
 
     public ExternalTransitionResult Suspend(IReadOnlyList<IisPoolSnapshot> snapshots) =>
-        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Suspend, snapshots);
+        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Suspend, snapshots, keyRoot);
 
     public ExternalTransitionResult Deregister(IReadOnlyList<IisPoolSnapshot> snapshots) =>
-        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Deregister, snapshots);
+        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Deregister, snapshots, keyRoot);
 
     public ExternalTransitionResult DeregisterWithoutRestart(IReadOnlyList<IisPoolSnapshot> snapshots) =>
-        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.DeregisterWithoutRestart, snapshots);
+        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.DeregisterWithoutRestart, snapshots, keyRoot);
 
     public ExternalTransitionResult Resume(IReadOnlyList<IisPoolSnapshot> snapshots) =>
-        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Resume, snapshots);
+        IisWorkerProtocol.Invoke(IisWorkerProtocol.Operation.Resume, snapshots, keyRoot);
 
     public ExternalTransitionResult Rollback(IReadOnlyList<IisPoolSnapshot> snapshots, SelectorSnapshot? selectorSnapshot) =>
         RollbackBoth(IisWorkerProtocol.Operation.Rollback, snapshots, selectorSnapshot);
@@ -54,7 +59,7 @@ internal sealed class SupervisedExternalStateTransitionEngine : IExternalStateTr
         // restore.
         try
         {
-            return IisWorkerProtocol.Invoke(operation, snapshots);
+            return IisWorkerProtocol.Invoke(operation, snapshots, keyRoot);
         }
         finally
         {

@@ -8,7 +8,8 @@ namespace TorlaRo;
 /// <summary>
 /// Queries, stops and starts services by name through the service control manager. Every failure
 /// of the control manager surfaces as a Win32Exception carrying its error code; a wait that runs
-/// past its timeout throws TimeoutException.
+/// past its timeout throws TimeoutException. The control manager is part of the Windows host: off
+/// Windows its stand-in answers (StandInServiceControlManager).
 /// </summary>
 internal static class WindowsServiceNativeApi
 {
@@ -31,6 +32,11 @@ internal static class WindowsServiceNativeApi
 
     public static WindowsServiceConfiguration QueryConfiguration(string serviceName)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return StandInServiceControlManager.QueryConfiguration(serviceName);
+        }
+
         using var service = OpenService(serviceName, ServiceQueryConfig);
         // The first call only reports the buffer size the configuration and its strings need.
         if (QueryServiceConfigW(service, IntPtr.Zero, 0, out var needed) ||
@@ -75,6 +81,11 @@ internal static class WindowsServiceNativeApi
 
     public static WindowsServiceState QueryState(string serviceName)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return StandInServiceControlManager.QueryState(serviceName);
+        }
+
         using var service = OpenService(serviceName, ServiceQueryStatus);
         var status = QueryStatus(service);
         return new WindowsServiceState(
@@ -88,6 +99,12 @@ internal static class WindowsServiceNativeApi
     /// </summary>
     public static void Stop(string serviceName, TimeSpan timeout)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            StandInServiceControlManager.Stop(serviceName, timeout);
+            return;
+        }
+
         var elapsed = Stopwatch.StartNew();
         using var service = OpenService(serviceName, ServiceStop | ServiceQueryStatus);
         var state = QueryStatus(service).CurrentState;
@@ -107,6 +124,12 @@ internal static class WindowsServiceNativeApi
     /// </summary>
     public static void Start(string serviceName, TimeSpan timeout)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            StandInServiceControlManager.Start(serviceName, timeout);
+            return;
+        }
+
         var elapsed = Stopwatch.StartNew();
         using var service = OpenService(serviceName, ServiceStart | ServiceQueryStatus);
         var state = QueryStatus(service).CurrentState;

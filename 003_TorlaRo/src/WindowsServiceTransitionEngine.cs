@@ -686,10 +686,12 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
 
     private static IReadOnlyList<PlaintextEnvironmentValue> ReadOwnedEnvironment(string serviceName)
     {
-        using RegistryKey key = OpenServiceRegistryKey(serviceName, false);
+        // The registry is part of the Windows host: off Windows its stand-in holds the value.
+        using RegistryKey? key = OperatingSystem.IsWindows() ? OpenServiceRegistryKey(serviceName, false) : null;
+        RegistryValueKind kind = RegistryValueKind.Unknown;
         // DoNotExpandEnvironmentNames keeps %VAR% text verbatim, so comparisons and rewrites use
         // the stored text and not the expanded value.
-        object? raw = key.GetValue(
+        object? raw = key is null ? StandInRegistryStore.ReadServiceEnvironment(serviceName, out kind) : key.GetValue(
             "Environment",
             null,
             RegistryValueOptions.DoNotExpandEnvironmentNames);
@@ -700,7 +702,7 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
         // The value must be REG_MULTI_SZ with at most 1024 entries. A REG_SZ or larger list is
         // rejected, not reinterpreted.
         if (raw is not string[] entries ||
-            key.GetValueKind("Environment") != RegistryValueKind.MultiString ||
+            (key?.GetValueKind("Environment") ?? kind) != RegistryValueKind.MultiString ||
             entries.Length > 1024)
         {
             throw new InvalidDataException("A Windows-service environment value has an invalid type or size.");
@@ -732,8 +734,8 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
         string serviceName,
         IReadOnlyList<PlaintextEnvironmentValue> desired)
     {
-        using RegistryKey key = OpenServiceRegistryKey(serviceName, true);
-        object? raw = key.GetValue(
+        using RegistryKey? key = OperatingSystem.IsWindows() ? OpenServiceRegistryKey(serviceName, true) : null;
+        object? raw = key is null ? StandInRegistryStore.ReadServiceEnvironment(serviceName, out _) : key.GetValue(
             "Environment",
             null,
             RegistryValueOptions.DoNotExpandEnvironmentNames);
@@ -754,6 +756,11 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
         entries.InsertRange(insertIndex, desired.Select(value => value.Name + "=" + value.Value));
         // An empty list deletes the Environment value instead of writing an empty multi-string. A
         // later read then returns null, which counts as no owned values.
+        if (key is null)
+        {
+            StandInRegistryStore.WriteServiceEnvironment(serviceName, entries);
+            return;
+        }
         if (entries.Count == 0)
         {
             key.DeleteValue("Environment", false);
@@ -919,7 +926,7 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
     private static bool IsProtectedOperatingSystemPath(string executable)
     {
         string windows = Path.TrimEndingDirectorySeparator(Path.GetFullPath(
-            Environment.GetFolderPath(Environment.SpecialFolder.Windows)));
+            StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.Windows)));
         // A separator is appended so that a sibling such as C:\WindowsApps is not treated as
         // inside C:\Windows.
         return executable.StartsWith(windows + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
@@ -928,8 +935,8 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
     private static string GetDotnetRoot(TargetArchitecture architecture, string targetPath)
     {
         string programFiles = architecture == TargetArchitecture.X64
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet")
-            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "dotnet");
+            ? Path.Combine(StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet")
+            : Path.Combine(StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "dotnet");
         // The Program Files dotnet folder for the architecture is preferred. Otherwise the
         // target's own directory is used as the root.
         if (Directory.Exists(programFiles))
@@ -947,6 +954,12 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
 
     private static IReadOnlyList<string> SplitCommandLine(string commandLine)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // Shell32 is part of the Windows host: off Windows its stand-in splits by the same rules.
+            string[] split = StandInCommandLine.Split(commandLine);
+            return split.Length is > 0 and <= 64 ? split : throw new InvalidDataException("A service command line could not be parsed safely.");
+        }
         nint argv = CommandLineToArgvW(commandLine, out int count);
         // The argument count must be 1 to 64. LocalFree in the finally block releases the argv
         // block on every path after a successful parse.
@@ -974,7 +987,7 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
     {
         string directory = InstallerPathGuard.ValidateRoot(
             Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Elrolix",
                 "Blacklist"),
             true);

@@ -16,8 +16,14 @@ public sealed class ServerManager : IDisposable
     private readonly string applicationHostConfigurationPath;
     private Configuration configuration;
 
+    /// <summary>
+    /// The machine's applicationHost.config; off Windows the current folder stands for the system
+    /// drive, so its Windows folder is Windows/ there.
+    /// </summary>
     public ServerManager()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "inetsrv", "config", "applicationHost.config"))
+        : this(Path.Combine(
+            OperatingSystem.IsWindows() ? Environment.GetFolderPath(Environment.SpecialFolder.Windows) : Path.GetFullPath("Windows"),
+            "System32", "inetsrv", "config", "applicationHost.config"))
     {
     }
 

@@ -2,11 +2,16 @@
 // registry.json in the current folder as a JSON array of ComRegistryValueSnapshot records. It keeps
 // WindowsInstallerRegistryStore's semantics: keys and names match case-insensitively, an absent
 // value reads as missing, only existing values can be written, and deleting an absent value does
-// nothing. It also answers what the machine holds under SOFTWARE\Microsoft\InetStp (the IIS version).
+// nothing. It also answers what the machine holds under SOFTWARE\Microsoft\InetStp (the IIS version),
+// and each service's Environment value under SYSTEM\CurrentControlSet\Services\<name>.
+using Microsoft.Win32;
+
 namespace TorlaRo;
 
 internal sealed class StandInRegistryStore : IInstallerRegistryStore
 {
+    private const string ServicesKey = @"SYSTEM\CurrentControlSet\Services\";
+
     public ComRegistryValueSnapshot Read(InstallerRegistryView view, string key, string name)
     {
         var stored = Load().FirstOrDefault(value => Matches(value, view, key, name));
@@ -45,6 +50,45 @@ internal sealed class StandInRegistryStore : IInstallerRegistryStore
         {
             StandInWindowsHost.Save(StandInWindowsHost.RegistryPath, values);
         }
+    }
+
+    /// <summary>
+    /// A service's Environment value as the registry reads it back (a string array for a
+    /// multi-string), or null when there is none.
+    /// </summary>
+    internal static object? ReadServiceEnvironment(string serviceName, out RegistryValueKind kind)
+    {
+        var value = new StandInRegistryStore().Read(InstallerRegistryView.Registry64, ServicesKey + serviceName, "Environment");
+        kind = value.Existed ? Enum.Parse<RegistryValueKind>(value.Kind.ToString(), ignoreCase: true) : RegistryValueKind.Unknown;
+        return !value.Existed ? null : value.Kind switch
+        {
+            InstallerRegistryValueKind.MultiString => value.StringValues.ToArray(),
+            InstallerRegistryValueKind.String or InstallerRegistryValueKind.ExpandString => value.StringValues.Single(),
+            InstallerRegistryValueKind.Dword or InstallerRegistryValueKind.Qword => value.IntegerValue,
+            _ => Convert.FromBase64String(value.BinaryBase64),
+        };
+    }
+
+    /// <summary>
+    /// Writes a service's Environment value as a multi-string; no entries delete it.
+    /// </summary>
+    internal static void WriteServiceEnvironment(string serviceName, IReadOnlyList<string> entries)
+    {
+        if (entries.Count == 0)
+        {
+            new StandInRegistryStore().Delete(InstallerRegistryView.Registry64, ServicesKey + serviceName, "Environment");
+            return;
+        }
+
+        new StandInRegistryStore().Write(new ComRegistryValueSnapshot
+        {
+            View = InstallerRegistryView.Registry64,
+            Key = ServicesKey + serviceName,
+            Name = "Environment",
+            Existed = true,
+            Kind = InstallerRegistryValueKind.MultiString,
+            StringValues = entries.ToArray(),
+        });
     }
 
     private static List<ComRegistryValueSnapshot> Load() =>

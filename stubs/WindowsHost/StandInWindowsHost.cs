@@ -1,9 +1,9 @@
 // Stand-in for the Windows host's machine layout, used only off Windows: the current folder stands
-// for the system drive (and the Windows folder), and the stand-in registry, service control manager,
-// firewall and event log keep their state in JSON files there. An absent file is an empty store.
-// Coordinator joins the installer's coordinator, stores and engines over this host, as
-// InstallerOperationCoordinator.Create does on Windows; the Windows-services engine reads the
-// registry and the service control manager with no seam, so the coordinator's NoOp stands for it.
+// for the system drive, with its own Program Files, Program Files (x86), Windows and ProgramData
+// folders, and the stand-in registry, service control manager, firewall and event log keep their
+// state in JSON files there. An absent file is an empty store. Coordinator joins the installer's
+// coordinator, stores and engines over this host, as InstallerOperationCoordinator.Create does on
+// Windows.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -17,6 +17,10 @@ internal static class StandInWindowsHost
 
     public static string ProgramFilesX86 => Path.Combine(Root, "Program Files (x86)");
 
+    public static string Windows => Path.Combine(Root, "Windows");
+
+    public static string ProgramData => Path.Combine(Root, "ProgramData");
+
     public static string RegistryPath => Path.Combine(Root, "registry.json");
 
     public static string ServicesPath => Path.Combine(Root, "services.json");
@@ -27,23 +31,44 @@ internal static class StandInWindowsHost
 
     public static InstallerTargetLayout TargetLayout => InstallerTargetLayout.ForCurrentMachine(ProgramFiles, ProgramFilesX86);
 
+    /// <summary>
+    /// On Windows the machine's own folder; off Windows the stand-in system drive's.
+    /// </summary>
+    public static string GetFolderPath(Environment.SpecialFolder folder) =>
+        OperatingSystem.IsWindows() ? Environment.GetFolderPath(folder) : folder switch
+        {
+            Environment.SpecialFolder.ProgramFiles => ProgramFiles,
+            Environment.SpecialFolder.ProgramFilesX86 => ProgramFilesX86,
+            Environment.SpecialFolder.Windows => Windows,
+            Environment.SpecialFolder.CommonApplicationData => ProgramData,
+            _ => Environment.GetFolderPath(folder),
+        };
+
     internal static InstallerOperationCoordinator Coordinator(
+        string keyRoot,
         InstallerJournalStore journals,
         InstallerOutcomeStore outcomes,
-        InstallerIntegrityService integrity) =>
+        InstallerIntegrityService integrity,
+        InstallerSecretProtector secretProtector) =>
         new(
             journals,
             outcomes,
-            new SupervisedExternalStateTransitionEngine(new ProfilerSelectorTransitionEngine(
-                Path.Combine(ProgramFiles, "Elrolix", "ElrolixProfiler"),
-                Path.Combine(ProgramFilesX86, "Elrolix", "ElrolixProfiler"))),
+            new SupervisedExternalStateTransitionEngine(
+                new ProfilerSelectorTransitionEngine(
+                    Path.Combine(ProgramFiles, "Elrolix", "ElrolixProfiler"),
+                    Path.Combine(ProgramFilesX86, "Elrolix", "ElrolixProfiler")),
+                keyRoot),
             new ElrolixAgentServiceTransitionEngine(
                 integrity,
                 new StandInServiceControlManager(),
                 Path.Combine(ProgramFiles, "Elrolix", "ElrolixAgent", "Agent3", "ElrolixAgent.exe"),
                 Path.Combine(ProgramFiles, "Elrolix", "ElrolixAgent", "ElrolixAgent.exe"),
                 Path.Combine(ProgramFilesX86, "Elrolix", "ElrolixAgent", "ElrolixAgent.exe")),
-            serviceTransitionEngine: null,
+            new WindowsServiceTransitionEngine(
+                secretProtector,
+                integrity,
+                TargetLayout,
+                settingsPath: Path.Combine(ProgramData, "Elrolix", "AgentSettings", "agent-configuration.json")),
             new FirewallTransitionEngine(new StandInFirewallRulePolicy(), FirewallTransitionEngine.LegacyInventory(ProgramFiles)),
             new ComRegistrationTransitionEngine(
                 new StandInRegistryStore(),

@@ -37,7 +37,8 @@ public class OffWindowsOperationTests
             if (operation == "capture-suspend")
             {
                 Assert.Equal(new[] { "APP_SETTING=kept" }, machine.PoolVariables());
-                Assert.Contains("\"IsRunning\": false", File.ReadAllText("services.json"));
+                Assert.Equal(new[] { "ORDERS_DB=orders" }, machine.ServiceEnvironment());
+                Assert.False(machine.Running("ElrolixAgent") || machine.Running("OrderService"));
             }
         }
 
@@ -46,7 +47,10 @@ public class OffWindowsOperationTests
             new DirectoryInfo(machine.SelectorLink).LinkTarget);
         Assert.Contains("PROTON_API_KEY=" + ApiKey, machine.PoolVariables());
         Assert.Contains("COR_PROFILER_PATH=" + StandInWindowsHost.TargetLayout.ProfilerX64Path, machine.PoolVariables());
-        Assert.Contains("\"IsRunning\": true", File.ReadAllText("services.json"));
+        Assert.True(machine.Running("ElrolixAgent") && machine.Running("OrderService"));
+        Assert.Equal("ORDERS_DB=orders", machine.ServiceEnvironment()[0]);
+        Assert.Contains("COR_PROFILER_PATH_64=" + StandInWindowsHost.TargetLayout.ProfilerX64Path, machine.ServiceEnvironment());
+        Assert.Contains("\"WindowsServicesResumed\"", File.ReadAllText(machine.OutcomePath("Detailed")));
 
         Assert.Equal(InstallerExitCode.Success, machine.Run("commit"));
         Assert.False(File.Exists(machine.JournalPath));
@@ -61,7 +65,9 @@ public class OffWindowsOperationTests
         Assert.Equal(InstallerExitCode.Success, machine.Run("preflight", "uninstall-deregister", "selector-remove", "commit"));
         Assert.Contains("\"Operation\":\"selector-remove\"", Assert.Single(File.ReadAllLines(StandInWindowsHost.EventsPath)));
         Assert.Equal("Elrolix CLI", Assert.Single(machine.FirewallRuleNames()));
-        Assert.Contains("\"IsRunning\": false", File.ReadAllText("services.json"));
+        Assert.False(machine.Running("ElrolixAgent"));
+        Assert.False(Path.Exists(machine.SelectorLink));
+        Assert.Equal(new[] { "ORDERS_DB=orders" }, machine.ServiceEnvironment());
     }
 
     [Fact]
@@ -72,19 +78,37 @@ public class OffWindowsOperationTests
         machine.Run("preflight");
         byte[] previousOutcome = File.ReadAllBytes(machine.OutcomePath("Detailed"));
         string[] variables = machine.PoolVariables();
+        string[] environment = machine.ServiceEnvironment();
         machine.JournalId = new string('e', 32);
 
         Assert.Equal(InstallerExitCode.Success, machine.Run("preflight", "capture-suspend", "deregister"));
         machine.RegisterIncomingCom();
-        Assert.Equal(InstallerExitCode.Success, machine.Run("rollback", "rollback"));
+        Assert.Equal(InstallerExitCode.Success, machine.Run("selector-switch", "rollback", "rollback"));
 
         Assert.Equal(variables, machine.PoolVariables());
+        Assert.Equal(environment, machine.ServiceEnvironment());
+        Assert.EndsWith("0.9.0", new DirectoryInfo(machine.SelectorLink).LinkTarget);
         Assert.Equal(previousOutcome, File.ReadAllBytes(machine.OutcomePath("Detailed")));
         Assert.Equal(new[] { "Elrolix APM Agent", "Elrolix CLI" }, machine.FirewallRuleNames().Order());
-        Assert.Equal(2, StandInWindowsHost.Load<List<ComRegistryValueSnapshot>>(StandInWindowsHost.RegistryPath).Count);
+        Assert.Equal(3, StandInWindowsHost.Load<List<ComRegistryValueSnapshot>>(StandInWindowsHost.RegistryPath).Count);
         Assert.Contains("/old/ElrolixProfiler.dll", File.ReadAllText(StandInWindowsHost.RegistryPath));
-        Assert.Contains("\"IsRunning\": true", File.ReadAllText("services.json"));
+        Assert.True(machine.Running("ElrolixAgent") && machine.Running("OrderService"));
         Assert.Throws<InstallerJournalException>(() => machine.Run("commit"));
+    }
+
+    [Fact]
+    public void ServiceOfAnotherApiKeyIsDeferredAndLeftAsItWas()
+    {
+        using StandInMachine machine = new();
+        machine.Install();
+        machine.Authorize("ZmVkY2JhOTg3NjU0MzIxMA==");
+        string[] environment = machine.ServiceEnvironment();
+
+        Assert.Equal(InstallerExitCode.Success, machine.Run("preflight", "capture-suspend"));
+        using JsonDocument journal = JsonDocument.Parse(File.ReadAllText(machine.JournalPath));
+        Assert.Equal("ServiceApiKeyAssociationMismatch", journal.RootElement.GetProperty("windowsServices")[0].GetProperty("deferredReason").GetString());
+        Assert.Equal(environment, machine.ServiceEnvironment());
+        Assert.True(machine.Running("OrderService"));
     }
 
     [Fact]
@@ -129,7 +153,7 @@ public class OffWindowsOperationTests
 
         public string SelectorLink => Path.Combine(StandInWindowsHost.ProgramFiles, "Elrolix", "ElrolixProfiler", "latest");
 
-        private static string ConfigPath => Path.Combine("System32", "inetsrv", "config", "applicationHost.config");
+        private static string ConfigPath => Path.Combine("Windows", "System32", "inetsrv", "config", "applicationHost.config");
 
         public string OutcomePath(string kind) =>
             Path.Combine(kind == "Detailed" ? roots.DetailedOutcomeRoot : roots.SummaryOutcomeRoot, "installer-outcome.json");
@@ -146,16 +170,22 @@ public class OffWindowsOperationTests
         }
 
         /// <summary>
-        /// IIS 10 with one pool the profiler configured, the running agent service, the legacy
-        /// agent's firewall rule and a changed one, an older COM value, and the version to install.
+        /// IIS 10 with one pool the profiler configured, the running agent service, an authorized
+        /// running service the profiler configured, the legacy agent's firewall rule and a changed
+        /// one, an older COM value, the selector at the older version, and the version to install.
         /// </summary>
         public void Install()
         {
             string programFiles = StandInWindowsHost.ProgramFiles;
             string agent = Path.Combine(programFiles, "Elrolix", "ElrolixAgent");
+            string service = Path.Combine(programFiles, "Contoso", "OrderService.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             Directory.CreateDirectory(Path.Combine(agent, "Agent3"));
+            Directory.CreateDirectory(Path.GetDirectoryName(service));
+            File.Copy(typeof(InstallerOperationCoordinator).Assembly.Location, service);
+            Authorize(ApiKey);
             Directory.CreateDirectory(Path.Combine(programFiles, "Elrolix", "ElrolixProfiler", "1.0.0"));
+            Directory.CreateSymbolicLink(SelectorLink, Directory.CreateDirectory(Path.Combine(programFiles, "Elrolix", "ElrolixProfiler", "0.9.0")).FullName);
             Directory.CreateDirectory(Path.Combine(StandInWindowsHost.ProgramFilesX86, "Elrolix", "ElrolixProfiler", "1.0.0"));
             File.WriteAllText(Path.Combine(agent, "Agent3", "ElrolixAgent.exe"), "");
             File.WriteAllText(ConfigPath, $"""
@@ -167,14 +197,18 @@ public class OffWindowsOperationTests
                   </environmentVariables></add>
                 </applicationPools></system.applicationHost></configuration>
                 """);
-            File.WriteAllText(StandInWindowsHost.RegistryPath, """
+            File.WriteAllText(StandInWindowsHost.RegistryPath, $$"""
                 [{ "View": "Registry64", "Key": "SOFTWARE\\Microsoft\\InetStp", "Name": "MajorVersion", "Kind": "Dword", "IntegerValue": 10 },
+                 { "View": "Registry64", "Key": "SYSTEM\\CurrentControlSet\\Services\\OrderService", "Name": "Environment", "Kind": "MultiString",
+                   "StringValues": ["ORDERS_DB=orders", "COR_ENABLE_PROFILING=1", "PROTON_API_KEY={{ApiKey}}"] },
                  { "View": "Registry64", "Key": "Software\\Classes\\CLSID\\{E2338988-38CC-48CD-A6B6-B441C31F34F1}\\InprocServer32", "Name": "", "Kind": "String", "StringValues": ["/old/ElrolixProfiler.dll"] }]
                 """);
             File.WriteAllText(StandInWindowsHost.ServicesPath, JsonSerializer.Serialize(new Dictionary<string, object>
             {
                 ["ElrolixAgent"] = new { ServiceType = 16, StartType = 2, AccountName = "LocalSystem", LaunchProtected = false, IsRunning = true,
-                    BinaryPath = $"\"{Path.Combine(agent, "Agent3", "ElrolixAgent.exe")}\" agent -c false" }
+                    BinaryPath = $"\"{Path.Combine(agent, "Agent3", "ElrolixAgent.exe")}\" agent -c false" },
+                ["OrderService"] = new { ServiceType = 16, StartType = 2, AccountName = "LocalSystem", LaunchProtected = false, IsRunning = true,
+                    BinaryPath = $"\"{service}\" --port 8080" }
             }));
             File.WriteAllText(StandInWindowsHost.FirewallPath, JsonSerializer.Serialize(new[] { "Elrolix APM Agent", "Elrolix CLI" }.Select(name => new
             {
@@ -195,6 +229,23 @@ public class OffWindowsOperationTests
                 new StandInRegistryStore().Write(value);
             }
         }
+
+        /// <summary>
+        /// The agent settings authorize OrderService with this API key.
+        /// </summary>
+        public void Authorize(string apiKey)
+        {
+            string settings = Path.Combine(StandInWindowsHost.ProgramData, "Elrolix", "AgentSettings", "agent-configuration.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(settings));
+            File.WriteAllText(settings, $$"""{ "ApiKeyConfiguration": [{ "ProcessType": 1, "Identifier": "OrderService", "ApiKey": "{{apiKey}}", "Enabled": true }] }""");
+        }
+
+        public string[] ServiceEnvironment() =>
+            StandInWindowsHost.Load<List<ComRegistryValueSnapshot>>(StandInWindowsHost.RegistryPath)
+                .Single(value => value.Name == "Environment").StringValues.ToArray();
+
+        public bool Running(string service) =>
+            JsonDocument.Parse(File.ReadAllText(StandInWindowsHost.ServicesPath)).RootElement.GetProperty(service).GetProperty("IsRunning").GetBoolean();
 
         public string[] PoolVariables() =>
             XDocument.Load(ConfigPath).Descendants("environmentVariables").Single().Elements("add")
