@@ -754,13 +754,13 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
         entries.RemoveAll(IsOwnedEntry);
         int insertIndex = firstOwned < 0 ? entries.Count : Math.Min(firstOwned, entries.Count);
         entries.InsertRange(insertIndex, desired.Select(value => value.Name + "=" + value.Value));
-        // An empty list deletes the Environment value instead of writing an empty multi-string. A
-        // later read then returns null, which counts as no owned values.
         if (key is null)
         {
             StandInRegistryStore.WriteServiceEnvironment(serviceName, entries);
             return;
         }
+        // An empty list deletes the Environment value instead of writing an empty multi-string. A
+        // later read then returns null, which counts as no owned values.
         if (entries.Count == 0)
         {
             key.DeleteValue("Environment", false);
