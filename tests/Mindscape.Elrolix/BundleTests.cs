@@ -11,11 +11,13 @@ public class BundleTests
     public void BundleConvertsToMessagesAndBackThroughBytes()
     {
         var thread = TraceDetailsTests.BuildTrace(new TraceDetails(7, 2, 2, "key"));
-        var bundle = new DetailsBundle(TraceDetailsTests.BuildTrace(), [thread]);
+        var bundle = new DetailsBundle(TraceDetailsTests.BuildTrace(), [thread]) { Schema = 6 };
 
-        var message = BundleConverter.Convert(DetailsBundle.Parse(bundle.ToBytes()));
+        var parsed = DetailsBundle.Parse(bundle.ToBytes());
+        var message = BundleConverter.Convert(parsed);
         var back = DetailsBundle.Parse(BundleConverter.Convert(message).ToBytes());
 
+        Assert.Equal((6, ProcessType.IIS, "7:2:2"), (parsed.Schema, parsed.ProcessType, parsed.ThreadTraces.Single().Key));
         var root = message.PrimaryTrace.Call;
         Assert.Equal(("key", "Shop.Cart", "Checkout", 5000L), (message.ApiKey, root.ClassName, root.MethodName, root.TimeInMicroseconds));
         var child = Assert.Single(root.Children);

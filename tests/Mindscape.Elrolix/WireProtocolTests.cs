@@ -1,30 +1,98 @@
 using System.Buffers.Binary;
 using Elrolix.Agent.Model.Exceptions;
 using Elrolix.Agent.Model.WireProtocol;
+using Elrolix.Agent.Model.WireProtocol.Commands;
+using Mindscape.Elrolix.Agent.Model.Conversion;
 using Mindscape.Elrolix.Agent.Model.WireProtocol;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
+using Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands;
 using Mindscape.Elrolix.APM.Messages;
+using MethodCallSource = Mindscape.Elrolix.APM.Messages.Binary.MethodCallSource;
 using Xunit;
 
 namespace Elrolix.Tests.MindscapeElrolix;
 
 public class WireProtocolTests
 {
-    internal static byte[][] SampleCommands() =>
+    internal static CommandBase[] SampleCommands() =>
     [
-        new ProcessFrequencyCommand { ProcessId = 7, ThreadId = 1, Frequency = 10_000_000 }.ToBytes(),
-        new MethodInfoCommand { ProcessId = 7, ThreadId = 1, FunctionId = 100, ClassName = "Shop.Cart", MethodName = "Checkout" }.ToBytes(),
-        new MethodInfoCommand { ProcessId = 7, ThreadId = 1, FunctionId = 101, ClassName = "Shop.Db", MethodName = "Save" }.ToBytes(),
-        new BeginCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_000_000, FunctionId = 100, OperationId = 9 }.ToBytes(),
-        new BeginCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_010_000, FunctionId = 101 }.ToBytes(),
-        new EndCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_030_000, FunctionId = 101, IsTail = true }.ToBytes(),
-        new EndCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_050_000, FunctionId = 100 }.ToBytes(),
+        new ProcessFrequencyCommand { ProcessId = 7, ThreadId = 1, Frequency = 10_000_000 },
+        new MethodInfoCommand { ProcessId = 7, ThreadId = 1, FunctionId = 100, ClassName = "Shop.Cart", MethodName = "Checkout" },
+        new MethodInfoCommand { ProcessId = 7, ThreadId = 1, FunctionId = 101, ClassName = "Shop.Db", MethodName = "Save" },
+        new BeginCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_000_000, FunctionId = 100, InstanceId = 5, OperationId = 9 },
+        new BeginCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_010_000, FunctionId = 101, Arguments = [Variable(VariableType.VT_INT32, "id", 42), Variable(VariableType.VT_STRING, "sku", "A-1")] },
+        new EndCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_030_000, FunctionId = 101, IsTail = true, ReturnValue = Variable(VariableType.VT_LONG, "", 3L) },
+        new EndCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 1_050_000, FunctionId = 100, ReturnValue = Variable(VariableType.VT_STRING, "", "ok") },
     ];
 
-    [Fact]
-    public void BatchedCommandsExpandAndParseBack()
+    static VariableInfo Variable(VariableType type, string name, object value)
     {
-        var commands = SampleCommands();
+        var variable = new VariableInfo { Name = name, Type = type };
+        variable.AddValues([value]);
+        return variable;
+    }
+
+    /// <summary>
+    /// ToBytes writes no arguments and no return value, so they are appended here as the profiler sends them.
+    /// </summary>
+    internal static byte[] ToBytes(CommandBase command) => command switch
+    {
+        BeginCallCommand b => WithLength([.. b.ToBytes()[..^1], (byte)b.Arguments.Length, .. b.Arguments.SelectMany(Encode)]),
+        EndCallCommand { ReturnValue: { } value } e => WithLength([.. e.ToBytes()[..^2], .. Encode(value)]),
+        _ => command.ToBytes(),
+    };
+
+    static byte[] Encode(VariableInfo variable) => VariableInfoConverter.ConvertToBinary(variable).ToBytes();
+
+    static byte[] WithLength(byte[] bytes)
+    {
+        BinaryPrimitives.WriteInt16LittleEndian(bytes, (short)bytes.Length);
+        return bytes;
+    }
+
+    [Fact]
+    public void EveryCommandParsesBackFromItsBytes()
+    {
+        CommandBase[] others =
+        [
+            new MethodInfo2Command { FunctionId = 102, ClassName = "System.GC", MethodName = "Collect", Source = MethodCallSource.GarbageCollection },
+            new EndCallCommand { FunctionId = 102, ReturnValue = Variable(VariableType.VT_DOUBLE, "", 2.5) },
+            new EndCallCommand { FunctionId = 102, ReturnValue = Variable(VariableType.VT_BOOLEAN, "", true) },
+            new EndCallCommand { FunctionId = 102, ReturnValue = Variable(VariableType.VT_INT32, "", -4) },
+            new ThreadStartCommand(),
+            new ThreadStart2Command { ParentThreadId = 3 },
+            new ThreadEndCommand(),
+            new ProcessStartedCommand(),
+            new ProcessEndedCommand(),
+            new ProcessTypeCommand { TechnologyType = "net", ProcessType = "iis", ApiKey = "key" },
+            new ExceptionRaisedCommand { ObjectId = 11 },
+            new ExceptionRaisedWithDetailsCommand { ObjectId = 12, ClassName = "System.IO.IOException", CorrelationId = "c-1" },
+            new UnwindCallCommand { FunctionId = 101 },
+            new DiscardTraceCommand(),
+            new ProfilerSamplingCommand(),
+            new SqlInformationCommand { DataProvider = "sql", Host = "db1", Database = "shop", Query = "select 1", Duration = 4 },
+            new HttpIncomingRequestInformationCommand { Url = "http://shop.example/cart", HttpVerb = "POST", StatusCode = 201, Duration = 5 },
+            new HttpOutgoingRequestInformationCommand { Url = "http://pay.example/charge", HttpVerb = "GET", StatusCode = 502, Duration = 6 },
+            new BeginTransactionCommand { ApiKey = "key", TechnologyType = "net", ProcessType = "iis", SpanId = "span-1" },
+            new EndTransactionCommand(),
+            new ProfilerVersionCommand { ProfilerVersion = "5.1.0" },
+        ];
+
+        foreach (var command in SampleCommands().Concat(others))
+        {
+            (command.ProcessId, command.ThreadId, command.Timestamp) = (8, 3, 1_234);
+            var parsed = CommandParser.Parse(ToBytes(command));
+
+            Assert.IsType(command.GetType(), parsed);
+            command.Type = parsed.Type;
+            Assert.Equivalent(command, parsed, strict: true);
+        }
+    }
+
+    [Fact]
+    public void BatchedCommandsExpandIntoTheirParts()
+    {
+        var commands = SampleCommands().Select(ToBytes).ToArray();
         var batch = new byte[13 + commands.Sum(c => c.Length)];
         batch[2] = 250;
         BinaryPrimitives.WriteInt16LittleEndian(batch.AsSpan(3), (short)commands.Length);
@@ -37,35 +105,7 @@ public class WireProtocolTests
         }
         BinaryPrimitives.WriteInt16LittleEndian(batch, (short)batch.Length);
 
-        var parsed = BatchedCommandExpander.Expand([batch]).Select(b => CommandParser.Parse(b)).ToList();
-
-        Assert.Equal(10_000_000UL, Assert.IsType<ProcessFrequencyCommand>(parsed[0]).Frequency);
-        var method = Assert.IsType<MethodInfoCommand>(parsed[1]);
-        Assert.Equal((100, "Shop.Cart", "Checkout"), (method.FunctionId, method.ClassName, method.MethodName));
-        var begin = Assert.IsType<BeginCallCommand>(parsed[3]);
-        Assert.Equal((CommandType.CT_BEGIN_2, 7, 1, 1_000_000L, 100, 9UL), (begin.Type, begin.ProcessId, begin.ThreadId, begin.Timestamp, begin.FunctionId, begin.OperationId));
-        Assert.Equal(CommandType.CT_BEGIN, Assert.IsType<BeginCallCommand>(parsed[4]).Type);
-        var end = Assert.IsType<EndCallCommand>(parsed[6]);
-        Assert.Equal((100, false, 1_050_000L), (end.FunctionId, end.IsTail, end.Timestamp));
-        Assert.True(Assert.IsType<EndCallCommand>(parsed[5]).IsTail);
-    }
-
-    [Fact]
-    public void BeginCallArgumentsBecomeBinaryVariables()
-    {
-        // ToBytes writes no arguments, so one INT32 argument "id" = 42 is appended by hand.
-        var head = new BeginCallCommand { ProcessId = 7, ThreadId = 1, Timestamp = 5, FunctionId = 100 }.ToBytes();
-        byte[] argument = [(byte)VariableType.VT_INT32, 2, (byte)'i', (byte)'d', 42, 0, 0, 0];
-        var bytes = head[..^1].Concat(new byte[] { 1, (byte)argument.Length, 0 }).Concat(argument).ToArray();
-        BinaryPrimitives.WriteInt16LittleEndian(bytes, (short)bytes.Length);
-
-        var begin = Assert.IsType<BeginCallCommand>(CommandParser.Parse(bytes));
-        var call = begin.GetProfiledMethodCall();
-
-        var wire = Assert.Single(begin.Arguments);
-        Assert.Equal(("id", 42), (wire.Name, (int)wire.Values[0]));
-        var binary = Assert.Single(call.Arguments);
-        Assert.Equal(("id", VariableType.VT_INT32, 42), (binary.Name, binary.Type, (int)binary.GetValue(0)));
+        Assert.Equal(commands, BatchedCommandExpander.Expand([batch]));
     }
 
     [Fact]
@@ -92,7 +132,7 @@ public class WireProtocolTests
         try
         {
             var fileName = Path.Combine(folder.FullName, "trace");
-            var commands = SampleCommands();
+            var commands = SampleCommands().Select(ToBytes).ToArray();
 
             WireCommandFileWriter.WriteToFile(fileName, commands, humanReadable);
             var back = WireCommandFileReader.ReadCommandsFromFile(fileName + suffix).ToList();
