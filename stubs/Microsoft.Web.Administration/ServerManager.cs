@@ -125,18 +125,11 @@ public class ConfigurationElement
     }
 
     /// <summary>
-    /// Writes bool, TimeSpan and enum values in the file's own form; null removes the attribute.
+    /// Null removes the attribute.
     /// </summary>
     public void SetAttributeValue(string attributeName, object value)
     {
-        Element.SetAttributeValue(attributeName, value switch
-        {
-            null => null,
-            bool flag => flag ? "true" : "false",
-            TimeSpan span => span.ToString("c", CultureInfo.InvariantCulture),
-            IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
-            _ => value.ToString()
-        });
+        Element.SetAttributeValue(attributeName, value?.ToString());
     }
 
     /// <summary>

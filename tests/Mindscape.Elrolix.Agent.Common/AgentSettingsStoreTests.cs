@@ -16,11 +16,12 @@ public sealed class AgentSettingsStoreTests : IDisposable
     private AgentSettingsStore NewStore() => new(new SettingsFileStore(_root), NullLogger<AgentSettingsStore>.Instance);
 
     [Fact]
-    public void SavedSettingsRoundTripThroughTheFile()
+    public void SavedSettingsRoundTripThroughTheFileApartFromSameNamedEntriesOfOtherTypes()
     {
         var store = NewStore();
-        store.SetConfiguration(ProcessType.DotNetCore, new DotNetCoreConfiguration("MyApp") { ApiKey = "key-1", IsEnabled = true, StartupPeriod = 5 });
-        store.SaveChanges();
+        store.SetConfiguration(ProcessType.IIS, new DotNetCoreConfiguration("MyApp") { ApiKey = "key-0" });
+        store.SetConfiguration(ProcessType.DotNetCore, new DotNetCoreConfiguration("MyApp") { ApiKey = "key-1", StartupPeriod = 5 });
+        store.SetEnabled(ProcessType.DotNetCore, "MyApp", true);
         store.SetSuspendedStatus(ProcessType.DotNetCore, "MyApp", true);
         var stored = store.GetConfiguration(ProcessType.DotNetCore, "MyApp");
         store.SetUserDefinedBlacklist(stored, ["a", "+b"]);
@@ -33,6 +34,9 @@ public sealed class AgentSettingsStoreTests : IDisposable
         Assert.Equal("MyApp", configuration.Identifier);
         Assert.True(configuration.Enabled);
         Assert.True(reloaded.IsSuspended(ProcessType.DotNetCore, "MyApp"));
+        Assert.False(reloaded.IsSuspended(ProcessType.IIS, "MyApp"));
+        Assert.Equal("key-0", reloaded.GetConfiguration(ProcessType.IIS, "MyApp").ApiKey);
+        Assert.Equal("key-1", reloaded.GetConfiguration(ProcessType.DotNetCore, "MyApp").ApiKey);
         Assert.Equal(5, configuration.StartupPeriod);
         Assert.Equal(["+b", "a"], configuration.UserDefinedBlacklist);
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.Extensions.Logging.Abstractions;
 using Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation;
 using Mindscape.Elrolix.Agent.Common.Providers;
@@ -13,27 +14,42 @@ public sealed class DotNetCoreDiscoveryTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     /// <summary>
-    /// The test host runs as "dotnet", which discovery skips, so the host's main-thread name is
-    /// changed for the duration of the test (Linux /proc/self/comm).
+    /// Discovery skips processes named "dotnet", so the .NET child runs the dotnet host through a
+    /// link of another name; the runtime holds it paused at startup with CoreCLR loaded.
     /// </summary>
     [Fact]
-    public void FindsARunningDotNetProcessByItsName()
+    public void FindsAStartedDotNetProcessWithItsEnvironmentButNotANativeOne()
     {
-        var store = new AgentSettingsStore(new SettingsFileStore(_root), NullLogger<AgentSettingsStore>.Instance);
-        store.SetConfiguration(ProcessType.DotNetCore, new DotNetCoreConfiguration("elrolix-probe") { ApiKey = "stored-key" });
-        var provider = new DotNetCoreConfigurationProvider(store);
-        var originalName = File.ReadAllText("/proc/self/comm").Trim();
-        File.WriteAllText("/proc/self/comm", "elrolix-probe");
+        var host = Path.Combine(_root, "elrolix-probe");
+        File.CreateSymbolicLink(host, Environment.ProcessPath!);
+        var start = new ProcessStartInfo(host, typeof(DotNetCoreDiscoveryTests).Assembly.Location);
+        start.Environment["TMPDIR"] = _root;
+        start.Environment["DOTNET_DefaultDiagnosticPortSuspend"] = "1";
+        start.Environment["PROTON_API_KEY"] = "env-key";
+        start.Environment["CORECLR_ENABLE_PROFILING"] = "1";
+        start.Environment["PROTON_STARTUP_PERIOD"] = "15";
+        using var dotNet = Process.Start(start)!;
+        using var native = Process.Start("sleep", "30")!;
         try
         {
-            provider.LoadConfigurationData(Environment.ProcessId);
+            Assert.True(SpinWait.SpinUntil(() => Directory.EnumerateFiles(_root, "dotnet-diagnostic-*").Any(), 20000));
+            var store = new AgentSettingsStore(new SettingsFileStore(_root), NullLogger<AgentSettingsStore>.Instance);
+            var provider = new DotNetCoreConfigurationProvider(store);
+
+            provider.LoadConfigurationData(native.Id);
+            Assert.Empty(provider.GetAllConfigurations());
+
+            provider.LoadConfigurationData(dotNet.Id);
+            var found = Assert.IsType<DotNetCoreConfiguration>(Assert.Single(provider.GetAllConfigurations()));
+            Assert.Equal(("elrolix-probe", dotNet.Id, "env-key", true, 15), (found.Identifier, found.ProcessId, found.ApiKey, found.IsEnabled, found.StartupPeriod));
+            Assert.Equal("env-key", store.GetConfiguration(ProcessType.DotNetCore, "elrolix-probe").ApiKey);
         }
         finally
         {
-            File.WriteAllText("/proc/self/comm", originalName);
+            dotNet.Kill();
+            native.Kill();
+            dotNet.WaitForExit();
+            native.WaitForExit();
         }
-
-        var configuration = Assert.IsType<DotNetCoreConfiguration>(Assert.Single(provider.GetAllConfigurations()));
-        Assert.Equal(("elrolix-probe", Environment.ProcessId, "stored-key"), (configuration.Identifier, configuration.ProcessId, configuration.ApiKey));
     }
 }

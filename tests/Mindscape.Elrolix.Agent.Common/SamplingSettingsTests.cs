@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Mindscape.Elrolix.Agent.Common.Model;
+using Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation;
 using Mindscape.Elrolix.Agent.Common.Providers;
+using Mindscape.Elrolix.APM.Messages.Binary;
 using Xunit;
 
 namespace Elrolix.Tests.AgentCommon;
@@ -20,24 +22,33 @@ public class SamplingSettingsTests
     }
 
     [Fact]
-    public void SettingNewSamplingIsReadBackByTheFactory()
+    public void SamplingOfBothMethodsIsReadBackFromTheSavedFile()
     {
-        var store = new AgentSettingsStore(new InMemoryFileStore(), NullLogger<AgentSettingsStore>.Instance);
-        var configuration = new ProcessConfiguration { SamplingMethod = DataSamplingMethod.Simple };
-        SamplingSettingsFactory.GetInstance().GetSettings(configuration);
+        var root = Directory.CreateTempSubdirectory("agent-sampling-").FullName;
+        try
+        {
+            var store = new AgentSettingsStore(new SettingsFileStore(root), NullLogger<AgentSettingsStore>.Instance);
+            store.SetConfiguration(ProcessType.DotNetCore, new DotNetCoreConfiguration("Simple"));
+            store.SetConfiguration(ProcessType.DotNetCore, new DotNetCoreConfiguration("Thumbprint"));
+            Assert.IsType<TraceThumbprintSamplingSettings>(Read(store, "Simple"));
+            store.SetSamplingConfiguration(store.GetConfiguration(ProcessType.DotNetCore, "Simple"), new SimpleSamplingSettings { SampleAmount = 3, SampleBucketSize = 20 }, []);
+            Assert.IsType<SimpleSamplingSettings>(Read(store, "Simple"));
+            store.SetSamplingConfiguration(store.GetConfiguration(ProcessType.DotNetCore, "Thumbprint"),
+                new TraceThumbprintSamplingSettings { SampleAmount = 4, SampleIntervalAmount = 2, SampleIntervalOption = SamplingOption.Hours }, []);
+            store.SaveChanges();
 
-        var thumbprint = new TraceThumbprintSamplingSettings { SampleAmount = 4, SampleIntervalAmount = 2, SampleIntervalOption = SamplingOption.Hours };
-        store.SetSamplingConfiguration(configuration, thumbprint, []);
-
-        var settings = Assert.IsType<TraceThumbprintSamplingSettings>(SamplingSettingsFactory.GetInstance().GetSettings(configuration));
-        Assert.Equal((4, 2, SamplingOption.Hours), (settings.SampleAmount, settings.SampleIntervalAmount, settings.SampleIntervalOption));
+            var reloaded = new AgentSettingsStore(new SettingsFileStore(root), NullLogger<AgentSettingsStore>.Instance);
+            var simple = Assert.IsType<SimpleSamplingSettings>(Read(reloaded, "Simple"));
+            var thumbprint = Assert.IsType<TraceThumbprintSamplingSettings>(Read(reloaded, "Thumbprint"));
+            Assert.Equal((3, 20), (simple.SampleAmount, simple.SampleBucketSize));
+            Assert.Equal((4, 2, SamplingOption.Hours), (thumbprint.SampleAmount, thumbprint.SampleIntervalAmount, thumbprint.SampleIntervalOption));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
     }
 
-    private sealed class InMemoryFileStore : ISettingsFileStore
-    {
-        private readonly Dictionary<string, string> _files = [];
-        public bool FileExists(string fileName) => _files.ContainsKey(fileName);
-        public string LoadFile(string fileName) => _files.GetValueOrDefault(fileName);
-        public void SaveFile(string fileName, string fileContent) => _files[fileName] = fileContent;
-    }
+    private static ISamplingSettings Read(AgentSettingsStore store, string identifier) =>
+        SamplingSettingsFactory.GetInstance().GetSettings(store.GetConfiguration(ProcessType.DotNetCore, identifier));
 }

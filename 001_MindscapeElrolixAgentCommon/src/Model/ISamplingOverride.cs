@@ -2,5 +2,4 @@ namespace Mindscape.Elrolix.Agent.Common.Model;
 
 public interface ISamplingOverride
 {
-    string OverrideData { get; }
 }
