@@ -1,38 +1,16 @@
 // Stand-in for the Windows service control manager, used only off Windows: services.json in the
-// current folder maps a service name to its configuration and running state. It answers the
-// ElrolixAgent service's native API and, by name, WindowsServiceNativeApi for any service. A name
-// missing there is a service that is not installed; Stop and Start change the recorded state and
-// save it; repeating either is harmless, and any call on a service that is not installed fails as
-// the control manager does (error 1060).
+// current folder maps a service name to its configuration and running state, and
+// WindowsServiceNativeApi answers from it for any service. A name missing there is a service that
+// is not installed; Stop and Start change the recorded state and save it; repeating either is
+// harmless, and any call on a service that is not installed fails as the control manager does
+// (error 1060).
 using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
 
 namespace TorlaRo;
 
-internal sealed class StandInServiceControlManager : IElrolixAgentServiceNativeApi
+internal static class StandInServiceControlManager
 {
-    private const string AgentServiceName = "ElrolixAgent";
     private const int ErrorServiceDoesNotExist = 1060;
-
-    public bool TryQuery(
-        [NotNullWhen(true)] out WindowsServiceConfiguration? configuration,
-        [NotNullWhen(true)] out WindowsServiceState? state)
-    {
-        if (!Load().ContainsKey(AgentServiceName))
-        {
-            configuration = null;
-            state = null;
-            return false;
-        }
-
-        configuration = QueryConfiguration(AgentServiceName);
-        state = QueryState(AgentServiceName);
-        return true;
-    }
-
-    public void Stop(TimeSpan timeout) => Stop(AgentServiceName, timeout);
-
-    public void Start(TimeSpan timeout) => Start(AgentServiceName, timeout);
 
     public static WindowsServiceConfiguration QueryConfiguration(string serviceName)
     {

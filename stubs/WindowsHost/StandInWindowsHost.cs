@@ -60,7 +60,7 @@ internal static class StandInWindowsHost
                 keyRoot),
             new ElrolixAgentServiceTransitionEngine(
                 integrity,
-                new StandInServiceControlManager(),
+                new ElrolixAgentServiceNativeApi(),
                 Path.Combine(ProgramFiles, "Elrolix", "ElrolixAgent", "Agent3", "ElrolixAgent.exe"),
                 Path.Combine(ProgramFiles, "Elrolix", "ElrolixAgent", "ElrolixAgent.exe"),
                 Path.Combine(ProgramFilesX86, "Elrolix", "ElrolixAgent", "ElrolixAgent.exe")),
