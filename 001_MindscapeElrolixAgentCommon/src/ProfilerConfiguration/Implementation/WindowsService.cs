@@ -108,9 +108,11 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 
         public override bool Enable(IProfilerConfiguration configuration)
         {
-            // Unlike Disable, this does not check for a null key, so the helper receives it as it
-            // is.
             var serviceRegKey = GetServiceRegistryKey(configuration);
+            if (serviceRegKey == null)
+            {
+                return false;
+            }
 
             var newValues = new Dictionary<string, string>
             {
