@@ -78,8 +78,8 @@ public class ProcessConfiguration : IProcessConfiguration
     public void SetUserDefinedBlacklist(IEnumerable<string> userDefinedBlacklist)
     {
         // Entries starting with '+' are moved ahead of the others, and OrderBy keeps the original
-        // order within each group. An empty string throws on x[0].
-        UserDefinedBlacklist = [.. userDefinedBlacklist.OrderBy(x => x[0] == '+' ? 0 : 1)];
+        // order within each group.
+        UserDefinedBlacklist = [.. userDefinedBlacklist.OrderBy(x => x.StartsWith('+') ? 0 : 1)];
     }
 
     public void SetStartupPeriod(int startupPeriod)

@@ -59,10 +59,10 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
                         break;
                 }
                 // Value<T> converts the token, so a string such as "5" is read as an int. Text
-                // that isn't a number ends up in the FormatException path.
+                // that isn't a number, an object or array, or a number out of range comes back null.
                 return settingValue == null || settingValue.Type == JTokenType.Null ? null : settingValue.Value<T>();
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException)
             {
             }
             return null;

@@ -34,7 +34,7 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
 
         public object GetRegistryValue(string keyPath, string keyName)
         {
-            var key = GetRegistryKey(keyPath);
+            using var key = GetRegistryKey(keyPath);
 
             return key?.GetValue(keyName);
         }

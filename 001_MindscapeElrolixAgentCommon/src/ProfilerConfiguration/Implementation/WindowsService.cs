@@ -214,7 +214,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 
         public override bool Restart(IProfilerConfiguration configuration)
         {
-            var serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == configuration.Identifier);
+            using var serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == configuration.Identifier);
             // A restart happens only for a running service that accepts stop, so that new
             // environment variables are picked up. WaitForStatus has no timeout and blocks until
             // the service stops.
