@@ -22,6 +22,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             CanModify = true;
             Description = service.ServiceName;
             ServiceStatus = service.Status;
+            ProcessType = APM.Messages.Binary.ProcessType.WindowsService;
             // A 60 default applies until stored settings override it.
             StartupPeriod = 60;
         }
@@ -81,6 +82,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
                     serviceConfig.IsSuspended = config.Suspended;
                     serviceConfig.IsEnabled = config.Enabled.GetValueOrDefault(false);
                     serviceConfig.StartupPeriod = config.StartupPeriod;
+                    serviceConfig.DebugMode = config.DebugModeEnabled;
                 }
                 else
                 {
@@ -193,8 +195,8 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         }
 
         /// <summary>
-        /// Resume only applies to services that were stored as suspended, and it re-enables them.
-        /// The suspended flag itself is not cleared here.
+        /// Resume only applies to services that were stored as suspended, and it re-enables them
+        /// and clears the suspended flag.
         /// </summary>
         public override bool Resume(IProfilerConfiguration configuration)
         {
@@ -209,6 +211,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
                 return false;
             }
 
+            _agentSettingsStore.SetSuspendedStatus(APM.Messages.Binary.ProcessType.WindowsService, configuration.Identifier, false);
             return true;
         }
 
