@@ -22,6 +22,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
             CanModify = true;
             Description = service.ServiceName;
             ServiceStatus = service.Status;
+            ProcessType = APM.Messages.Binary.ProcessType.WindowsService;
             // A 60 default applies until stored settings override it.
             StartupPeriod = 60;
         }
@@ -81,6 +82,7 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
                     serviceConfig.IsSuspended = config.Suspended;
                     serviceConfig.IsEnabled = config.Enabled.GetValueOrDefault(false);
                     serviceConfig.StartupPeriod = config.StartupPeriod;
+                    serviceConfig.DebugMode = config.DebugModeEnabled;
                 }
                 else
                 {
@@ -108,9 +110,11 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
 
         public override bool Enable(IProfilerConfiguration configuration)
         {
-            // Unlike Disable, this does not check for a null key, so the helper receives it as it
-            // is.
             var serviceRegKey = GetServiceRegistryKey(configuration);
+            if (serviceRegKey == null)
+            {
+                return false;
+            }
 
             var newValues = new Dictionary<string, string>
             {
@@ -191,8 +195,8 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
         }
 
         /// <summary>
-        /// Resume only applies to services that were stored as suspended, and it re-enables them.
-        /// The suspended flag itself is not cleared here.
+        /// Resume only applies to services that were stored as suspended, and it re-enables them
+        /// and clears the suspended flag.
         /// </summary>
         public override bool Resume(IProfilerConfiguration configuration)
         {
@@ -207,12 +211,13 @@ namespace Mindscape.Elrolix.Agent.Common.ProfilerConfiguration.Implementation
                 return false;
             }
 
+            _agentSettingsStore.SetSuspendedStatus(APM.Messages.Binary.ProcessType.WindowsService, configuration.Identifier, false);
             return true;
         }
 
         public override bool Restart(IProfilerConfiguration configuration)
         {
-            var serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == configuration.Identifier);
+            using var serviceController = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == configuration.Identifier);
             // A restart happens only for a running service that accepts stop, so that new
             // environment variables are picked up. WaitForStatus has no timeout and blocks until
             // the service stops.
