@@ -188,10 +188,13 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
     {
         IReadOnlyList<IisPoolSnapshot> capturedState = DeferRunningPoolsForNoRestart(snapshots);
         ApplyExact(capturedState, MutationMode.Source, includeDeferred: false, restartChangedPools: false);
+        // Running pools deferred here were skipped, so they may still hold the values a resume
+        // wrote, and are reported for a manual drain.
+        int skipped = capturedState.Count(snapshot => snapshot.DeferredManualDrain) - snapshots.Count(snapshot => snapshot.DeferredManualDrain);
         return new ExternalTransitionResult(
-            InstallerOverallState.Configured,
-            "RolledBackWithoutRecycle",
-            false, "None", capturedState.Count(snapshot => !snapshot.DeferredManualDrain));
+            skipped == 0 ? InstallerOverallState.Configured : InstallerOverallState.NeedsAttention,
+            skipped == 0 ? "RolledBackWithoutRecycle" : "IisTargetsDeferred",
+            skipped != 0, skipped == 0 ? "None" : InstallerRecoveryAction.DrainAndRepair, capturedState.Count(snapshot => !snapshot.DeferredManualDrain));
     }
 
     internal static IReadOnlyList<IisPoolSnapshot> DeferRunningPoolsForNoRestart(

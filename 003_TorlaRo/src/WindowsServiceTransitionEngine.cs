@@ -378,11 +378,11 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
                 _ => throw new ArgumentOutOfRangeException(nameof(mode)),
             };
             // A service already at the desired values is not rewritten, but its running intent is
-            // still restored. A retry after a partial failure can then restart services that an
-            // earlier pass left stopped.
+            // still restored unless restarts are suppressed. A retry after a partial failure can
+            // then restart services that an earlier pass left stopped.
             if (ValuesEqual(current, desired))
             {
-                RestoreRunningIntent(snapshot, mode);
+                RestoreRunningIntent(snapshot, mode, restartChangedServices);
                 continue;
             }
             // At this point the live values must match the captured source, the computed target,

@@ -97,6 +97,25 @@ public class OffWindowsOperationTests
     }
 
     [Fact]
+    public void RollbackWithoutRestartStartsNoServiceAndReportsTheRunningPoolItSkipped()
+    {
+        using StandInMachine machine = new();
+        using TorlaRoTestHost keys = new();
+        machine.Install();
+        IisExternalStateTransitionEngine iis = new(keys.Secrets, keys.Integrity, StandInWindowsHost.TargetLayout, new StandInRegistryStore());
+        IReadOnlyList<IisPoolSnapshot> pools = iis.Capture().IisPools;
+        iis.Resume(pools);
+        Assert.Equal(InstallerOverallState.NeedsAttention, iis.RollbackWithoutRestart(pools, null).State);
+
+        WindowsServiceTransitionEngine services = new(keys.Secrets, keys.Integrity, StandInWindowsHost.TargetLayout,
+            settingsPath: Path.Combine(StandInWindowsHost.ProgramData, "Elrolix", "AgentSettings", "agent-configuration.json"));
+        IReadOnlyList<WindowsServiceSnapshot> snapshots = services.Capture().WindowsServices;
+        WindowsServiceNativeApi.Stop("OrderService", TimeSpan.FromSeconds(1));
+        services.RollbackWithoutRestart(snapshots);
+        Assert.False(machine.Running("OrderService"));
+    }
+
+    [Fact]
     public void ServiceOfAnotherApiKeyIsDeferredAndLeftAsItWas()
     {
         using StandInMachine machine = new();
