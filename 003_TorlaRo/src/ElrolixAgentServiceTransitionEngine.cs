@@ -453,6 +453,7 @@ internal sealed class ElrolixAgentServiceTransitionEngine : IElrolixAgentService
         // could not be split.
         if (argv == IntPtr.Zero || argumentCount <= 0 || argumentCount > 8)
         {
+            LocalFree(argv);
             throw new InvalidDataException("The Agent service command line could not be parsed safely.");
         }
 

@@ -475,11 +475,10 @@ internal sealed class InstallerOperationCoordinator
     private InstallerExitCode SelectorSwitch(InstallerCommand command)
     {
         InstallerJournal journal = RequirePhase(command, InstallerJournalPhase.Deregistered, InstallerJournalPhase.SelectorUpdated);
-        // The idempotent reply is published under the IIS subsystem. A real switch is published
-        // under ProfilerSelector.
+        // The idempotent reply and a real switch are both published under ProfilerSelector.
         if (journal.Phase == InstallerJournalPhase.SelectorUpdated)
         {
-            Publish(command, journal, Idempotent("SelectorAlreadyUpdated"), InstallerSubsystem.Iis);
+            Publish(command, journal, Idempotent("SelectorAlreadyUpdated"), InstallerSubsystem.ProfilerSelector);
             return InstallerExitCode.Success;
         }
         ExternalTransitionResult result = transitionEngine.SwitchSelector(journal.Selector);

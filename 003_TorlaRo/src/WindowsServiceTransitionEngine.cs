@@ -961,10 +961,11 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
             return split.Length is > 0 and <= 64 ? split : throw new InvalidDataException("A service command line could not be parsed safely.");
         }
         nint argv = CommandLineToArgvW(commandLine, out int count);
-        // The argument count must be 1 to 64. LocalFree in the finally block releases the argv
-        // block on every path after a successful parse.
+        // The argument count must be 1 to 64. LocalFree releases the argv block on every path
+        // after a successful parse, a rejected count included.
         if (argv == nint.Zero || count <= 0 || count > 64)
         {
+            LocalFree(argv);
             throw new InvalidDataException("A service command line could not be parsed safely.");
         }
         try
