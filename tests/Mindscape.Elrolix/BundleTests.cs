@@ -47,8 +47,11 @@ public class BundleTests
 
         var message = BundleConverter.Convert(new DetailsBundle(trace));
         var back = BundleConverter.Convert(message).PrimaryTrace;
+        var type = message.PrimaryTrace.Call.Children.Single().Type;
+        var counts = new CallTypeCallCountArray();
+        counts[(int)type]++;
 
-        Assert.Equal(TraceCallType.GarbageCollection, message.PrimaryTrace.Call.Children.Single().Type);
+        Assert.Equal((TraceCallType.GarbageCollection, 1), (type, counts[(int)type]));
         Assert.Equal(MethodCallSource.GarbageCollection, back.Calls.OfType<ProfiledMethodCall>().Single(c => c.Id == 2).Source);
     }
 }

@@ -4,6 +4,7 @@ using Mindscape.Elrolix.Agent.Model.Conversion;
 using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 using Mindscape.Elrolix.APM.Messages.Binary;
 using Mindscape.Elrolix.APM.Messages.Converters;
+using Mindscape.Elrolix.APM.Utilities;
 using Xunit;
 
 namespace Elrolix.Tests.MindscapeElrolix;
@@ -117,5 +118,50 @@ public class TraceDetailsTests
 
         Assert.Equal(TraceDetailsWriter.Write(trace, 10), bytes);
         Assert.Equal(2, back.Calls.Count);
+    }
+
+    [Fact]
+    public void IndexesCoverWhatAConvertedTraceAlreadyHolds()
+    {
+        var trace = BuildTrace();
+        trace.Add(new ProfiledQueryInfo { QueryId = 50, CommandText = "select 1" });
+        var message = BundleConverter.Convert(new DetailsBundle(trace));
+        var reserved = (TraceDetails)BundleConverter.Convert(message).PrimaryTrace;
+        var added = (TraceDetails)BundleConverter.Convert(message).PrimaryTrace;
+
+        reserved.EnsureCapacity(10, 10);
+        added.Add(new ProfiledMethodInfo(1, "Shop.Cart", "Checkout"));
+        added.Add(new ProfiledQueryInfo { QueryId = 50, CommandText = "select 1" });
+
+        Assert.Equal((2, "Save"), (reserved.GetCallById(2)?.Id, reserved.FindMethodInfo(2)?.MethodName));
+        Assert.Equal((2, 1, "Save"), (added.Methods.Count, added.Queries.Count, added.FindMethodInfo(2)?.MethodName));
+    }
+
+    [Fact]
+    public void CallRemovedWhileIndexUpdatesAreDeferredHandsItsChildrenToItsParent()
+    {
+        var trace = BuildTrace();
+        trace.Add(new ProfiledQueryCall { ParentId = 2, Timestamp = 1_015_000, Duration = 5_000, QueryId = 50 });
+
+        trace.BeginDeferredCallIndexUpdates();
+        trace.Remove(trace.GetCallById(2));
+        trace.EndDeferredCallIndexUpdates();
+
+        Assert.Equal([3], trace.GetChildrenByParentId(1).Select(c => c.Id));
+    }
+
+    [Fact]
+    public void StringsLongerThanTheirLengthPrefixAreCutAndLaterFieldsStayInPlace()
+    {
+        var trace = BuildTrace();
+        trace.Add(new ProfiledQueryInfo { QueryId = 50, CommandText = new string('a', 40_000), WildcardedCommandText = "select ?" });
+        var query = TraceDetailsReader.Read(TraceDetailsWriter.Write(trace, 10), 10).Queries.Single();
+        var stream = new MemoryStream();
+        ByteUtils.Write(stream, new string('é', 20_000));
+        ByteUtils.Write(stream, 7);
+        stream.Position = 0;
+
+        Assert.Equal((32_767, "select ?"), (query.CommandText.Length, query.WildcardedCommandText));
+        Assert.Equal((16_383, 7), (ByteUtils.ReadUnicodeString(stream).Length, ByteUtils.ReadInt32(stream)));
     }
 }

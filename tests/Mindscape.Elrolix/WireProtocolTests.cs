@@ -65,6 +65,7 @@ public class WireProtocolTests
             new ProcessStartedCommand(),
             new ProcessEndedCommand(),
             new ProcessTypeCommand { TechnologyType = "net", ProcessType = "iis", ApiKey = "key" },
+            new ProcessTypeCommand { TechnologyType = "net", ProcessType = "", ApiKey = "key" },
             new ExceptionRaisedCommand { ObjectId = 11 },
             new ExceptionRaisedWithDetailsCommand { ObjectId = 12, ClassName = "System.IO.IOException", CorrelationId = "c-1" },
             new UnwindCallCommand { FunctionId = 101 },
@@ -138,6 +139,24 @@ public class WireProtocolTests
             var back = WireCommandFileReader.ReadCommandsFromFile(fileName + suffix).ToList();
 
             Assert.Equal(commands, back);
+        }
+        finally
+        {
+            folder.Delete(recursive: true);
+        }
+    }
+
+    [Fact]
+    public void HumanReadableFileReadsCommandsWrittenAsNumberArrays()
+    {
+        var folder = Directory.CreateTempSubdirectory("elrolix-tests-");
+        try
+        {
+            var fileName = Path.Combine(folder.FullName, "trace.commands.hr");
+            var commands = SampleCommands().Select(ToBytes).ToArray();
+            File.WriteAllLines(fileName, commands.SelectMany(c => new[] { $"┌ [{string.Join(",", c)}]", "└" }));
+
+            Assert.Equal(commands, WireCommandFileReader.ReadCommandsFromFile(fileName));
         }
         finally
         {

@@ -35,9 +35,9 @@ namespace Mindscape.Elrolix.APM.Messages
 
 
   /// <summary>
-  /// Eleven slots, one fewer than the twelve TraceCallType values 0 to 11.
+  /// Twelve slots, one for each TraceCallType value 0 to 11.
   /// </summary>
-  [System.Runtime.CompilerServices.InlineArray(11)]
+  [System.Runtime.CompilerServices.InlineArray(12)]
   public struct CallTypeCallCountArray
   {
     private int _element0;

@@ -235,11 +235,15 @@ public static class ByteUtils
         {
             // NUL characters are removed before counting, so the prefix matches the bytes written.
             value = value.Replace("\0", "");
-            // The byte count is cast to short, so above 32767 bytes it wraps.
-            Write(stream, (short)Encoding.UTF8.GetByteCount(value));
+            // The readers take the byte count as a signed short, so text above 32767 bytes is cut
+            // off before the first character that would not fit.
+            var bytes = Encoding.UTF8.GetBytes(value);
+            var length = Math.Min(bytes.Length, short.MaxValue);
+            while (length < bytes.Length && (bytes[length] & 0xC0) == 0x80) length--;
+            Write(stream, (short)length);
             if (value.Length > 0)
             {
-                Write(stream, Encoding.UTF8.GetBytes(value));
+                stream.Write(bytes, 0, length);
             }
         }
     }

@@ -92,11 +92,15 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
             EnsureIndexesAvailable();
             Calls.EnsureCapacity(callCapacity);
             Methods.EnsureCapacity(methodCapacity);
-            (_callsById ??= new TraceCallIndex()).EnsureCapacity(callCapacity);
+            // The call and method indexes are built from the lists first, so calls and methods
+            // already held stay findable by ID.
+            EnsureCallIndex();
+            _callsById.EnsureCapacity(callCapacity);
             // The child index is only pre-sized if it already exists; creating it here would skip
             // the rebuild from Calls in EnsureChildIndex.
             _childrenByParent?.EnsureCapacity(callCapacity);
-            (_methodsById ??= new MethodInfoIndex()).EnsureCapacity(methodCapacity);
+            EnsureMethodIndex();
+            _methodsById.EnsureCapacity(methodCapacity);
         }
 
         /// <summary>
@@ -551,7 +555,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                     // MethodSequenceRangeStart, so they stay apart from call and query IDs.
                     method.FunctionId = ++_methodSequence;
                 }
-                _methodsById ??= new MethodInfoIndex();
+                EnsureMethodIndex();
                 // A method whose FunctionId is already present is ignored, so Methods never holds
                 // duplicate IDs.
                 if (_methodsById.TryAdd(method.FunctionId, method))
@@ -569,7 +573,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 {
                     query.QueryId = ++_sequence;
                 }
-                _queriesById ??= [];
+                _queriesById ??= Queries.DistinctBy(q => q.QueryId).ToDictionary(q => q.QueryId);
                 // Duplicates by ID are dropped. The lookup is created lazily and is not guarded by
                 // the disabled-index check.
                 if (_queriesById.TryAdd(query.QueryId, query))
@@ -587,7 +591,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 {
                     externalCallInfo.CallId = ++_sequence;
                 }
-                _externalCallsById ??= [];
+                _externalCallsById ??= ExternalCalls.DistinctBy(e => e.CallId).ToDictionary(e => e.CallId);
                 if (_externalCallsById.TryAdd(externalCallInfo.CallId, externalCallInfo))
                 {
                     ExternalCalls.Add(externalCallInfo);
@@ -603,7 +607,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 {
                     details.ExceptionId = ++_sequence;
                 }
-                _exceptionsById ??= [];
+                _exceptionsById ??= Exceptions.DistinctBy(e => e.ExceptionId).ToDictionary(e => e.ExceptionId);
                 if (_exceptionsById.TryAdd(details.ExceptionId, details))
                 {
                     Exceptions.Add(details);
@@ -677,10 +681,14 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 return;
             }
 
-            // In the deferred phase the call is only flagged. Its children keep pointing at it
-            // until the child index is rebuilt.
+            // In the deferred phase the call is only flagged. The child index is stale, so its
+            // children are found by ParentId and lifted to its parent before the rebuild.
             if (_callIndexUpdatesDeferred)
             {
+                foreach (var child in Calls)
+                {
+                    if (call.Id != 0 && child.ParentId == call.Id) child.ParentId = call.ParentId;
+                }
                 call.ParentId = -1;
                 call.Removed = true;
                 return;

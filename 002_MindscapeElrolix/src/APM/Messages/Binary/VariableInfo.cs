@@ -676,8 +676,10 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 stream.WriteByte(0);
             }
 
-            // An array writes its type-argument and count header even when it has no elements.
-            if (ValueCount > 0 || Type == VariableType.VT_ARRAY)
+            // An array, object, struct or null object writes its header (type argument or class
+            // name, and count) even when it has no elements, because Parse reads it.
+            if (ValueCount > 0 || Type == VariableType.VT_ARRAY || Type == VariableType.VT_NULLOBJECT ||
+                Type == VariableType.VT_OBJECT || Type == VariableType.VT_STRUCT)
             {
                 // The element count is capped at 255 so it fits in one byte. Extra values are
                 // silently dropped.
@@ -728,16 +730,16 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                         stream.Write(Encoding.Unicode.GetBytes(s2), 0, s2.Length * 2);
                         break;
                     case VariableType.VT_NULLOBJECT:
-                        stream.Write(BitConverter.GetBytes((short)ClassName.Length), 0, 2);
-                        stream.Write(Encoding.ASCII.GetBytes(ClassName), 0, ClassName.Length);
+                        stream.Write(BitConverter.GetBytes((short)(ClassName?.Length ?? 0)), 0, 2);
+                        stream.Write(Encoding.ASCII.GetBytes(ClassName ?? string.Empty), 0, ClassName?.Length ?? 0);
                         // A null object writes a zero member count so the layout matches
                         // VT_OBJECT, and Parse reads and discards that byte.
                         stream.WriteByte((byte)0);
                         break;
                     case VariableType.VT_STRUCT:
                     case VariableType.VT_OBJECT:
-                        stream.Write(BitConverter.GetBytes((short)(ClassName.Length)), 0, 2);
-                        stream.Write(Encoding.ASCII.GetBytes(ClassName), 0, ClassName.Length);
+                        stream.Write(BitConverter.GetBytes((short)(ClassName?.Length ?? 0)), 0, 2);
+                        stream.Write(Encoding.ASCII.GetBytes(ClassName ?? string.Empty), 0, ClassName?.Length ?? 0);
                         stream.WriteByte((byte)size2);
                         for (var i = 0; i < size2; ++i)
                         {
@@ -841,7 +843,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
             // name length byte + name characters
             size += (short)(1 + (string.IsNullOrEmpty(Name) ? 0 : Math.Min(MAX_NAME_LENGTH, Name.Length)));
 
-            if (ValueCount > 0 || Type == VariableType.VT_ARRAY)
+            if (ValueCount > 0 || Type == VariableType.VT_ARRAY || Type == VariableType.VT_NULLOBJECT ||
+                Type == VariableType.VT_OBJECT || Type == VariableType.VT_STRUCT)
             {
                 var count = Math.Min(MAX_VALUE_COUNT, ValueCount);
 
@@ -887,7 +890,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                     case VariableType.VT_OBJECT:
                         // Covers the 2-byte class-name length, the class-name bytes, and the
                         // 1-byte member count.
-                        size += (short)(ClassName.Length + 3);
+                        size += (short)((ClassName?.Length ?? 0) + 3);
                         for (var i = 0; i < count; ++i)
                         {
                             var t = (VariableInfo)GetValue(i);
@@ -899,7 +902,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                     case VariableType.VT_NULLOBJECT:
                         // Covers the 2-byte class-name length, the name bytes, and the trailing
                         // zero count byte.
-                        size += (short)(ClassName.Length + 3);
+                        size += (short)((ClassName?.Length ?? 0) + 3);
                         break;
                     case VariableType.VT_ARRAY:
                         size += 2; // type + number of variables in array

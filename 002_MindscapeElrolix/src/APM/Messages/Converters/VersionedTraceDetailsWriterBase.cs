@@ -105,12 +105,15 @@ public abstract class VersionedTraceDetailsWriterBase : IVersionedTraceDetailsWr
             return;
         }
 
-        // The length is cast to short, so strings longer than 32767 chars would wrap negative.
-        WriteInt16((short)value.Length, payload, ref offset);
-        // The target span is exactly Length bytes, so the buffer must have room for two plus the
+        // The reader takes the length as a signed short, so text beyond 32767 chars is cut off
+        // and the buffer, sized for the whole text, shrinks by the part left out.
+        var length = Math.Min(value.Length, short.MaxValue);
+        if (length < value.Length) Array.Resize(ref payload, payload.Length - (value.Length - length));
+        WriteInt16((short)length, payload, ref offset);
+        // The target span is exactly length bytes, so the buffer must have room for two plus the
         // char count from the current offset.
-        Encoding.ASCII.GetBytes(value.AsSpan(), payload.AsSpan(offset, value.Length));
-        offset += value.Length;
+        Encoding.ASCII.GetBytes(value.AsSpan(0, length), payload.AsSpan(offset, length));
+        offset += length;
     }
 
     /// <summary>

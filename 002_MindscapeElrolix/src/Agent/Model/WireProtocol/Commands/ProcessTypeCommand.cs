@@ -68,11 +68,12 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
                 payloadStream.Write(BitConverter.GetBytes((short)technologyBytes.Length), 0, sizeof(short));
                 payloadStream.Write(technologyBytes, 0, technologyBytes.Length);
 
-                // An empty ProcessType is skipped, but Parse only tolerates that omission for
-                // node.js. Other technologies would not parse back.
-                if (!string.IsNullOrEmpty(ProcessType))
+                // An empty ProcessType is skipped only where Parse tolerates the omission: for
+                // node.js with no API key after it. Otherwise an empty one is written as length 0.
+                if (!string.IsNullOrEmpty(ProcessType) || !string.IsNullOrEmpty(ApiKey) ||
+                    !TechnologyType.Equals("node.js", StringComparison.OrdinalIgnoreCase))
                 {
-                    var processBytes = Encoding.ASCII.GetBytes(ProcessType);
+                    var processBytes = Encoding.ASCII.GetBytes(ProcessType ?? string.Empty);
                     payloadStream.Write(BitConverter.GetBytes((short)processBytes.Length), 0, sizeof(short));
                     payloadStream.Write(processBytes, 0, processBytes.Length);
                 }

@@ -13,8 +13,9 @@ public static class WireCommandFileReader
 {
     public static IEnumerable<byte[]> ReadCommandsFromFile(string filePath)
     {
-        // Human-readable files hold pairs of lines. Only the "┌" line carries the command bytes as
-        // a JSON array; the "└" description line is skipped.
+        // Human-readable files hold pairs of lines. Only the "┌" line carries the command bytes,
+        // as a JSON array of numbers or, as WireCommandFileWriter writes them, a base64 JSON
+        // string; the "└" description line is skipped.
         if (filePath.EndsWith(".commands.hr"))
         { 
             using var fileStream = File.OpenRead(filePath);
@@ -27,8 +28,11 @@ public static class WireCommandFileReader
                 if (line.StartsWith("┌") && line.Length > 1)
                 {
                     // Trailing padding after "┌" is whitespace around the JSON value, so the
-                    // parser ignores it.
-                    var rawCommand = JsonSerializer.Deserialize<byte[]>(line[1..]);
+                    // parser ignores it. The serializer reads byte[] only from base64, so an array
+                    // of numbers is read as a list.
+                    var rawCommand = line[1..].TrimStart().StartsWith('[')
+                        ? JsonSerializer.Deserialize<List<byte>>(line[1..]).ToArray()
+                        : JsonSerializer.Deserialize<byte[]>(line[1..]);
 
                     foreach (var command in BatchedCommandExpander.Expand([rawCommand]))
                     {
