@@ -224,7 +224,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol
             var type = (EncodingType)ReadByte(payload[..1]);
             var length = ReadShort(payload.Slice(1, 2));
 
-            var byteData = payload.Slice(3).Length >= length
+            var byteData = length >= 0 && payload.Slice(3).Length >= length
                 ? payload.Slice(3, length)
                 : ReadOnlySpan<byte>.Empty;
 
