@@ -10,7 +10,7 @@ public class BundleTests
     [Fact]
     public void BundleConvertsToMessagesAndBackThroughBytes()
     {
-        var thread = TraceDetailsTests.BuildTrace(new TraceDetails(7, 2, 2, "key"));
+        var thread = TraceDetailsTests.BuildTrace(new TraceDetails(7, 2, 2, "key") { ThreadingStyle = ThreadingStyle.Task, OwnerThreadId = 1 });
         var bundle = new DetailsBundle(TraceDetailsTests.BuildTrace(), [thread]) { Schema = 6 };
 
         var parsed = DetailsBundle.Parse(bundle.ToBytes());
@@ -24,6 +24,7 @@ public class BundleTests
         Assert.Equal(("Save", 1000L, 2000L), (child.MethodName, child.Offset, child.TimeInMicroseconds));
         Assert.Single(message.ThreadTraces);
         Assert.Equal(("7:1:1", 2, "7:2:2"), (back.PrimaryTrace.Key, back.PrimaryTrace.Calls.Count, back.ThreadTraces.Single().Key));
+        Assert.Equal((ThreadingStyle.Task, 1), (back.ThreadTraces.Single().ThreadingStyle, back.ThreadTraces.Single().OwnerThreadId));
         Assert.Equal(5000, back.CalculateTotalDurationMicroseconds());
     }
 
