@@ -18,7 +18,7 @@ public class AzureIISConfigurationProvider : IISConfigurationProviderBase
     public AzureIISConfigurationProvider(ILogger logger, IAgentSettingsStore agentSettingsStore)
         : base(logger, agentSettingsStore, true)
     {
-        _applicationHostConfigurationPath = GetApplicationHostConfiguration();
+        _applicationHostConfigurationPath = GetApplicationHostConfigurationPath();
     }
 
     protected override bool IsApplicationHostConfigSpecified => true;
@@ -47,17 +47,17 @@ public class AzureIISConfigurationProvider : IISConfigurationProviderBase
         return true;
     }
 
-    private string GetApplicationHostConfiguration()
+    private string GetApplicationHostConfigurationPath()
     {
-        // APP_POOL_CONFIG holds a file path, despite the variable name folderName. A blank or
+        // APP_POOL_CONFIG holds a file path. A blank or
         // missing value falls back to the fixed D: path.
-        string folderName = Environment.GetEnvironmentVariable("APP_POOL_CONFIG");
-        if (string.IsNullOrWhiteSpace(folderName))
+        string applicationHostConfigurationPath = Environment.GetEnvironmentVariable("APP_POOL_CONFIG");
+        if (string.IsNullOrWhiteSpace(applicationHostConfigurationPath))
         {
-            folderName = "D:\\Local\\Config\\applicationhost.config";
+            applicationHostConfigurationPath = "D:\\Local\\Config\\applicationhost.config";
         }
 
-        return folderName;
+        return applicationHostConfigurationPath;
     }
 
     protected override ServerManager GetServerManager()
