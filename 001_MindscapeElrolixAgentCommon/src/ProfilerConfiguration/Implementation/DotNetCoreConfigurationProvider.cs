@@ -108,9 +108,9 @@ public sealed class DotNetCoreConfigurationProvider : ConfigurationProviderBase
     /// variable is merely present.
     /// </summary>
     public static DotNetCoreConfiguration CreateConfiguration(
-        string dotNetCoreProcessDll, IAgentSettingsStore agentSettingsStore, Process runningProcess)
+        string processName, IAgentSettingsStore agentSettingsStore, Process runningProcess)
     {
-        var config = new DotNetCoreConfiguration(dotNetCoreProcessDll, runningProcess);
+        var config = new DotNetCoreConfiguration(processName, runningProcess);
         var appConfig = agentSettingsStore.GetConfiguration(ProcessType.DotNetCore, config.Identifier);
 
         bool isFirstTime = false;
