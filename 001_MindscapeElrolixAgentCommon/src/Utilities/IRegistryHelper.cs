@@ -13,12 +13,12 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
         RegistryKey GetRegistryKey(string keyPath);
 
         /// <summary>
-        /// Gets the value for the given key name.
+        /// Gets the value for the given value name.
         /// </summary>
         /// <param name="keyPath">The path to the registry key.</param>
-        /// <param name="keyName">The name of the registry value.</param>
+        /// <param name="valueName">The name of the registry value.</param>
         /// <returns>The value, or <see langword="null"/> if the value was not found.</returns>
-        object? GetRegistryValue(string keyPath, string keyName);
+        object? GetRegistryValue(string keyPath, string valueName);
 
         // - Using Environment Variables
 

@@ -32,11 +32,11 @@ namespace Mindscape.Elrolix.Agent.Common.Utilities
             return baseKey;
         }
 
-        public object GetRegistryValue(string keyPath, string keyName)
+        public object GetRegistryValue(string keyPath, string valueName)
         {
             using var key = GetRegistryKey(keyPath);
 
-            return key?.GetValue(keyName);
+            return key?.GetValue(valueName);
         }
 
         public Dictionary<string, string> GetEnvironmentVariables(IRegistryKeyWrapper key)
