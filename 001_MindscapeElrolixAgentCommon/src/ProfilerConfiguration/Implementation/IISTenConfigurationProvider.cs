@@ -24,9 +24,9 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
     {
         // Every lookup and edit below goes through this one ServerManager, and nothing is saved
         // until CommitChanges, so a throw before that leaves the pool configuration as it was.
-        using (var m = GetServerManager())
+        using (var serverManager = GetServerManager())
         {
-            var envVariables = GetEnvironmentVariables(m, configuration.Name);
+            var envVariables = GetEnvironmentVariables(serverManager, configuration.Name);
             // The runtime family and bitness come from the IIS-specific configuration; any other
             // configuration type is rejected before anything changes.
             var appPool = configuration as IISApplicationConfiguration ?? throw new ArgumentException("IIS 10 configuration requires an IIS application target.", nameof(configuration));
@@ -94,7 +94,7 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
             }
             // The commit happens before the settings store is updated, so a failed commit never
             // marks the pool as enabled.
-            m.CommitChanges();
+            serverManager.CommitChanges();
         }
 
         AgentSettingsStore.SetEnabled(APM.Messages.Binary.ProcessType.IIS, configuration.Identifier, true);
@@ -108,9 +108,9 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
     /// </summary>
     public override bool Disable(IProfilerConfiguration configuration)
     {
-        using (var m = GetServerManager())
+        using (var serverManager = GetServerManager())
         {
-            var envVariables = GetEnvironmentVariables(m, configuration.Name);
+            var envVariables = GetEnvironmentVariables(serverManager, configuration.Name);
             RemoveEnvironmentVariable(envVariables, CorProfilerKeyName);
             RemoveEnvironmentVariable(envVariables, ProfilerCompatibilityKeyName);
             RemoveEnvironmentVariable(envVariables, CorEnableProfilingKeyName);
@@ -124,7 +124,7 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
             RemoveEnvironmentVariable(envVariables, ProfilerDebugLogLevelKeyName);
             RemoveEnvironmentVariable(envVariables, ProfilerUseMulticastKeyName);
             RemoveEnvironmentVariable(envVariables, ProfilerNetworkModeKeyName);
-            m.CommitChanges();
+            serverManager.CommitChanges();
         }
 
         AgentSettingsStore.SetEnabled(APM.Messages.Binary.ProcessType.IIS, configuration.Identifier, false);
@@ -149,9 +149,9 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
 
     protected override string? GetIISEnvironmentVariable(IISApplicationConfiguration appPoolConfig, string envVariableName)
     {
-        using (var m = GetServerManager())
+        using (var serverManager = GetServerManager())
         {
-            var envVariables = GetEnvironmentVariables(m, appPoolConfig.Name);
+            var envVariables = GetEnvironmentVariables(serverManager, appPoolConfig.Name);
             var envVar = FindElement(envVariables, "add", ["name", envVariableName]);
             return (string?)envVar?.GetAttributeValue("value");
         }
@@ -164,9 +164,9 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
     /// </summary>
     protected override bool IsEnabled(IISApplicationConfiguration appPoolConfig)
     {
-        using (var m = GetServerManager())
+        using (var serverManager = GetServerManager())
         {
-            var envVariables = GetEnvironmentVariables(m, appPoolConfig.Name);
+            var envVariables = GetEnvironmentVariables(serverManager, appPoolConfig.Name);
             var framework = appPoolConfig.RuntimeFamily == IISProfilerRuntimeFamily.Framework;
             var envEnableVariable = FindElement(
                 envVariables,
