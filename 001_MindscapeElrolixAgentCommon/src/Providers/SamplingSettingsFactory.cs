@@ -63,13 +63,11 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
             var sampleAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleAmount) ?? 5;
             var sampleBucketSize = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleBucketSize) ?? 10;
 
-            var simpleSamplingSettings = new SimpleSamplingSettings
+            return new SimpleSamplingSettings
             {
                 SampleBucketSize = sampleBucketSize,
                 SampleAmount = sampleAmount
             };
-
-            return simpleSamplingSettings;
         }
 
         public TraceThumbprintSamplingSettings CreateTraceThumbprintSamplingSettings(ISamplingSettingsProvider samplingSettingsProvider)
@@ -80,14 +78,12 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
             var sampleIntervalAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalAmount) ?? 1;
             var sampleIntervalOption = (SamplingOption)(samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalOption) ?? 2);
 
-            var traceThumbprintSamplingSettings = new TraceThumbprintSamplingSettings
+            return new TraceThumbprintSamplingSettings
             {
                 SampleAmount = sampleAmount,
                 SampleIntervalAmount = sampleIntervalAmount,
                 SampleIntervalOption = sampleIntervalOption
             };
-
-            return traceThumbprintSamplingSettings;
         }
     }
 }

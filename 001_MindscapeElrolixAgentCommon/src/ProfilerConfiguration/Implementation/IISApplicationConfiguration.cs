@@ -25,13 +25,12 @@ public class IISApplicationConfiguration : IProfilerConfiguration
         ManagedRuntimeVersion = applicationPool.ManagedRuntimeVersion;
         // Only "v4.0" maps to Framework. An empty runtime ("No Managed Code") maps to Unknown, yet
         // CanModify still allows it.
-        var runtimeFamily = this.ManagedRuntimeVersion switch
+        RuntimeFamily = this.ManagedRuntimeVersion switch
         {
             "v4.0" => IISProfilerRuntimeFamily.Framework,
             "v2.0" => IISProfilerRuntimeFamily.Unsupported,
             _ => IISProfilerRuntimeFamily.Unknown
         };
-        RuntimeFamily = runtimeFamily;
         Is32Bit = applicationPool.Enable32BitAppOnWin64;
 
         // Pools read from a given config file have no live state or worker processes, so the state

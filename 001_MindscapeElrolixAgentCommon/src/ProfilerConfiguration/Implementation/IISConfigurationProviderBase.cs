@@ -126,8 +126,7 @@ public abstract class IISConfigurationProviderBase : ConfigurationProviderBase
 
     private bool AppPoolHasAnyApplications(ServerManager localServer, ApplicationPool applicationPool)
     {
-        bool hasAnySite = localServer.Sites.Any(site => site.Applications.Any(app => app.ApplicationPoolName == applicationPool.Name));
-        return hasAnySite;
+        return localServer.Sites.Any(site => site.Applications.Any(app => app.ApplicationPoolName == applicationPool.Name));
     }
 
     protected abstract bool IsEnabled(IISApplicationConfiguration appPoolConfig);

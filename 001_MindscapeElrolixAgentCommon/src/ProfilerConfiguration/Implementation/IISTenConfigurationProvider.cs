@@ -143,8 +143,7 @@ public class IISTenConfigurationProvider : IISConfigurationProviderBase
         var appPoolsCollection = appPoolsSection.GetCollection();
         var appPool = FindElement(appPoolsCollection, "add", ["name", appPoolName])
                       ?? throw new InvalidOperationException($"Application pool '{appPoolName}' was not found.");
-        var envVariables = appPool.GetCollection("environmentVariables");
-        return envVariables;
+        return appPool.GetCollection("environmentVariables");
     }
 
     protected override string? GetIISEnvironmentVariable(IISApplicationConfiguration appPoolConfig, string envVariableName)
