@@ -72,11 +72,10 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
 
         public TraceThumbprintSamplingSettings CreateTraceThumbprintSamplingSettings(ISamplingSettingsProvider samplingSettingsProvider)
         {
-            // Default values: 1 sample per 1 interval, with the interval option taken from the raw
-            // value 2 cast to SamplingOption.
+            // Default values: 1 sample per 1 interval, with the interval option Minutes.
             var sampleAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleAmount) ?? 1;
             var sampleIntervalAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalAmount) ?? 1;
-            var sampleIntervalOption = (SamplingOption)(samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalOption) ?? 2);
+            var sampleIntervalOption = (SamplingOption)(samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalOption) ?? (int)SamplingOption.Minutes);
 
             return new TraceThumbprintSamplingSettings
             {
