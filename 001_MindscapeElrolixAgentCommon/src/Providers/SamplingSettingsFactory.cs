@@ -63,31 +63,26 @@ namespace Mindscape.Elrolix.Agent.Common.Providers
             var sampleAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleAmount) ?? 5;
             var sampleBucketSize = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleBucketSize) ?? 10;
 
-            var simpleSamplingSettings = new SimpleSamplingSettings
+            return new SimpleSamplingSettings
             {
                 SampleBucketSize = sampleBucketSize,
                 SampleAmount = sampleAmount
             };
-
-            return simpleSamplingSettings;
         }
 
         public TraceThumbprintSamplingSettings CreateTraceThumbprintSamplingSettings(ISamplingSettingsProvider samplingSettingsProvider)
         {
-            // Default values: 1 sample per 1 interval, with the interval option taken from the raw
-            // value 2 cast to SamplingOption.
+            // Default values: 1 sample per 1 interval, with the interval option Minutes.
             var sampleAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleAmount) ?? 1;
             var sampleIntervalAmount = samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalAmount) ?? 1;
-            var sampleIntervalOption = (SamplingOption)(samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalOption) ?? 2);
+            var sampleIntervalOption = (SamplingOption)(samplingSettingsProvider?.GetSamplingSetting<int>(SamplingSettingName.SampleIntervalOption) ?? (int)SamplingOption.Minutes);
 
-            var traceThumbprintSamplingSettings = new TraceThumbprintSamplingSettings
+            return new TraceThumbprintSamplingSettings
             {
                 SampleAmount = sampleAmount,
                 SampleIntervalAmount = sampleIntervalAmount,
                 SampleIntervalOption = sampleIntervalOption
             };
-
-            return traceThumbprintSamplingSettings;
         }
     }
 }
