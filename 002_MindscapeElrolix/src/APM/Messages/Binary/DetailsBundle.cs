@@ -194,9 +194,9 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
             var output = payload.AsSpan();
 
             BinaryPrimitives.WriteInt16LittleEndian(output, Schema);
-            payload[2] = (byte)(PrimaryTrace == null ? 0 : 1);
-            payload[3] = (byte)(_threadTraces?.Count ?? 0);
-            payload[4] = (byte)apiKeyLength;
+            payload[Ordinal_IsPrimary] = (byte)(PrimaryTrace == null ? 0 : 1);
+            payload[Ordinal_ThreadCount] = (byte)(_threadTraces?.Count ?? 0);
+            payload[Ordinal_ApiKeyLength] = (byte)apiKeyLength;
 
             var offset = MinimumLength;
             if (ApiKey != null)
@@ -251,7 +251,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 
             var details = new DetailsBundle
             {
-                Schema = BitConverter.ToInt16(payload, 0),
+                Schema = BitConverter.ToInt16(payload, Ordinal_Schema),
                 ThreadTraces = new List<ITraceDetails>()
             };
 
