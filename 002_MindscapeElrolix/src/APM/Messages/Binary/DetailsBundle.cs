@@ -363,9 +363,9 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 throw new InvalidOperationException("Frequency has not been set on this trace");
             }
 
-            var offsetMicroseconds = threadTrace.EntryPoint?.Timestamp ?? 0;
+            var threadStart = threadTrace.EntryPoint?.Timestamp ?? 0;
 
-            var differenceInTimestampMicroseconds = TimeUtils.DifferenceInMicroseconds(offsetMicroseconds,
+            var differenceInTimestampMicroseconds = TimeUtils.DifferenceInMicroseconds(threadStart,
                 primaryTraceStart, frequency);
 
             // Offset of this thread from the primary start, plus this thread's own duration, both
