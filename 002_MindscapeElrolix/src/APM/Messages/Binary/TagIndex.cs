@@ -46,8 +46,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
 
         public List<string> ToList()
         {
-            var tagList = _tags.ToList();
-            return tagList;
+            return _tags.ToList();
         }
 
         public int Count => _tags.Count;
