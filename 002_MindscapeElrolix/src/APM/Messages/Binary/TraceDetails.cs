@@ -644,8 +644,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 int childCount = childIds.Count;
                 if (childCount == 1)
                 {
-                    var child = childIds.OnlyChildId;
-                    if (_callsById.TryGetValue(child, out var childCall))
+                    var childId = childIds.OnlyChildId;
+                    if (_callsById.TryGetValue(childId, out var childCall))
                     {
                         RemoveRecursive(childCall);
                     }
@@ -730,18 +730,18 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 {
                     // The child IDs are copied out first, because SetParent changes the child
                     // index while the loop runs.
-                    var children = ArrayPool<int>.Shared.Rent(childCount);
+                    var pooledIds = ArrayPool<int>.Shared.Rent(childCount);
                     try
                     {
-                        childIds.CopyTo(children);
+                        childIds.CopyTo(pooledIds);
                         for (int i = 0; i < childCount; i++)
                         {
-                            SetParent(_callsById[children[i]], parentId);
+                            SetParent(_callsById[pooledIds[i]], parentId);
                         }
                     }
                     finally
                     {
-                        ArrayPool<int>.Shared.Return(children);
+                        ArrayPool<int>.Shared.Return(pooledIds);
                     }
                 }
 
