@@ -321,14 +321,13 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
         /// </summary>
         public int CopyChildrenByParentId(int parentId, ProfiledCall[] destination)
         {
-            const string parameterName = "destination";
             int count = GetChildCount(parentId);
             // The size check runs before anything is copied, so a short buffer is left unchanged.
             if (destination.Length < count)
             {
                 throw new ArgumentException(
                     "The destination is too small for the trace's children.",
-                    parameterName);
+                    nameof(destination));
             }
 
             if (count == 0)
