@@ -683,7 +683,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
             {
                 // The element count is capped at 255 so it fits in one byte. Extra values are
                 // silently dropped.
-                var size2 = Math.Min(MAX_VALUE_COUNT, ValueCount);
+                var count = Math.Min(MAX_VALUE_COUNT, ValueCount);
 
                 switch (Type)
                 {
@@ -740,8 +740,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                     case VariableType.VT_OBJECT:
                         stream.Write(BitConverter.GetBytes((short)(ClassName?.Length ?? 0)), 0, 2);
                         stream.Write(Encoding.ASCII.GetBytes(ClassName ?? string.Empty), 0, ClassName?.Length ?? 0);
-                        stream.WriteByte((byte)size2);
-                        for (var i = 0; i < size2; ++i)
+                        stream.WriteByte((byte)count);
+                        for (var i = 0; i < count; ++i)
                         {
                             var value = GetValue(i);
                             var v = (VariableInfo)value;
@@ -753,69 +753,69 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                         break;
                     case VariableType.VT_ARRAY:
                         stream.WriteByte((byte)TypeArgument);
-                        stream.WriteByte((byte)size2);
+                        stream.WriteByte((byte)count);
                         // An element type not listed here writes only the header, with no element
                         // data.
                         switch (TypeArgument)
                         {
                             case VariableType.VT_BOOLEAN:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                     stream.WriteByte((byte)(((bool)GetValue(i)) ? 1 : 0));
                                 break;
                             case VariableType.VT_BYTE:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                     stream.WriteByte((byte)GetValue(i));
                                 break;
                             case VariableType.VT_SHORT:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((short)GetValue(i)), 0, 2);
                                 }
                                 break;
                             case VariableType.VT_UNSIGNED_SHORT:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((ushort)GetValue(i)), 0, 2);
                                 }
                                 break;
                             case VariableType.VT_INT32:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((int)GetValue(i)), 0, 4);
                                 }
                                 break;
                             case VariableType.VT_UNSIGNED_INT32:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((uint)GetValue(i)), 0, 4);
                                 }
                                 break;
                             case VariableType.VT_FLOAT:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((float)GetValue(i)), 0, 4);
                                 }
                                 break;
                             case VariableType.VT_LONG:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((long)GetValue(i)), 0, 8);
                                 }
                                 break;
                             case VariableType.VT_UNSIGNED_LONG:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((ulong)GetValue(i)), 0, 8);
                                 }
                                 break;
                             case VariableType.VT_DOUBLE:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     stream.Write(BitConverter.GetBytes((double)GetValue(i)), 0, 8);
                                 }
                                 break;
                             case VariableType.VT_ARRAY:
-                                for (var i = 0; i < size2; ++i)
+                                for (var i = 0; i < count; ++i)
                                 {
                                     var value = GetValue(i);
                                     var v = (VariableInfo)value;
