@@ -743,11 +743,10 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                         stream.WriteByte((byte)count);
                         for (var i = 0; i < count; ++i)
                         {
-                            var value = GetValue(i);
-                            var v = (VariableInfo)value;
+                            var child = (VariableInfo)GetValue(i);
                             // Each child carries its own 2-byte size prefix. The decoder skips it
                             // before recursing.
-                            var bytes = v.ToBytes();
+                            var bytes = child.ToBytes();
                             stream.Write(bytes, 0, bytes.Length);
                         }
                         break;
@@ -817,9 +816,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                             case VariableType.VT_ARRAY:
                                 for (var i = 0; i < count; ++i)
                                 {
-                                    var value = GetValue(i);
-                                    var v = (VariableInfo)value;
-                                    var bytes = v.ToBytes();
+                                    var child = (VariableInfo)GetValue(i);
+                                    var bytes = child.ToBytes();
                                     stream.Write(bytes, 0, bytes.Length);
                                 }
                                 break;
@@ -893,10 +891,10 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                         size += (short)((ClassName?.Length ?? 0) + 3);
                         for (var i = 0; i < count; ++i)
                         {
-                            var t = (VariableInfo)GetValue(i);
+                            var child = (VariableInfo)GetValue(i);
                             // The "+ 2" is the child's size prefix, which the child's own
                             // GetByteLength does not count.
-                            size += (short)(t.GetByteLength() + 2);
+                            size += (short)(child.GetByteLength() + 2);
                         }
                         break;
                     case VariableType.VT_NULLOBJECT:
@@ -941,8 +939,8 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                             case VariableType.VT_ARRAY:
                                 for (var i = 0; i < count; ++i)
                                 {
-                                    var t = (VariableInfo)GetValue(i);
-                                    size += (short)(t.GetByteLength() + 2);
+                                    var child = (VariableInfo)GetValue(i);
+                                    size += (short)(child.GetByteLength() + 2);
                                 }
                                 break;
                         }
