@@ -734,7 +734,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                         stream.Write(Encoding.ASCII.GetBytes(ClassName ?? string.Empty), 0, ClassName?.Length ?? 0);
                         // A null object writes a zero member count so the layout matches
                         // VT_OBJECT, and Parse reads and discards that byte.
-                        stream.WriteByte((byte)0);
+                        stream.WriteByte(0);
                         break;
                     case VariableType.VT_STRUCT:
                     case VariableType.VT_OBJECT:
