@@ -1042,11 +1042,11 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                 case VariableType.VT_STRUCT:
                 case VariableType.VT_OBJECT:
                     // number of variables
-                    var length = ByteUtils.ReadByte(stream);
+                    var memberCount = ByteUtils.ReadByte(stream);
 
-                    for (var i = 0; i < length; ++i)
+                    for (var i = 0; i < memberCount; ++i)
                     {
-                        // type and length
+                        // the member's 2-byte size prefix
                         stream.ReadByte();
                         stream.ReadByte();
 
