@@ -1050,9 +1050,7 @@ namespace Mindscape.Elrolix.APM.Messages.Binary
                         stream.ReadByte();
                         stream.ReadByte();
 
-                        var value = Parse(stream);
-
-                        list.Add(value);
+                        list.Add(Parse(stream));
                     }
                     break;
                 case VariableType.VT_ARRAY:
