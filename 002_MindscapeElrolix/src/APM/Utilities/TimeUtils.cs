@@ -161,7 +161,7 @@ public static class TimeUtils
             frequency = _frequency;
         }
 
-        var timeInMicroseconds = (long)(((double)ticks) / (double)frequency * (double)1000000);
+        var timeInMicroseconds = (long)(((double)ticks) / (double)frequency * NumberOfMicrosecondsInSecond);
 
         return timeInMicroseconds;
     }
