@@ -161,7 +161,7 @@ public static class TimeUtils
             frequency = _frequency;
         }
 
-        var timeInMicroseconds = (long)(((double)ticks) / (double)frequency * NumberOfMicrosecondsInSecond);
+        var timeInMicroseconds = (long)(((double)ticks) / frequency * NumberOfMicrosecondsInSecond);
 
         return timeInMicroseconds;
     }
