@@ -161,9 +161,7 @@ public static class TimeUtils
             frequency = _frequency;
         }
 
-        var timeInMicroseconds = (long)(((double)ticks) / frequency * NumberOfMicrosecondsInSecond);
-
-        return timeInMicroseconds;
+        return (long)(((double)ticks) / frequency * NumberOfMicrosecondsInSecond);
     }
 
     public static long ConvertToTicks(long microseconds)
@@ -176,7 +174,7 @@ public static class TimeUtils
     /// </summary>
     public static long ConvertToTicks(this long microseconds, long frequency)
     {
-        var time = microseconds = microseconds * frequency;
+        var time = microseconds * frequency;
         time /= NumberOfMicrosecondsInSecond;
         return time;
     }
