@@ -71,35 +71,35 @@ public static class TimeUtils
                 var child = children[j];
                 if (child is null) continue;
 
-                var cd = getDuration(child);
-                if (cd <= 0) continue;
+                var childDuration = getDuration(child);
+                if (childDuration <= 0) continue;
 
-                var ct = getTimestamp(child);
+                var childTimestamp = getTimestamp(child);
 
                 // clip child to parent window without fully clamping results
-                long cs;
-                long ce;
-                if (ct >= timestamp)
+                long clippedStart;
+                long clippedEnd;
+                if (childTimestamp >= timestamp)
                 {
                     // Unsigned difference, so the compare cannot overflow on extreme timestamps.
-                    var delta = (ulong)(ct - timestamp);
+                    var delta = (ulong)(childTimestamp - timestamp);
                     if (delta >= (ulong)duration) continue; // fully after parent
-                    cs = (long)delta;
-                    ce = cs + Math.Min(cd, duration - cs);
+                    clippedStart = (long)delta;
+                    clippedEnd = clippedStart + Math.Min(childDuration, duration - clippedStart);
                 }
                 else
                 {
-                    var delta = (ulong)(timestamp - ct);
-                    if (delta >= (ulong)cd) continue; // fully before parent
-                    cs = 0;
-                    ce = Math.Min(duration, cd - (long)delta);
+                    var delta = (ulong)(timestamp - childTimestamp);
+                    if (delta >= (ulong)childDuration) continue; // fully before parent
+                    clippedStart = 0;
+                    clippedEnd = Math.Min(duration, childDuration - (long)delta);
                 }
 
                 // Sorting is skipped when children already arrive in start order, the common case.
-                if (count > 0 && cs < intervals[count - 1].Start)
+                if (count > 0 && clippedStart < intervals[count - 1].Start)
                     sorted = false;
 
-                intervals[count++] = new ChildInterval(cs, ce);
+                intervals[count++] = new ChildInterval(clippedStart, clippedEnd);
             }
 
             var slice = intervals[..count];
@@ -109,14 +109,14 @@ public static class TimeUtils
             var childTime = 0L;
             var lastEnd = 0L;
 
-            foreach (var iv in slice)
+            foreach (var interval in slice)
             {
                 // Skips intervals that lie wholly inside time already counted; partial overlaps
                 // add only the part past lastEnd.
-                if (iv.End <= lastEnd) continue;
+                if (interval.End <= lastEnd) continue;
 
-                childTime += iv.End - Math.Max(lastEnd, iv.Start);
-                lastEnd = iv.End;
+                childTime += interval.End - Math.Max(lastEnd, interval.Start);
+                lastEnd = interval.End;
             }
 
             return duration - childTime;
