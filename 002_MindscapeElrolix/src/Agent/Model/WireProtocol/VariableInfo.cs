@@ -327,11 +327,11 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol
 
                     for (int i = 0; i < complexTypeItemCount; i++)
                     {
-                        // Each member's two length bytes are skipped because Parse reads the name
-                        // and class name itself. Removing these reads would shift every following
+                        // Each member's two-byte length is skipped because Parse reads the member
+                        // itself. Removing these reads would shift every following
                         // field.
-                        stream.ReadByte(); // name length
-                        stream.ReadByte(); // class name length
+                        stream.ReadByte(); // member length, low byte
+                        stream.ReadByte(); // member length, high byte
                         complexValues[i] = Parse(stream, complexDepth);
                     }
                     return complexValues;
@@ -389,8 +389,8 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol
                             {
                                 // Same two skipped length bytes as object members; nested arrays
                                 // are parsed as full variables.
-                                stream.ReadByte(); // name length
-                                stream.ReadByte(); // class name length
+                                stream.ReadByte(); // element length, low byte
+                                stream.ReadByte(); // element length, high byte
                                 arrayValues[i] = Parse(stream, depth + 1);
                             }
                             break;
