@@ -6,29 +6,29 @@ using Mindscape.Elrolix.APM.Messages.Binary;
 namespace Mindscape.Elrolix.APM.Messages.Converters
 {
     /// <summary>
-    /// Version 5 header: a detail-kind byte at +0, fields from +1 to +44, a child length at +45 and
-    /// ASCII child text at +47.
+    /// Version 5 header: a detail-kind byte at +0, fields from +1 to +44, an API key length at +45 and
+    /// the ASCII API key at +47.
     /// </summary>
     public class TraceDetailsReaderVersionFive : TraceDetailsReaderVersionFour
     {
         public override TraceDetails CreateInstanceFromHeader(ref byte[] payload, ref int offset, out int entryPointId)
         {
             TraceDetails instance = null;
-            int version = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(offset + 1));
-            int mapTypeHash = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(offset + 5));
-            int assemblyHash = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(offset + 9));
-            short childLength = BinaryPrimitives.ReadInt16LittleEndian(payload.AsSpan(offset + 45));
-            string child = childLength > 0 ? Encoding.ASCII.GetString(payload, offset + 47, childLength) : null;
-            byte detailsVersion = payload[offset];
+            int processId = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(offset + 1));
+            int threadId = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(offset + 5));
+            int sequenceNo = BinaryPrimitives.ReadInt32LittleEndian(payload.AsSpan(offset + 9));
+            short apiKeyLength = BinaryPrimitives.ReadInt16LittleEndian(payload.AsSpan(offset + 45));
+            string apiKey = apiKeyLength > 0 ? Encoding.ASCII.GetString(payload, offset + 47, apiKeyLength) : null;
+            byte detailsKind = payload[offset];
             // A kind byte of 1 selects HttpTraceDetails, which the HttpDetails section reader
             // requires.
-            if (detailsVersion == 1)
+            if (detailsKind == 1)
             {
-                instance = new HttpTraceDetails(version, mapTypeHash, assemblyHash, child);
+                instance = new HttpTraceDetails(processId, threadId, sequenceNo, apiKey);
             }
             else
             {
-                instance = new TraceDetails(version, mapTypeHash, assemblyHash, child);
+                instance = new TraceDetails(processId, threadId, sequenceNo, apiKey);
             }
 
             instance.Timestamp = new DateTime(BinaryPrimitives.ReadInt64LittleEndian(payload.AsSpan(offset + 13)));
@@ -40,11 +40,11 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             // required due to how we read header section
             offset = offset + 47;
-            if (child != null)
+            if (apiKey != null)
             {
-                // ASCII uses one byte per char, so child.Length matches the childLength bytes
+                // ASCII uses one byte per char, so apiKey.Length matches the apiKeyLength bytes
                 // consumed.
-                offset = offset + child.Length;
+                offset = offset + apiKey.Length;
             }
 
             return instance;
