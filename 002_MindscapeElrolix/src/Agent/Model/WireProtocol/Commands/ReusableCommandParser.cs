@@ -69,17 +69,17 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             if (!CommandParser.TryGetCommandType(payload, out var commandType))
                 return null;
 
-            // The length check of 27 covers the token at offset 3 and the module id at offset 19,
+            // The length check of 27 covers the process id at offset 3 and the function id at offset 19,
             // both four bytes, before either is read.
             if ((commandType == CommandType.CT_METHODINFO || commandType == CommandType.CT_METHODINFO_2)
                 && payload.Length >= 27
                 && _cachedMethodInfoResolver is not null)
             {
-                var metadataToken = BitConverter.ToInt32(payload.Slice(3, 4));
-                var moduleId = BitConverter.ToInt32(payload.Slice(19, 4));
+                var processId = BitConverter.ToInt32(payload.Slice(3, 4));
+                var functionId = BitConverter.ToInt32(payload.Slice(19, 4));
                 // When the resolver knows the names, they are passed in so matching bytes reuse
                 // those strings instead of allocating new ones.
-                if (_cachedMethodInfoResolver(metadataToken, moduleId, out var cachedClassName, out var cachedMethodName))
+                if (_cachedMethodInfoResolver(processId, functionId, out var cachedClassName, out var cachedMethodName))
                 {
                     return commandType == CommandType.CT_METHODINFO
                         ? ParseMethodInfo(payload, cachedClassName, cachedMethodName)
@@ -198,15 +198,15 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
                 pos += sizeof(ulong);
             }
 
-            var methedArgumentsLength = ReadByte(payload[pos..(pos + 1)]);
+            var argumentCount = ReadByte(payload[pos..(pos + 1)]);
             pos += 1;
             // Cleared so that arguments from an earlier parse are not reported; the parsed values
             // live in the binary list instead.
             Arguments = [];
             // Null rather than an empty list when there are no arguments, avoiding an allocation
             // per call.
-            _binaryArguments = methedArgumentsLength == 0 ? null : new List<Mindscape.Elrolix.APM.Messages.Binary.VariableInfo>(methedArgumentsLength);
-            for (var i = 0; i < methedArgumentsLength; i++)
+            _binaryArguments = argumentCount == 0 ? null : new List<Mindscape.Elrolix.APM.Messages.Binary.VariableInfo>(argumentCount);
+            for (var i = 0; i < argumentCount; i++)
             {
                 // Each argument is a two-byte length followed by that many bytes.
                 var argumentPayloadLength = ReadShort(payload[pos..]);
@@ -296,16 +296,16 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             FunctionId = ReadInt32(payload[19..23]);
 
             var pos = 23;
-            var assemblyNameLength = ReadShort(payload[pos..(pos + 2)]);
+            var classNameLength = ReadShort(payload[pos..(pos + 2)]);
             pos += 2;
-            var assemblyNameSpan = payload.Slice(pos, assemblyNameLength);
+            var classNameSpan = payload.Slice(pos, classNameLength);
             // Falls back to the previous parse's name, so consecutive identical names reuse one
             // string.
             var cachedClassName = _cachedClassName ?? ClassName;
-            ClassName = AsciiStringCache.IsSameValue(assemblyNameSpan, cachedClassName)
+            ClassName = AsciiStringCache.IsSameValue(classNameSpan, cachedClassName)
                 ? cachedClassName
-                : _stringCache.GetOrAdd(assemblyNameSpan);
-            pos += assemblyNameLength;
+                : _stringCache.GetOrAdd(classNameSpan);
+            pos += classNameLength;
 
             var methodNameLength = ReadShort(payload[pos..(pos + 2)]);
             pos += 2;
@@ -402,14 +402,14 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             FunctionId = ReadInt32(payload[19..23]);
 
             var pos = 23;
-            var assemblyNameLength = ReadShort(payload[pos..(pos + 2)]);
+            var classNameLength = ReadShort(payload[pos..(pos + 2)]);
             pos += 2;
-            var assemblyNameSpan = payload.Slice(pos, assemblyNameLength);
+            var classNameSpan = payload.Slice(pos, classNameLength);
             var cachedClassName = _cachedClassName ?? ClassName;
-            ClassName = AsciiStringCache.IsSameValue(assemblyNameSpan, cachedClassName)
+            ClassName = AsciiStringCache.IsSameValue(classNameSpan, cachedClassName)
                 ? cachedClassName
-                : _stringCache.GetOrAdd(assemblyNameSpan);
-            pos += assemblyNameLength;
+                : _stringCache.GetOrAdd(classNameSpan);
+            pos += classNameLength;
 
             var methodNameLength = ReadShort(payload[pos..(pos + 2)]);
             pos += 2;
