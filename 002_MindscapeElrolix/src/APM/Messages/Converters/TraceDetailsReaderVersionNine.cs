@@ -29,14 +29,14 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
                 for (int i = 0; i < returnValueCount; i++)
                 {
-                    int typeId = ReadInt32(ref payload, ref offset);
+                    int callId = ReadInt32(ref payload, ref offset);
                     short returnValueLength = ReadInt16(ref payload, ref offset);
                     using MemoryStream ms = new MemoryStream(payload);
                     ms.Seek(offset, SeekOrigin.Begin);
                     VariableInfo returnValue = VariableInfo.Parse(ms);
                     try
                     {
-                        ProfiledMethodCall method = mapping[typeId];
+                        ProfiledMethodCall method = mapping[callId];
                         method.ReturnValue = returnValue;
                     }
                     catch (KeyNotFoundException)

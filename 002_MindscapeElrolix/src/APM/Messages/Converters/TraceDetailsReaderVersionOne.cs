@@ -303,7 +303,7 @@ public class TraceDetailsReaderVersionOne : VersionedTraceDetailsReaderBase
         var sections = ReadInt16(ref payload, ref offset);
         if (sections == 1)
         {
-            var value = ReadInt32(ref payload, ref offset);
+            var statusCode = ReadInt32(ref payload, ref offset);
             var url = ReadString(ref payload, ref offset);
             var verb = ReadString(ref payload, ref offset);
             var wildcardedUrl = ReadString(ref payload, ref offset);
@@ -311,7 +311,7 @@ public class TraceDetailsReaderVersionOne : VersionedTraceDetailsReaderBase
             // test not null to avoid break in integration tests
             if (result != null)
             {
-                    result.StatusCode = value;
+                    result.StatusCode = statusCode;
                     result.Url = url;
                     result.Verb = verb;
                     result.WildcardedUrl = wildcardedUrl;
