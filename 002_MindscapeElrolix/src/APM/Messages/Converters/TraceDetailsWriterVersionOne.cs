@@ -66,8 +66,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             // The blob is sent as a single entry: an Int16 count of 1, an Int32 length, then the
             // raw bytes.
-            int count = 2 + 4 + details.Blob.Length;
-            byte[] data = new byte[count];
+            int dataLength = 2 + 4 + details.Blob.Length;
+            byte[] data = new byte[dataLength];
 
             int index = 0;
             WriteInt16(1, data, ref index);
@@ -98,8 +98,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             // Each method takes 8 bytes: a 4-byte function ID and two 2-byte name lengths. Class
             // "Foo" and method "Bar" give 2 + 8 + 3 + 3 = 16 bytes.
-            int count = 2 + snapshots.Sum(method => 8 + method.ClassNameLength + method.MethodNameLength);
-            byte[] data = new byte[count];
+            int dataLength = 2 + snapshots.Sum(method => 8 + method.ClassNameLength + method.MethodNameLength);
+            byte[] data = new byte[dataLength];
 
             int index = 0;
             WriteInt16((short)snapshots.Length, data, ref index);
@@ -123,24 +123,24 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             }
 
             // Removed calls are left out of both the count and the records.
-            var snapshots = details.Calls
+            var methodCalls = details.Calls
                 .OfType<ProfiledMethodCall>()
                 .Where(c => !c.Removed)
                 .ToList();
 
-            if (snapshots.Count == 0)
+            if (methodCalls.Count == 0)
             {
                 return EmptyHeader;
             }
 
             // Each record is 44 bytes: ID, parent ID, timestamp, duration, instance ID, function
             // ID, source and error count.
-            int count = 2 + (4 + 4 + 8 + 8 + 8 + 4 + 4 + 4) * snapshots.Count;
-            byte[] data = new byte[count];
+            int dataLength = 2 + (4 + 4 + 8 + 8 + 8 + 4 + 4 + 4) * methodCalls.Count;
+            byte[] data = new byte[dataLength];
 
-            BitConverter.GetBytes((short)snapshots.Count).CopyTo(data, 0);
+            BitConverter.GetBytes((short)methodCalls.Count).CopyTo(data, 0);
             int index = 2;
-            foreach (var call in snapshots)
+            foreach (var call in methodCalls)
             {
                 BitConverter.GetBytes(call.Id).CopyTo(data, index);
                 index += 4;
@@ -172,10 +172,10 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             // Each query takes a 4-byte ID plus five strings, each with a 2-byte length prefix and
             // its characters.
-            int count = 2;
+            int dataLength = 2;
             foreach (var entry in details.Queries)
             {
-                count += 4
+                dataLength += 4
                     + (2 + (string.IsNullOrEmpty(entry.Provider) ? 0 : entry.Provider.Length))
                     + (2 + (string.IsNullOrEmpty(entry.Host) ? 0 : entry.Host.Length))
                     + (2 + (string.IsNullOrEmpty(entry.Database) ? 0 : entry.Database.Length))
@@ -183,7 +183,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                     + (2 + (string.IsNullOrEmpty(entry.WildcardedCommandText) ? 0 : entry.WildcardedCommandText.Length));
             }
 
-            byte[] data = new byte[count];
+            byte[] data = new byte[dataLength];
             int index = 0;
             WriteInt16((short)details.Queries.Count, data, ref index);
 
@@ -254,8 +254,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             }
 
             // One call with a 10 character Url gives 2 + 4 + 2 + 10 = 18 bytes.
-            int count = 2 + details.ExternalCalls.Sum(c => 4 + 2 + (string.IsNullOrEmpty(c.Url) ? 0 : c.Url.Length));
-            byte[] data = new byte[count];
+            int dataLength = 2 + details.ExternalCalls.Sum(c => 4 + 2 + (string.IsNullOrEmpty(c.Url) ? 0 : c.Url.Length));
+            byte[] data = new byte[dataLength];
 
             BitConverter.GetBytes((short)details.ExternalCalls.Count).CopyTo(data, 0);
             int index = 2;
@@ -329,8 +329,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             }
 
             // Each exception takes a 4-byte ID plus a length-prefixed ASCII class name.
-            int count = 2 + details.Exceptions.Sum(c => 4 + 2 + (string.IsNullOrEmpty(c.ClassName) ? 0 : c.ClassName.Length));
-            byte[] data = new byte[count];
+            int dataLength = 2 + details.Exceptions.Sum(c => 4 + 2 + (string.IsNullOrEmpty(c.ClassName) ? 0 : c.ClassName.Length));
+            byte[] data = new byte[dataLength];
 
             int index = 0;
 
@@ -459,7 +459,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                 return EmptyHeader;
             }
 
-            byte[] data = new byte[length + 2]; // + call count
+            byte[] data = new byte[length + 2]; // + argument count
 
             int index = 0;
             WriteInt16(count, data, ref index);
@@ -498,18 +498,18 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             foreach (var call in details.Calls)
             {
-                var customCall = call as ProfiledThreadCall;
-                if (customCall is null)
+                var threadCall = call as ProfiledThreadCall;
+                if (threadCall is null)
                 {
                     continue;
                 }
 
-                WriteInt32(customCall.Id, data, ref index);
-                WriteInt32(customCall.ParentId, data, ref index);
-                WriteInt64(customCall.Timestamp, data, ref index);
-                WriteInt64(customCall.Duration, data, ref index);
-                WriteInt32(customCall.ThreadId, data, ref index);
-                WriteInt32(customCall.SequenceNo, data, ref index);
+                WriteInt32(threadCall.Id, data, ref index);
+                WriteInt32(threadCall.ParentId, data, ref index);
+                WriteInt64(threadCall.Timestamp, data, ref index);
+                WriteInt64(threadCall.Duration, data, ref index);
+                WriteInt32(threadCall.ThreadId, data, ref index);
+                WriteInt32(threadCall.SequenceNo, data, ref index);
             }
 
             return data;
@@ -519,11 +519,11 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         {
             // The fixed part is a 2-byte version, a 4-byte status code and three 2-byte string
             // lengths. Url "/a", verb "GET" and no wildcarded Url give 12 + 2 + 3 = 17 bytes.
-            int count = 2 + 4 + 6
+            int dataLength = 2 + 4 + 6
                 + (string.IsNullOrEmpty(details.Url) ? 0 : details.Url!.Length)
                 + (string.IsNullOrEmpty(details.Verb) ? 0 : details.Verb!.Length)
                 + (string.IsNullOrEmpty(details.WildcardedUrl) ? 0 : details.WildcardedUrl!.Length);
-            byte[] data = new byte[count];
+            byte[] data = new byte[dataLength];
             int index = 0;
 
             // Version
