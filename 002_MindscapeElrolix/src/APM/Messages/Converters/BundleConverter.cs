@@ -165,8 +165,8 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             // Function ids are handed out from 1 in depth-first order over the call tree. Calls
             // are later matched to these entries by class and method name, not by id.
-            var seqNo = 1;
-            traceMetadata.MethodInfos.AddRange(ExtractMethodInfos(message.Call, ref seqNo));
+            var nextFunctionId = 1;
+            traceMetadata.MethodInfos.AddRange(ExtractMethodInfos(message.Call, ref nextFunctionId));
 
             traceMetadata.QueryInfos.AddRange(ConvertQueryInfos(message.Queries));
 
@@ -209,10 +209,10 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
         /// <summary>
         /// Collects one method entry per distinct class and method name pair in the subtree, with
-        /// the parent's entry ahead of its descendants'. seqNo is shared across the recursion so
+        /// the parent's entry ahead of its descendants'. nextFunctionId is shared across the recursion so
         /// the ids keep counting up.
         /// </summary>
-        private static List<ProfiledMethodInfo> ExtractMethodInfos(TraceCallMessage call, ref int seqNo)
+        private static List<ProfiledMethodInfo> ExtractMethodInfos(TraceCallMessage call, ref int nextFunctionId)
         {
             var allMethods = new List<ProfiledMethodInfo>();
 
@@ -240,7 +240,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
                     allMethods.Add(
                         new ProfiledMethodInfo
                         {
-                            FunctionId = seqNo++,
+                            FunctionId = nextFunctionId++,
                             ClassName = call.ClassName,
                             MethodName = call.MethodName
                         });
@@ -249,7 +249,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
 
             foreach (var child in call.Children)
             {
-                foreach (var childMethodInfo in ExtractMethodInfos(child, ref seqNo))
+                foreach (var childMethodInfo in ExtractMethodInfos(child, ref nextFunctionId))
                 {
                     // The same method can turn up under several branches. Only the first
                     // occurrence is kept.
