@@ -148,14 +148,14 @@ public class TraceDetailsWriterVersionSeven : TraceDetailsWriterVersionSix
         var index = new TagIndex();
         // Call tags go in before trace tags, which fixes the order of the index entries and so the
         // offsets that point into it.
-        IEnumerable<string> tagCollections = details.Calls.Where(c => c.Tags?.Count > 0).SelectMany(c => c.Tags.TagSet);
+        IEnumerable<string> allTags = details.Calls.Where(c => c.Tags?.Count > 0).SelectMany(c => c.Tags.TagSet);
 
         if (details.Tags != null)
         {
-            tagCollections = tagCollections.Concat(details.Tags.TagSet);
+            allTags = allTags.Concat(details.Tags.TagSet);
         }
 
-        foreach (var tag in tagCollections)
+        foreach (var tag in allTags)
         {
             // Duplicates across calls are passed to the index as they come. The index alone
             // decides how a repeated tag is offset.
