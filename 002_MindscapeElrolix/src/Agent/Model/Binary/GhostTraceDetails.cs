@@ -32,11 +32,11 @@ namespace Mindscape.Elrolix.Agent.Model.Binary
       OperationIdConflict = traceDetails.OperationIdConflict;
       IsBackgroundOperation = traceDetails.IsBackgroundOperation;
 
-      if (traceDetails is TraceDetails fully)
+      if (traceDetails is TraceDetails fullTrace)
       {
         // Each id is pushed in the order that CopyCallStack yields them, so the last one yielded
         // ends up on top and is the first that Pop removes.
-        foreach (ProfiledMethodCall call in fully.CopyCallStack())
+        foreach (ProfiledMethodCall call in fullTrace.CopyCallStack())
         {
           _functionIdStack.Push(call.FunctionId);
         }
@@ -101,7 +101,7 @@ namespace Mindscape.Elrolix.Agent.Model.Binary
     {
 
     }
-    public void InsertAfter(ProfiledCall call, ProfiledCall before)
+    public void InsertAfter(ProfiledCall call, ProfiledCall after)
     {
 
     }
