@@ -20,7 +20,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override ICommand Parse(ReadOnlySpan<byte> payload)
         {
-            // Parse the header (length + command + counter + processId)...
+            // Parse the header (length + command + processId + threadId + timestamp)...
             ParseHeader(payload);
 
             // Get the function ID (Int).
@@ -133,10 +133,10 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            var callId = InstanceId == 0 ? "(Instance: Unknown)" : $"(Instance: {InstanceId})";
+            var instanceId = InstanceId == 0 ? "(Instance: Unknown)" : $"(Instance: {InstanceId})";
             var operationId = Type == CommandType.CT_BEGIN_2 ? $" (Operation: {OperationId})" : string.Empty;
 
-            return $"{base.ToString()} [BEGIN] [FID:{FunctionId,-3}] {callId}{operationId} (Args [{Arguments?.Length ?? 0}]: {DebugPrintArguments(Arguments)})";
+            return $"{base.ToString()} [BEGIN] [FID:{FunctionId,-3}] {instanceId}{operationId} (Args [{Arguments?.Length ?? 0}]: {DebugPrintArguments(Arguments)})";
         }
 
         private string DebugPrintArguments(IReadOnlyList<VariableInfo> arguments)

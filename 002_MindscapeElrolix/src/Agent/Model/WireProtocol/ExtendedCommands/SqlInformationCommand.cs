@@ -14,8 +14,8 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands
 
         public override ICommand Parse(ReadOnlySpan<byte> payload)
         {
-            var longlength = BitConverter.ToInt16(payload);
-            ThrowOnLengthMismatch(MinimumPayloadLength, longlength);
+            var declaredLength = BitConverter.ToInt16(payload);
+            ThrowOnLengthMismatch(MinimumPayloadLength, declaredLength);
 
             // Parse the header.
             ParseHeader(payload);

@@ -24,11 +24,11 @@ public static class WireCommandFileWriter
             // followed by its parsed description.
             foreach (var command in BatchedCommandExpander.Expand([rawCommand.ToArray()]))
             {
-                var commandType = CommandParser.Parse(command);
+                var parsedCommand = CommandParser.Parse(command);
 
                 // The 42 spaces after "┌" line the JSON up for reading, and the reader skips them.
                 outputLines.Add($"┌{string.Empty,42}{JsonSerializer.Serialize(command)}");
-                outputLines.Add($"└{commandType?.ToString() ?? "returned null"}");
+                outputLines.Add($"└{parsedCommand?.ToString() ?? "returned null"}");
             }
 
             await File.AppendAllLinesAsync(fileName + ".commands.hr", outputLines, token);

@@ -45,12 +45,12 @@ public class ProfilerVersionCommand : CommandBase
         writer.Write(versionBytes);
 
         // Fix up the total length field at the start of the message
-        var s = stream.ToArray();
+        var data = stream.ToArray();
         // The first two bytes get the final length, e.g. 21 + 5 = 26 for a 5-character version.
-        var lengthValue = BitConverter.GetBytes((short)s.Length);
-        lengthValue.CopyTo(s, 0);
+        var lengthValue = BitConverter.GetBytes((short)data.Length);
+        lengthValue.CopyTo(data, 0);
 
-        return s;
+        return data;
     }
 
     public override string ToString()
