@@ -25,7 +25,7 @@ public class TraceDetailsReaderVersionEight : TraceDetailsReaderVersionSeven
         }
         else
         {
-            trace = new TraceDetails(processId, threadId, seqNo, (string)null);
+            trace = new TraceDetails(processId, threadId, seqNo, null);
         }
 
         trace.Timestamp = ReadDateTime(ref payload, ref offset);

@@ -24,11 +24,11 @@ public class TraceDetailsWriterVersionThree : TraceDetailsWriterVersionTwo
 
         if (details is HttpTraceDetails)
         {
-            payload[0] = (byte)1;
+            payload[0] = 1;
         }
         else
         {
-            payload[0] = (byte)0;
+            payload[0] = 0;
         }
 
         // The offsets are fixed by hand: 1, 5, 9, 13, 21, 29, 33, then 37 for the key length. A

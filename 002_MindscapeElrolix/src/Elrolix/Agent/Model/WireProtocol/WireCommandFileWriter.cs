@@ -50,8 +50,7 @@ public static class WireCommandFileWriter
     {
         foreach (var command in rawCommands)
         {
-            ReadOnlyMemory<byte> memory = command;
-            WriteToFileAsync(fileName, memory, humanReadable, CancellationToken.None).GetAwaiter().GetResult();
+            WriteToFileAsync(fileName, command, humanReadable, CancellationToken.None).GetAwaiter().GetResult();
         }
     }
 }
