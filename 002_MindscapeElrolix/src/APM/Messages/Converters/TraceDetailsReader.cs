@@ -31,7 +31,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
             uint read = BitConverter.ToUInt32(payload, 4);
             // The CRC covers only the section data, from byte 8 to the end, so the header bytes
             // themselves are not checksummed.
-            uint calc = Crc32CAlgorithm.Compute(payload, 8, length);
+            uint calc = Crc32CAlgorithm.Compute(payload, TraceDetailsSchemaManager.PayloadHeaderLength, length);
             if (read != calc)
             {
                 throw new ArgumentException($"CRC does not match, {read} indicated, {calc} actual");

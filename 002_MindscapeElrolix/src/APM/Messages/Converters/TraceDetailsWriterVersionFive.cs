@@ -12,7 +12,7 @@ public class TraceDetailsWriterVersionFive : TraceDetailsWriterVersionFour
     /// <inheritdoc/>
     public override byte[] WriteHeader(ITraceDetails details)
     {
-        var header = new byte[0x2F + (string.IsNullOrEmpty(details.ApiKey) ? 0 : details.ApiKey.Length)];
+        var header = new byte[TraceDetailsSchemaManager.HeaderMinimumLengthV5 + (string.IsNullOrEmpty(details.ApiKey) ? 0 : details.ApiKey.Length)];
         if (details is HttpTraceDetails)
         {
             header[0x00] = 0x01;

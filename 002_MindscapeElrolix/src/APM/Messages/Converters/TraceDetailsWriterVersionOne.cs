@@ -21,7 +21,7 @@ namespace Mindscape.Elrolix.APM.Messages.Converters
         {
             // 35 fixed bytes plus one byte per API key character; a 32 character key gives a 67
             // byte header.
-            byte[] data = new byte[35 + (string.IsNullOrEmpty(details.ApiKey) ? 0 : details.ApiKey.Length)];
+            byte[] data = new byte[TraceDetailsSchemaManager.HeaderMinimumLengthV1 + (string.IsNullOrEmpty(details.ApiKey) ? 0 : details.ApiKey.Length)];
             var http = details as HttpTraceDetails;
             if (http is not null)
             {
