@@ -80,7 +80,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
                 var type = Type == CommandType.CT_BEGIN_2 || OperationId != 0 ? CommandType.CT_BEGIN_2 : CommandType.CT_BEGIN;
 
                 // Write the base fields.
-                WriteHeaderFields(stream, type, 0x13);
+                WriteHeaderFields(stream, type, CommandBaseConstants.HeaderLength);
 
                 // Write the function ID (int)...
                 stream.Write(BitConverter.GetBytes(FunctionId), 0, 4);
@@ -136,7 +136,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             var instanceId = InstanceId == 0 ? "(Instance: Unknown)" : $"(Instance: {InstanceId})";
             var operationId = Type == CommandType.CT_BEGIN_2 ? $" (Operation: {OperationId})" : string.Empty;
 
-            return $"{base.ToString()} [BEGIN] [FID:{FunctionId,-3}] {instanceId}{operationId} (Args [{Arguments?.Length ?? 0}]: {DebugPrintArguments(Arguments)})";
+            return $"{base.ToString()} [BEGIN] [FID:{FunctionId,CommandBaseConstants.FunctionIdPadding}] {instanceId}{operationId} (Args [{Arguments?.Length ?? 0}]: {DebugPrintArguments(Arguments)})";
         }
 
         private string DebugPrintArguments(IReadOnlyList<VariableInfo> arguments)

@@ -62,7 +62,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
             var spanIdBytes = Array.Empty<byte>();
 
-            var commandLength = (short) (19 + 2 + technologyType.Length + 2 + processType.Length + 2 + apiKey.Length);
+            var commandLength = (short) (CommandBaseConstants.HeaderLength + 2 + technologyType.Length + 2 + processType.Length + 2 + apiKey.Length);
 
             if (SpanId != null)
             {
@@ -93,7 +93,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            var padding = " ".PadLeft(19);
+            var padding = " ".PadLeft(CommandBaseConstants.UnnamedCommandSpace);
 
             return $"{base.ToString()}" +
                    $"{padding}Transaction started. " +

@@ -40,7 +40,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         {
             // The header needs at least 19 bytes before it can be read. Anything shorter throws
             // here, before MemoryMarshal.Read runs.
-            ThrowOnLengthMismatch(19, payload.Length);
+            ThrowOnLengthMismatch(CommandBaseConstants.HeaderLength, payload.Length);
             var header = System.Runtime.InteropServices.MemoryMarshal.Read<PayloadHeader>(payload);
             // The length field declares the size of the whole message, header included, so it must
             // equal the span length exactly.
@@ -108,7 +108,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         /// The length defaults to 19 for header-only messages. Variable-length writers must
         /// overwrite the first two bytes once the final size is known.
         /// </summary>
-        protected void WriteHeaderFields(MemoryStream payloadStream, CommandType type, short length = 19)
+        protected void WriteHeaderFields(MemoryStream payloadStream, CommandType type, short length = CommandBaseConstants.HeaderLength)
         {
             payloadStream.Write(BitConverter.GetBytes(length), 0, sizeof(short));
             payloadStream.WriteByte((byte)type);
@@ -117,7 +117,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             payloadStream.Write(BitConverter.GetBytes(Timestamp), 0, sizeof(long));
         }
         
-        protected void WriteHeaderFields(BinaryWriter binaryWriter, CommandType type, short length = 19)
+        protected void WriteHeaderFields(BinaryWriter binaryWriter, CommandType type, short length = CommandBaseConstants.HeaderLength)
         {
             binaryWriter.Write(length);
             binaryWriter.Write((byte)type);

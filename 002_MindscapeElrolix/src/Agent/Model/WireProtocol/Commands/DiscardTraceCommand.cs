@@ -10,7 +10,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             ParseHeader(payload);
             // Rejects trailing bytes. This command carries only the header, so its declared length
             // must be 19.
-            ThrowOnExactLengthMismatch(19, payload.Length);
+            ThrowOnExactLengthMismatch(CommandBaseConstants.HeaderLength, payload.Length);
             return this;
         }
 
@@ -23,7 +23,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ",19}Discard Trace";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Discard Trace";
         }
 
     }

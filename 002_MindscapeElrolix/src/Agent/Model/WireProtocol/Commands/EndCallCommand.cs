@@ -73,7 +73,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()} [ END ] [FID:{FunctionId,-3}] (IsTail:{IsTail,5}) {(ReturnValue != null ? $" (Return Value: {DebugPrintVariable(ReturnValue)})" : "Return void")}";
+            return $"{base.ToString()} [ END ] [FID:{FunctionId,CommandBaseConstants.FunctionIdPadding}] (IsTail:{IsTail,5}) {(ReturnValue != null ? $" (Return Value: {DebugPrintVariable(ReturnValue)})" : "Return void")}";
         }
     }
 }

@@ -23,6 +23,6 @@ public class EndTransactionCommand : CommandBase
 
     public override string ToString()
     {
-        return $"{base.ToString()}{" ",19}Transaction ended.";
+        return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Transaction ended.";
     }
 }

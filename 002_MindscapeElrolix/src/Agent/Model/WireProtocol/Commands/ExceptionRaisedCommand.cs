@@ -16,7 +16,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         public override ICommand Parse(ReadOnlySpan<byte> payload)
         {
             ParseHeader(payload);
-            ThrowOnExactLengthMismatch(27, payload.Length);
+            ThrowOnExactLengthMismatch(MinimumPayloadLength, payload.Length);
             ObjectId = ReadUInt64(payload.Slice(19, 8));
             return this;
         }

@@ -62,7 +62,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()} [ MAP ] [FID:{FunctionId,-3}] ==> {ClassName}::{MethodName}, Source = {Source}";
+            return $"{base.ToString()} [ MAP ] [FID:{FunctionId,CommandBaseConstants.FunctionIdPadding}] ==> {ClassName}::{MethodName}, Source = {Source}";
         }
     }
 }

@@ -71,7 +71,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()} [ MAP ] [FID:{FunctionId,-3}] ==> {ClassName}::{MethodName}";
+            return $"{base.ToString()} [ MAP ] [FID:{FunctionId,CommandBaseConstants.FunctionIdPadding}] ==> {ClassName}::{MethodName}";
         }
     }
 }

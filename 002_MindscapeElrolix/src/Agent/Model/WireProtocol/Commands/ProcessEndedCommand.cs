@@ -9,7 +9,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         {
             ParseHeader(payload);
             // A process-end message is header-only. Any extra byte is an error.
-            ThrowOnExactLengthMismatch(19, payload.Length);
+            ThrowOnExactLengthMismatch(CommandBaseConstants.HeaderLength, payload.Length);
             return this;
         }
 
@@ -22,7 +22,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ",19}Process ended";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Process ended";
         }
     }
 }

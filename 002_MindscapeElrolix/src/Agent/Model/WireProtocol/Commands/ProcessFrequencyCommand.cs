@@ -16,7 +16,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         public override ICommand Parse(ReadOnlySpan<byte> payload)
         {
             ParseHeader(payload);
-            ThrowOnExactLengthMismatch(27, payload.Length);
+            ThrowOnExactLengthMismatch(MinimumPayloadLength, payload.Length);
             Frequency = ReadUInt64(payload.Slice(19, 8));
             return this;
         }
@@ -31,7 +31,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ",19}Process frequency set to {Frequency}";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Process frequency set to {Frequency}";
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         {
             ParseHeader(payload);
             // A process-start message is header-only, so its length must be exactly 19.
-            ThrowOnExactLengthMismatch(19, payload.Length);
+            ThrowOnExactLengthMismatch(CommandBaseConstants.HeaderLength, payload.Length);
             return this;
         }
 
@@ -22,7 +22,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ",19}Process started";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Process started";
         }
 
     }

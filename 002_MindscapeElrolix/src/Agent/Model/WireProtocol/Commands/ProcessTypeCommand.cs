@@ -94,7 +94,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ",19}Process Type '{TechnologyType}' - '{ProcessType}'";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Process Type '{TechnologyType}' - '{ProcessType}'";
         }
     }
 }

@@ -257,7 +257,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             var returnValueLength = ReadShort(payload[24..26]);
             // The return value must fill the payload exactly: 26 header and field bytes plus its
             // declared length, so a length of 0 means a 26-byte payload.
-            ThrowOnExactLengthMismatch(26 + returnValueLength, payload.Length);
+            ThrowOnExactLengthMismatch(MinimumPayloadLength + returnValueLength, payload.Length);
 
             // Cleared for the same reason as in begin calls: the value is held only in binary
             // form.

@@ -9,7 +9,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         {
             ParseHeader(payload);
             // Has no fields of its own, so the payload is exactly the 19-byte header.
-            ThrowOnExactLengthMismatch(19, payload.Length);
+            ThrowOnExactLengthMismatch(CommandBaseConstants.HeaderLength, payload.Length);
             return this;
         }
 
@@ -18,14 +18,14 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
             using (var ms = new MemoryStream())
             {
                 // The declared length of 19 matches the header-only check in parsing.
-                WriteHeaderFields(ms, CommandType.CT_THREAD_END, 19);
+                WriteHeaderFields(ms, CommandType.CT_THREAD_END, CommandBaseConstants.HeaderLength);
                 return ms.ToArray();
             }
         }
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ", 19}Thread ended";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Thread ended";
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ", 19}Thread started, spawned by {ParentThreadId}";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Thread started, spawned by {ParentThreadId}";
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         {
             ParseHeader(payload);
             // Has no fields of its own, so the payload is exactly the 19-byte header.
-            ThrowOnExactLengthMismatch(19, payload.Length);
+            ThrowOnExactLengthMismatch(CommandBaseConstants.HeaderLength, payload.Length);
             return this;
         }
 
@@ -17,14 +17,14 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
         {
             using (var ms = new MemoryStream())
             {
-                WriteHeaderFields(ms, CommandType.CT_THREAD_START, 19);
+                WriteHeaderFields(ms, CommandType.CT_THREAD_START, CommandBaseConstants.HeaderLength);
                 return ms.ToArray();
             }
         }
 
         public override string ToString()
         {
-            return $"{base.ToString()}{" ", 19}Thread started";
+            return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Thread started";
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.Commands
 
         public override string ToString()
         {
-            return $"{base.ToString()} [UNWIND] [FID:{FunctionId,-3}]";
+            return $"{base.ToString()} [UNWIND] [FID:{FunctionId,CommandBaseConstants.FunctionIdPadding}]";
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands
             using (var stream = new MemoryStream())
             {
                 // Write the base fields
-                WriteHeaderFields(stream, CommandType.CT_HTTP_OUTGOING_INFORMATION, 0x13);
+                WriteHeaderFields(stream, CommandType.CT_HTTP_OUTGOING_INFORMATION, CommandBaseConstants.HeaderLength);
 
                 var url = System.Text.Encoding.UTF8.GetBytes(Url);
                 var httpVerb = System.Text.Encoding.ASCII.GetBytes(HttpVerb);

@@ -61,7 +61,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands
             using (var stream = new MemoryStream())
             {
                 // Write the base fields
-                WriteHeaderFields(stream, CommandType.CT_SQL_INFORMATION, 0x13);
+                WriteHeaderFields(stream, CommandType.CT_SQL_INFORMATION, CommandBaseConstants.HeaderLength);
 
                 var dataProvider = System.Text.Encoding.UTF8.GetBytes(DataProvider);
                 var host = System.Text.Encoding.UTF8.GetBytes(Host);
@@ -69,16 +69,16 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands
                 var query = System.Text.Encoding.UTF8.GetBytes(Query);
 
                 // Encode it as UTF-8
-                stream.WriteByte(5);
+                stream.WriteByte((byte)EncodingType.UTF8);
                 stream.Write(BitConverter.GetBytes((short)dataProvider.Length), 0, 2);
                 stream.Write(dataProvider, 0, dataProvider.Length);
-                stream.WriteByte(5);
+                stream.WriteByte((byte)EncodingType.UTF8);
                 stream.Write(BitConverter.GetBytes((short)host.Length), 0, 2);
                 stream.Write(host, 0, host.Length);
-                stream.WriteByte(5);
+                stream.WriteByte((byte)EncodingType.UTF8);
                 stream.Write(BitConverter.GetBytes((short)database.Length), 0, 2);
                 stream.Write(database, 0, database.Length);
-                stream.WriteByte(5);
+                stream.WriteByte((byte)EncodingType.UTF8);
                 stream.Write(BitConverter.GetBytes((short)query.Length), 0, 2);
                 stream.Write(query, 0, query.Length);
                 stream.Write(BitConverter.GetBytes(Duration), 0, 8);

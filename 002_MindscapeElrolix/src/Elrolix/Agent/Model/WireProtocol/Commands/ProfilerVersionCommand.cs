@@ -17,7 +17,7 @@ public class ProfilerVersionCommand : CommandBase
     public override ICommand Parse(ReadOnlySpan<byte> payload)
     {
         // Checks the minimum length first, so the 2-byte version length at offset 19 can be read.
-        ThrowOnLengthMismatch(21, payload.Length);
+        ThrowOnLengthMismatch(MinimumPayloadLength, payload.Length);
 
         ParseHeader(payload);
 
@@ -38,7 +38,7 @@ public class ProfilerVersionCommand : CommandBase
 
         // The header is written with a provisional length; the real total is patched in once the
         // body is known.
-        WriteHeaderFields(writer, CommandType.CT_PROFILER_VERSION, 19);
+        WriteHeaderFields(writer, CommandType.CT_PROFILER_VERSION, CommandBaseConstants.HeaderLength);
 
         var versionBytes = System.Text.Encoding.ASCII.GetBytes(ProfilerVersion);
         writer.Write((short)versionBytes.Length);
@@ -55,6 +55,6 @@ public class ProfilerVersionCommand : CommandBase
 
     public override string ToString()
     {
-        return $"{base.ToString()}{" ",19}Profiler Version {ProfilerVersion}";
+        return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Profiler Version {ProfilerVersion}";
     }
 }
