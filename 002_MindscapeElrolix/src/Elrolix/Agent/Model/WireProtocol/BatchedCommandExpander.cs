@@ -2,6 +2,8 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using Elrolix.Agent.Model.WireProtocol.Commands;
+using Mindscape.Elrolix.Agent.Model.WireProtocol;
+using Mindscape.Elrolix.Agent.Model.WireProtocol.Commands;
 
 namespace Elrolix.Agent.Model.WireProtocol;
 
@@ -20,10 +22,10 @@ public static class BatchedCommandExpander
         foreach (var rawCommand in rawCommands)
         {
             // this is a batched command
-            if (rawCommand.Length > 2 && rawCommand[2] == 250)
+            if (rawCommand.Length > 2 && rawCommand[2] == (byte)CommandType.CT_BATCH)
             {
                 // skip the header, which is 13 bytes
-                var offset = 13;
+                var offset = BatchedCommand.HeaderLength;
                 // A batch shorter than its 13-byte header yields nothing at all.
                 if (rawCommand.Length < offset)
                 {
@@ -32,7 +34,7 @@ public static class BatchedCommandExpander
 
                 // The sub-command count is read at bytes 3-4 in machine byte order; a zero or
                 // negative count yields nothing.
-                var subCommandCount = BitConverter.ToInt16(rawCommand, 3);
+                var subCommandCount = BitConverter.ToInt16(rawCommand, BatchedCommand.CommandCount_Ordinal);
 
                 for (int i = 0; i < subCommandCount; i++)
                 {
