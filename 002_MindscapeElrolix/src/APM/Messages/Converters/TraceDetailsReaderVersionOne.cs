@@ -289,8 +289,8 @@ public class TraceDetailsReaderVersionOne : VersionedTraceDetailsReaderBase
             throw new ArgumentNullException(nameof(result));
         }
 
-        var sections = ReadInt16(ref payload, ref offset);
-        if (sections == 1)
+        var blobCount = ReadInt16(ref payload, ref offset);
+        if (blobCount == 1)
         {
             var length = ReadInt32(ref payload, ref offset);
             result.Blob = ReadBytes(ref payload, ref offset, length);
