@@ -13,8 +13,8 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands
 
         public override ICommand Parse(ReadOnlySpan<byte> payload)
         {
-            var longlength = BitConverter.ToInt16(payload);
-            ThrowOnLengthMismatch(MinimumPayloadLength, longlength);
+            var declaredLength = BitConverter.ToInt16(payload);
+            ThrowOnLengthMismatch(MinimumPayloadLength, declaredLength);
 
             // Parse the header.
             ParseHeader(payload);
@@ -57,7 +57,7 @@ namespace Mindscape.Elrolix.Agent.Model.WireProtocol.ExtendedCommands
             using (var stream = new MemoryStream())
             {
                 // Write the base fields
-                WriteHeaderFields(stream, CommandType.CT_HTTP_INCOMING_INFORMATION, 0x13);
+                WriteHeaderFields(stream, CommandType.CT_HTTP_INCOMING_INFORMATION, CommandBaseConstants.HeaderLength);
 
                 var url = System.Text.Encoding.UTF8.GetBytes(Url);
                 var httpVerb = System.Text.Encoding.ASCII.GetBytes(HttpVerb);

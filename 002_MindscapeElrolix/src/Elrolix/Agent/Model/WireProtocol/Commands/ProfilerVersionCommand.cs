@@ -17,7 +17,7 @@ public class ProfilerVersionCommand : CommandBase
     public override ICommand Parse(ReadOnlySpan<byte> payload)
     {
         // Checks the minimum length first, so the 2-byte version length at offset 19 can be read.
-        ThrowOnLengthMismatch(21, payload.Length);
+        ThrowOnLengthMismatch(MinimumPayloadLength, payload.Length);
 
         ParseHeader(payload);
 
@@ -38,23 +38,23 @@ public class ProfilerVersionCommand : CommandBase
 
         // The header is written with a provisional length; the real total is patched in once the
         // body is known.
-        WriteHeaderFields(writer, CommandType.CT_PROFILER_VERSION, 19);
+        WriteHeaderFields(writer, CommandType.CT_PROFILER_VERSION, CommandBaseConstants.HeaderLength);
 
         var versionBytes = System.Text.Encoding.ASCII.GetBytes(ProfilerVersion);
         writer.Write((short)versionBytes.Length);
         writer.Write(versionBytes);
 
         // Fix up the total length field at the start of the message
-        var s = stream.ToArray();
+        var data = stream.ToArray();
         // The first two bytes get the final length, e.g. 21 + 5 = 26 for a 5-character version.
-        var lengthValue = BitConverter.GetBytes((short)s.Length);
-        lengthValue.CopyTo(s, 0);
+        var lengthValue = BitConverter.GetBytes((short)data.Length);
+        lengthValue.CopyTo(data, 0);
 
-        return s;
+        return data;
     }
 
     public override string ToString()
     {
-        return $"{base.ToString()}{" ",19}Profiler Version {ProfilerVersion}";
+        return $"{base.ToString()}{" ",CommandBaseConstants.UnnamedCommandSpace}Profiler Version {ProfilerVersion}";
     }
 }
