@@ -612,16 +612,16 @@ internal sealed class InstallerOperationCoordinator
         }
 
         // The current outcome must belong to this transaction before it is published and committed.
-        SanitizedInstallerOutcome detailedOutcome = outcomeStore.ReadCurrent();
+        SanitizedInstallerOutcome currentOutcome = outcomeStore.ReadCurrent();
         // The comparison is ordinal and exact. An outcome left by another attempt, or by the
         // restored earlier one, blocks the commit.
-        if (!string.Equals(detailedOutcome.AttemptId, command.JournalId, StringComparison.Ordinal))
+        if (!string.Equals(currentOutcome.AttemptId, command.JournalId, StringComparison.Ordinal))
         {
             throw new InstallerOutcomeException(
                 "The installer outcome does not belong to the committing transaction.",
                 new System.IO.InvalidDataException("The terminal installer outcome attempt ID is invalid."));
         }
-        outcomeEventSink.Publish(detailedOutcome);
+        outcomeEventSink.Publish(currentOutcome);
         // The saved earlier outcomes are dropped because a committed journal can no longer be
         // rolled back to them.
         journalStore.Save(journal with
@@ -888,13 +888,13 @@ internal sealed class InstallerOperationCoordinator
     {
         // The affected count includes only values that existed. Snapshots of absent values still
         // travel with the result for Rollback.
-        int incomingOwnedCount = snapshots.Count(snapshot => snapshot.Existed);
+        int existedCount = snapshots.Count(snapshot => snapshot.Existed);
         return new ExternalTransitionResult(
-            incomingOwnedCount == 0 ? InstallerOverallState.NotApplicable : InstallerOverallState.Configured,
+            existedCount == 0 ? InstallerOverallState.NotApplicable : InstallerOverallState.Configured,
             "ComRegistrationCaptured",
             false,
             "None",
-            incomingOwnedCount,
+            existedCount,
             null,
             null,
             null,
