@@ -34,8 +34,8 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
 
     public ExternalTransitionResult Capture()
     {
-        string iisRoot = Path.Combine(StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "inetsrv", "config", "applicationHost.config");
-        if (!File.Exists(iisRoot))
+        string applicationHostConfig = Path.Combine(StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "inetsrv", "config", "applicationHost.config");
+        if (!File.Exists(applicationHostConfig))
         {
             return NotApplicable();
         }
@@ -186,15 +186,15 @@ internal sealed class IisExternalStateTransitionEngine : IExternalStateTransitio
         IReadOnlyList<IisPoolSnapshot> snapshots,
         SelectorSnapshot? selectorSnapshot)
     {
-        IReadOnlyList<IisPoolSnapshot> capturedState = DeferRunningPoolsForNoRestart(snapshots);
-        ApplyExact(capturedState, MutationMode.Source, includeDeferred: false, restartChangedPools: false);
+        IReadOnlyList<IisPoolSnapshot> noRestartSnapshots = DeferRunningPoolsForNoRestart(snapshots);
+        ApplyExact(noRestartSnapshots, MutationMode.Source, includeDeferred: false, restartChangedPools: false);
         // Running pools deferred here were skipped, so they may still hold the values a resume
         // wrote, and are reported for a manual drain.
-        int skipped = capturedState.Count(snapshot => snapshot.DeferredManualDrain) - snapshots.Count(snapshot => snapshot.DeferredManualDrain);
+        int skipped = noRestartSnapshots.Count(snapshot => snapshot.DeferredManualDrain) - snapshots.Count(snapshot => snapshot.DeferredManualDrain);
         return new ExternalTransitionResult(
             skipped == 0 ? InstallerOverallState.Configured : InstallerOverallState.NeedsAttention,
             skipped == 0 ? "RolledBackWithoutRecycle" : "IisTargetsDeferred",
-            skipped != 0, skipped == 0 ? "None" : InstallerRecoveryAction.DrainAndRepair, capturedState.Count(snapshot => !snapshot.DeferredManualDrain));
+            skipped != 0, skipped == 0 ? "None" : InstallerRecoveryAction.DrainAndRepair, noRestartSnapshots.Count(snapshot => !snapshot.DeferredManualDrain));
     }
 
     internal static IReadOnlyList<IisPoolSnapshot> DeferRunningPoolsForNoRestart(
