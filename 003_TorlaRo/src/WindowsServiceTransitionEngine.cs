@@ -934,14 +934,14 @@ internal sealed class WindowsServiceTransitionEngine : IWindowsServiceTransition
 
     private static string GetDotnetRoot(TargetArchitecture architecture, string targetPath)
     {
-        string programFiles = architecture == TargetArchitecture.X64
+        string programFilesDotnet = architecture == TargetArchitecture.X64
             ? Path.Combine(StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet")
             : Path.Combine(StandInWindowsHost.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "dotnet");
         // The Program Files dotnet folder for the architecture is preferred. Otherwise the
         // target's own directory is used as the root.
-        if (Directory.Exists(programFiles))
+        if (Directory.Exists(programFilesDotnet))
         {
-            return InstallerPathGuard.ValidateRoot(programFiles, false);
+            return InstallerPathGuard.ValidateRoot(programFilesDotnet, false);
         }
         return InstallerPathGuard.ValidateRoot(Path.GetDirectoryName(targetPath)!, false);
     }
