@@ -42,13 +42,12 @@ internal sealed class ElrolixAgentServiceTransitionEngine : IElrolixAgentService
             throw new InvalidOperationException("The fixed Agent service installation root is unavailable.");
         }
 
-        var incomingRoot = incomingExecutablePath ?? Path.Combine(
+        this.incomingExecutablePath = CanonicalExpectedPath(incomingExecutablePath ?? Path.Combine(
             programFiles,
             "Elrolix",
             ServiceName,
             "Agent3",
-            "ElrolixAgent.exe");
-        this.incomingExecutablePath = CanonicalExpectedPath(incomingRoot);
+            "ElrolixAgent.exe"));
         this.legacyExecutablePath = CanonicalExpectedPath(legacyExecutablePath ?? Path.Combine(
             programFiles,
             "Elrolix",
