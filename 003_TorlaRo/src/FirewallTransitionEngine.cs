@@ -63,21 +63,21 @@ internal sealed class FirewallTransitionEngine : IFirewallTransitionEngine
       snapshots.Add(Seal(rule with { Ownership = ownership }));
     }
 
-    var changed = snapshots.Count(
+    var modified = snapshots.Count(
       snapshot => snapshot.Ownership
         == FirewallRuleOwnership.SameNameModified);
 
     // None modified and none found gives NotApplicable; none modified but some found gives
-    // Configured; any modified gives NeedsAttention with a reboot-style flag and an inspect action.
+    // Configured; any modified gives NeedsAttention with a retryable flag and an inspect action.
     return new ExternalTransitionResult(
-      changed == 0
+      modified == 0
         ? snapshots.Count == 0
           ? InstallerOverallState.NotApplicable
           : InstallerOverallState.Configured
         : InstallerOverallState.NeedsAttention,
-      changed == 0 ? "FirewallCaptured" : "FirewallOwnershipChanged",
-      changed > 0,
-      changed == 0 ? "None" : "InspectFirewallRules",
+      modified == 0 ? "FirewallCaptured" : "FirewallOwnershipChanged",
+      modified > 0,
+      modified == 0 ? "None" : "InspectFirewallRules",
       snapshots.Count,
       null,
       null,
