@@ -286,7 +286,7 @@ internal sealed class ComRegistrationTransitionEngine : IComRegistrationTransiti
             String(view, "Software\\Classes\\ElrolixProfiler.Profiler\\CurVer", string.Empty, "ElrolixProfiler.Profiler.1"),
             String(view, "Software\\Classes\\ElrolixProfiler.Profiler.1", string.Empty, "Profiler Class"),
             String(view, "Software\\Classes\\ElrolixProfiler.Profiler.1\\CLSID", string.Empty, ClassId),
-            String(view, "Software\\Classes\\AppID\\{76BC1F40-3772-45C2-895E-27F6371CAEC9}", string.Empty, "ElrolixProfiler"),
+            String(view, "Software\\Classes\\AppID\\" + ApplicationId, string.Empty, "ElrolixProfiler"),
             String(view, typeLibraryRoot, string.Empty, "Elrolix Profiler 1.0 Type Library"),
             String(view, typeLibraryRoot + "\\0\\" + typeLibraryPlatform, string.Empty, implementationPath),
             Dword(view, typeLibraryRoot + "\\FLAGS", string.Empty, 0),
